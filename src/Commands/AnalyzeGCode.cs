@@ -14,7 +14,7 @@ using Rhino.UI;
 
 namespace MIVENIX.Commands
 {
-    public class AnalyzeGCode : Command
+    public class AnalyzeGCode : Rhino.Commands.Command
     {
         public AnalyzeGCode()
         {
@@ -59,7 +59,7 @@ namespace MIVENIX.Commands
         }
         private (string profilePath, string gcodePath) GetFolderPathsEto(RhinoDoc doc)
         {
-            var dialog = new ExportSettingsDialog(isSimulate: false);
+            var dialog = new ExportSettingsDialog(includeNewFolderName: false);
             var owner = RhinoEtoApp.MainWindow;
             dialog.ShowSemiModal(doc, owner);
 
@@ -370,12 +370,13 @@ namespace MIVENIX.Commands
                 finally
                 {
                     // Each COM wrapper obtained above is released here, whether or not the writing
-                    // succeeded.
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(worksheet);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(sheets);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(workbook);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(workbooks);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
+                    // succeeded; the stand-in's plain objects are not COM objects and are skipped.
+                    static void Release(object o) { if (System.Runtime.InteropServices.Marshal.IsComObject(o)) System.Runtime.InteropServices.Marshal.ReleaseComObject(o); }
+                    Release(worksheet);
+                    Release(sheets);
+                    Release(workbook);
+                    Release(workbooks);
+                    Release(excelApp);
                 }
             }
         }

@@ -15,7 +15,7 @@ namespace MIVENIX.Commands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            Panels.OpenPanel(MIVENIXPlugin.CommandLauncherPanelId);
+            Rhino.UI.Panels.OpenPanel(MIVENIXPlugin.CommandLauncherPanelId);
             return Result.Success;
         }
     }

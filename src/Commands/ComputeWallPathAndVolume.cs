@@ -98,9 +98,9 @@ namespace MIVENIX.Commands
 
             // 数値入力ダイアログ → 単価×体積２種を表示
             var dlg = new PrinterAndResultDialog(
-                defaultNozzleDia_mm: DEFAULT_NOZZLE_DIA_MM,
-                defaultLayerHeight_mm: DEFAULT_LAYER_HEIGHT_MM,
-                defaultUnitPrice_yen: DEFAULT_UNIT_PRICE_YEN,
+                defaultNozzleDiaMM: DEFAULT_NOZZLE_DIA_MM,
+                defaultLayerHeightMM: DEFAULT_LAYER_HEIGHT_MM,
+                defaultUnitPriceYen: DEFAULT_UNIT_PRICE_YEN,
                 blocks: inputs
             );
 

@@ -130,7 +130,7 @@ namespace MIVENIX.Commands
                 string replaced = ReplaceAllAreaGuid(rtf, newCurveGuid);
 
                 // テキスト内の GUID を置換して、座標を中央に移動
-                te.PlainText = replaced;
+                te.RichText = replaced;
                 te.Plane = new Plane(centroid, Plane.WorldXY.XAxis, Plane.WorldXY.YAxis);
                 te.Justification = TextJustification.Middle | TextJustification.Center;
 
@@ -210,7 +210,7 @@ namespace MIVENIX.Commands
                 string plain;
                 // Vertical layout puts each item on its own line. Horizontal layout joins them
                 // with two spaces.
-                if (dlg.LayoutDirection == TextLayoutDirection.Vertical)
+                if (dlg.LayoutDirection == RoomAreaOptionsDialog.Direction.Vertical)
                 {
                     // 垂直表記: 各行を改行で連結
                     plain = string.Join(Environment.NewLine, lines.ToArray());

@@ -424,7 +424,7 @@ namespace MIVENIX.Commands
             string initialPath = GetInitialFolderPath();
             string defaultFolderName = parentLayer?.Name ?? "GCode_Output";
 
-            var dialog = new ExportSettingsDialog(includeFolderName: true);
+            var dialog = new ExportSettingsDialog(includeNewFolderName: true);
 
             var owner = RhinoEtoApp.MainWindow;
             dialog.ShowSemiModal(RhinoDoc.ActiveDoc, owner);
@@ -471,10 +471,10 @@ namespace MIVENIX.Commands
         {
             var settings = new Dictionary<string, double>();
 
-            // Starts Excel through COM by its class id. The workbook's "Profile" sheet must exist
-            // or null is returned.
-            System.Type excelType = System.Type.GetTypeFromCLSID(new System.Guid("00024500-0000-0000-C000-000000000046"));
-            Microsoft.Office.Interop.Excel.Application excel = (Microsoft.Office.Interop.Excel.Application)System.Activator.CreateInstance(excelType);
+            // Starts Excel. The workbook's "Profile" sheet must exist or null is returned.
+            Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();
+            // Only real COM objects are released; the stand-in's plain objects are not.
+            static void Release(object o) { if (Marshal.IsComObject(o)) Marshal.ReleaseComObject(o); }
             Microsoft.Office.Interop.Excel.Workbooks workbooks = excel.Workbooks;
             Microsoft.Office.Interop.Excel.Workbook workbook = workbooks.Open(filePath);
             Microsoft.Office.Interop.Excel.Sheets sheets = workbook.Sheets;
@@ -520,24 +520,24 @@ namespace MIVENIX.Commands
 
                     // On a read error the COM objects are released and Excel is closed before
                     // returning null. The finally block runs the same steps again afterwards.
-                    Marshal.ReleaseComObject(sheet);
-                    Marshal.ReleaseComObject(sheets);
+                    Release(sheet);
+                    Release(sheets);
                     workbook.Close(false);
-                    Marshal.ReleaseComObject(workbook);
-                    Marshal.ReleaseComObject(workbooks);
+                    Release(workbook);
+                    Release(workbooks);
                     excel.Quit();
-                    Marshal.ReleaseComObject(excel);
+                    Release(excel);
                     return null;
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(sheet);
-                    Marshal.ReleaseComObject(sheets);
+                    Release(sheet);
+                    Release(sheets);
                     workbook.Close(false);
-                    Marshal.ReleaseComObject(workbook);
-                    Marshal.ReleaseComObject(workbooks);
+                    Release(workbook);
+                    Release(workbooks);
                     excel.Quit();
-                    Marshal.ReleaseComObject(excel);
+                    Release(excel);
                 }
             }
             return settings;

@@ -16,7 +16,7 @@ namespace MIVENIX.Commands
     /// Collects the key/value user text of the picked block instances with their insertion points
     /// and opens a viewer window.
     /// </summary>
-    public class ShowBlockUserText : Command
+    public class ShowBlockUserText : Rhino.Commands.Command
     {
         public override string EnglishName => "mivenixShowBlockUserText";
 

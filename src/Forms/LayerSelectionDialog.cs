@@ -42,14 +42,14 @@ namespace MIVENIX.Forms
 						DataCell = new TextBoxCell
 						{
 							Binding = Binding.Delegate<TreeGridItem, string>(
-								get: i =>
+								getValue: i =>
 								{
 									var vals = i.Values as object[];
 									// Column text comes from the first element of the item's
 									// Values array, and a missing or empty array shows as blank.
 									return (vals != null && vals.Length > 0) ? vals[0]?.ToString() ?? string.Empty : string.Empty;
 								},
-								set: (i, v) =>
+								setValue: (i, v) =>
 								{
 									var vals = i.Values as object[];
 									if (vals == null || vals.Length == 0)

@@ -274,6 +274,6 @@ private void RunCommand(MIVENIX.Utilities.CommandEntry entry)
     internal static class ColorConvert
     {
         public static global::Eto.Drawing.Color ToEto(this System.Drawing.Color c)
-            => Eto.Drawing.Color.FromArgb(c.A, c.R, c.G, c.B);
+            => Eto.Drawing.Color.FromArgb(c.R, c.G, c.B, c.A);
     }
 }

@@ -202,6 +202,8 @@ namespace MIVENIX.UI
             // 0.037854 m³.
             var volumeM3 = totalLenM * cross_sectin_area_m2;
             var cost = volumeM3 * unitPriceYen;
+            TotalInnerLenM = totalInnerLenM; TotalOuterLenM = totalOuterLenM; TotalLenM = totalLenM;
+            VolumeM3 = volumeM3; CostYen = cost; InsulationVolumeM3 = totalInsulVol;
 
             totalLenLabel.Text = $"{totalLenM:F3}";
             volLabel.Text = $"{volumeM3:F6}";

@@ -47,8 +47,8 @@ namespace MIVENIX.Utilities
 
                 var res = getPt.Get();
 
-                // Pressing Enter ends normally and returns -1 no matter how many curves were
-                // reversed; Esc returns the count instead.
+                // Pressing Enter ends normally and returns the count of reversed curves; Esc
+                // returns -1.
                 if (res == GetResult.Nothing)
                 {
                     done = true;
@@ -97,7 +97,7 @@ namespace MIVENIX.Utilities
                 }
             }
 
-            return done ? -1 : reversed;
+            return done ? reversed : -1;
         }
 
         // 方向表示用の矢印の2点を取得
