@@ -1,0 +1,61 @@
+// Stand-in for RhinoCommon's Rhino.RhinoDoc: one model document with its tables, tolerance,
+// units and file path. Undo records are accepted and do nothing.
+using Rhino.DocObjects.Tables;
+
+namespace Rhino
+{
+    public sealed class RhinoDoc
+    {
+        uint _undoSerial;
+
+        // An empty document: layer "Default", dimension style "Default", hatch pattern "Solid".
+        internal RhinoDoc(bool withDefaults = true)
+        {
+            Objects = new ObjectTable(this);
+            Layers = new LayerTable(this);
+            InstanceDefinitions = new InstanceDefinitionTable(this);
+            DimStyles = new DimStyleTable();
+            HatchPatterns = new HatchPatternTable();
+            Strings = new StringTable();
+            Views = new ViewTable();
+            if (!withDefaults) return;
+            Layers.Add(new DocObjects.Layer { Name = "Default" });
+            DimStyles.Add("Default");
+            HatchPatterns.Add(new DocObjects.HatchPattern { Name = "Solid" });
+        }
+
+        public static RhinoDoc ActiveDoc { get; internal set; }
+
+        public ObjectTable Objects { get; }
+        public LayerTable Layers { get; }
+        public InstanceDefinitionTable InstanceDefinitions { get; }
+        public DimStyleTable DimStyles { get; }
+        public HatchPatternTable HatchPatterns { get; }
+        public StringTable Strings { get; }
+        public ViewTable Views { get; }
+
+        public double ModelAbsoluteTolerance { get; set; } = 0.01;
+        public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
+        // The file the document was read from; null for a new document.
+        public string Path { get; internal set; }
+        public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);
+
+        public uint BeginUndoRecord(string description) => ++_undoSerial;
+        public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= _undoSerial;
+
+        // Reads the document file at filePath and makes it the active document; a file that is
+        // already the active document is not read again.
+        public static RhinoDoc Open(string filePath, out bool wasAlreadyOpen)
+        {
+            var full = System.IO.Path.GetFullPath(filePath);
+            wasAlreadyOpen = ActiveDoc?.Path != null && string.Equals(ActiveDoc.Path, full, System.StringComparison.OrdinalIgnoreCase);
+            if (wasAlreadyOpen) return ActiveDoc;
+            try { return Runtime.DocumentFile.Open(full); }
+            catch (System.Exception ex)
+            {
+                Runtime.HostIO.WriteLine($"Unable to open {filePath}: {ex.Message}");
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,93 @@
+// Stand-in for RhinoCommon's Intersection.CurveSurface: each polyline segment of the curve against each side
+// quad of the extrusion surface. Crossings give point events, segments lying in a quad give overlap events.
+// ParameterA is the curve's length parameter; the surface (u,v) are lengths along profile and direction.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rhino.Geometry.Intersect
+{
+    public static partial class Intersection
+    {
+        public static CurveIntersections CurveSurface(Curve curve, Surface surface, double tolerance, double overlapTolerance)
+        {
+            if (curve == null || surface == null) return null;
+            double tol = Math.Max(tolerance, 1e-9), vLen = surface.Dir.Length;
+            var ev = new List<IntersectionEvent>();
+            var pts = curve.Points; double acc = 0;
+            var quads = surface.Quads().ToList();
+            for (int i = 0; i + 1 < pts.Count; i++)
+            {
+                Point3d P = pts[i], Q = pts[i + 1]; double len = P.DistanceTo(Q);
+                if (len <= 0) continue;
+                foreach (var (a, e, u0) in quads)
+                {
+                    var d = surface.Dir; var N = Vector3d.CrossProduct(e, d);
+                    if (!N.Unitize()) continue;
+                    // plane coordinates (s along e, t along d, n along N) of a point
+                    double ee = e * e, ed = e * d, dd = d * d, det = ee * dd - ed * ed;
+                    (double s, double t, double n) Loc(Point3d x)
+                    {
+                        var r = x - a; double nn = r * N; r -= N * nn;
+                        double er = e * r, dr = d * r;
+                        return ((er * dd - dr * ed) / det, (dr * ee - er * ed) / det, nn);
+                    }
+                    var l0 = Loc(P); var l1 = Loc(Q);
+                    double es = tol / e.Length, et = tol / d.Length;
+                    void Hit(double w0, double w1)
+                    {
+                        double Cl(double x) => x < 0 ? 0 : x > 1 ? 1 : x;
+                        double S(double w) => l0.s + (l1.s - l0.s) * w;
+                        double T(double w) => l0.t + (l1.t - l0.t) * w;
+                        Point3d OnSrf(double w) => a + e * Cl(S(w)) + d * Cl(T(w));
+                        var pa = P + (Q - P) * w0; var pa2 = P + (Q - P) * w1;
+                        ev.Add(new IntersectionEvent
+                        {
+                            EventType = (w1 - w0) * len > tol ? IntersectionEventType.Overlap : IntersectionEventType.Point,
+                            PointA = pa, PointA2 = pa2, PointB = OnSrf(w0), PointB2 = OnSrf(w1),
+                            ParameterA = acc + w0 * len, ParameterB = u0 + Cl(S(w0)) * e.Length,
+                            OverlapA = new Interval(acc + w0 * len, acc + w1 * len),
+                            SurfaceU = u0 + Cl(S(w0)) * e.Length, SurfaceV = Cl(T(w0)) * vLen,
+                        });
+                    }
+                    if (Math.Abs(l0.n) <= tol && Math.Abs(l1.n) <= tol)
+                    {
+                        // in the quad's plane: clip the segment to the quad (Liang-Barsky in s,t)
+                        double lo, hi;
+                        bool Clip(double p0, double p1, double min, double max)
+                        {
+                            double dp = p1 - p0;
+                            if (Math.Abs(dp) < 1e-15) return p0 >= min && p0 <= max;
+                            double wa = (min - p0) / dp, wb = (max - p0) / dp;
+                            lo = Math.Max(lo, Math.Min(wa, wb)); hi = Math.Min(hi, Math.Max(wa, wb));
+                            return lo <= hi;
+                        }
+                        bool In(double x, double y) { lo = 0; hi = 1; return Clip(l0.s, l1.s, -x, 1 + x) && Clip(l0.t, l1.t, -y, 1 + y); }
+                        if (In(0, 0) || In(es, et))
+                        {
+                            if ((hi - lo) * len <= tol) lo = hi = 0.5 * (lo + hi);
+                            Hit(lo, hi);
+                        }
+                        continue;
+                    }
+                    double wc;
+                    if (Math.Abs(l0.n) <= tol) wc = 0;
+                    else if (Math.Abs(l1.n) <= tol) wc = 1;
+                    else if (Math.Sign(l0.n) != Math.Sign(l1.n)) wc = l0.n / (l0.n - l1.n);
+                    else continue;
+                    double sc = l0.s + (l1.s - l0.s) * wc, tc = l0.t + (l1.t - l0.t) * wc;
+                    if (sc >= -es && sc <= 1 + es && tc >= -et && tc <= 1 + et) Hit(wc, wc);
+                }
+                acc += len;
+            }
+            // sort along the curve; drop points repeated at shared quad edges or segment ends, and points on overlaps
+            var res = new List<IntersectionEvent>();
+            foreach (var x in ev.OrderBy(x => x.IsPoint).ThenBy(x => x.ParameterA))
+            {
+                if (x.IsPoint && res.Any(r => r.ParameterA - tol <= x.ParameterA && x.ParameterA <= r.OverlapA.Max + tol && r.PointA.DistanceTo(x.PointA) <= (r.OverlapA.Length + tol))) continue;
+                res.Add(x);
+            }
+            return new CurveIntersections(res.OrderBy(x => x.ParameterA));
+        }
+    }
+}

@@ -1,0 +1,88 @@
+// Stand-in for RhinoCommon's Rhino.Geometry.Mesh, MeshFace, PointCloud and
+// Rhino.Geometry.Collections.MeshVertexList / MeshFaceList: plain vertex, face and point lists.
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using Rhino.Geometry.Collections;
+
+namespace Rhino.Geometry
+{
+    public struct MeshFace
+    {
+        public int A, B, C, D;
+        public MeshFace(int a, int b, int c) { A = a; B = b; C = c; D = c; }
+        public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
+        public bool IsTriangle => C == D;
+        public bool IsQuad => C != D;
+    }
+
+    public class Mesh : GeometryBase
+    {
+        public Mesh() { }
+        public MeshVertexList Vertices { get; } = new MeshVertexList();
+        public MeshFaceList Faces { get; } = new MeshFaceList();
+        public override bool IsValid => Vertices.Count >= 3 && Faces.Count > 0
+            && Faces.All(f => new[] { f.A, f.B, f.C, f.D }.All(i => i >= 0 && i < Vertices.Count));
+        public Mesh DuplicateMesh()
+        {
+            var m = new Mesh(); m.Vertices.L.AddRange(Vertices.L); m.Faces.L.AddRange(Faces.L); return m;
+        }
+        public override GeometryBase Duplicate() => DuplicateMesh();
+        public override bool Transform(Transform xform)
+        {
+            for (int i = 0; i < Vertices.Count; i++) Vertices[i] = (Point3f)(xform * (Point3d)Vertices[i]);
+            return true;
+        }
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.L.Select(p => (Point3d)p));
+    }
+
+    public class PointCloud : GeometryBase
+    {
+        internal List<Point3d> Points = new List<Point3d>();
+        internal List<Color> Colors = new List<Color>();
+        public PointCloud() { }
+        public PointCloud(IEnumerable<Point3d> points) { Points.AddRange(points); }
+        public int Count => Points.Count;
+        public bool ContainsColors => Colors.Count > 0;
+        public void Add(Point3d point) { Points.Add(point); if (ContainsColors) Colors.Add(Color.Black); }
+        public void Add(Point3d point, Color color)
+        {
+            while (Colors.Count < Points.Count) Colors.Add(Color.Black);
+            Points.Add(point); Colors.Add(color);
+        }
+        public void AddRange(IEnumerable<Point3d> points) { foreach (var p in points) Add(p); }
+        public Point3d[] GetPoints() => Points.ToArray();
+        public Color[] GetColors() => Colors.ToArray();
+        public override bool Transform(Transform xform) { for (int i = 0; i < Points.Count; i++) Points[i] = xform * Points[i]; return true; }
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Points);
+        public override GeometryBase Duplicate() { var c = new PointCloud(Points); c.Colors.AddRange(Colors); return c; }
+    }
+}
+
+namespace Rhino.Geometry.Collections
+{
+    public class MeshVertexList : IEnumerable<Point3f>
+    {
+        internal readonly List<Point3f> L = new List<Point3f>();
+        public int Count => L.Count;
+        public Point3f this[int index] { get => L[index]; set => L[index] = value; }
+        public int Add(float x, float y, float z) { L.Add(new Point3f(x, y, z)); return L.Count - 1; }
+        public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
+        public int Add(Point3d p) => Add(p.X, p.Y, p.Z);
+        public IEnumerator<Point3f> GetEnumerator() => L.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => L.GetEnumerator();
+    }
+
+    public class MeshFaceList : IEnumerable<MeshFace>
+    {
+        internal readonly List<MeshFace> L = new List<MeshFace>();
+        public int Count => L.Count;
+        public MeshFace this[int index] { get => L[index]; set => L[index] = value; }
+        public int AddFace(MeshFace f) { L.Add(f); return L.Count - 1; }
+        public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
+        public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
+        public IEnumerator<MeshFace> GetEnumerator() => L.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => L.GetEnumerator();
+    }
+}
