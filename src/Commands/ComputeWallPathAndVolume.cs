@@ -251,7 +251,7 @@ namespace MIVENIX.Commands
             List<Curve> outerOut)
         {
             // このインスタンスの world 変換
-            var nextXf = inst.InstanceXform * parentXf;
+            var nextXf = parentXf * inst.InstanceXform;
 
             var idef = inst.InstanceDefinition;
             if (idef == null) return;

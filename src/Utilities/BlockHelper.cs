@@ -16,7 +16,7 @@ namespace MIVENIX.Utilities
         {
             // The child transform is applied first, then the parent's, so nested blocks end up in
             // world space.
-            Transform combined = inst.InstanceXform * parentXf;
+            Transform combined = parentXf * inst.InstanceXform;
 
             foreach (var obj in inst.InstanceDefinition.GetObjects())
             {
@@ -47,7 +47,7 @@ namespace MIVENIX.Utilities
         public static void CollectExtrudedBreps(RhinoDoc doc, InstanceObject inst, Transform parentXf,
                                                 string targetLayer, double height, Transform extraXf, List<Brep> outSolids)
         {
-            Transform combined = inst.InstanceXform * parentXf;
+            Transform combined = parentXf * inst.InstanceXform;
 
             foreach (var obj in inst.InstanceDefinition.GetObjects())
             {
