@@ -82,7 +82,7 @@ namespace MIVENIX.Commands
                 doc.Objects.AddCurve(crv, new ObjectAttributes { LayerIndex = outIdx });
 
                 // Hatch.Create may return several hatches for one boundary, so each is added.
-                var hatches = Hatch.Create(crv, solidIdx, 1.0, 0.0, tol);
+                var hatches = Hatch.Create(crv, solidIdx, 0.0, 1.0, tol);
                 foreach (var h in hatches)
                     doc.Objects.AddHatch(h, new ObjectAttributes { LayerIndex = hatIdx });
             }
