@@ -149,7 +149,7 @@ namespace MIVENIX.Commands
             t = t.Replace("ｍ", "m").Replace("Ｍ", "m");
             t = t.Replace("cm", "*10").Replace("ＣＭ", "*10").Replace("Ｃm", "*10").Replace("cｍ", "*10"); // cm→mm
             t = t.Replace("mm", "").Replace("MM", "");
-            t = t.Replace("m", "");
+            t = t.Replace("m", "*1000"); // m→mm
             t = t.Trim();
 
             try
