@@ -648,9 +648,8 @@ namespace MIVENIX.Commands
                     continue;
                 }
 
-                // Names starting with Mid-O or Mid-B choose the -E- junction. The default Mid-E
-                // name does not match either, so it gets the -N- junction.
-                bool isOutward = name.StartsWith("3DPwall_Mid-O", StringComparison.OrdinalIgnoreCase)
+                // Names starting with Mid-E or Mid-B choose the -E- junction.
+                bool isOutward = name.StartsWith("3DPwall_Mid-E", StringComparison.OrdinalIgnoreCase)
                                   || name.StartsWith("3DPwall_Mid-B", StringComparison.OrdinalIgnoreCase);
                 var targetDef = isOutward ? refs.JctLeftOut : refs.JctLeftN;
                 // Returning here leaves the original module untouched, because deletion happens
