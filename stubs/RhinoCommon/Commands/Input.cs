@@ -92,7 +92,7 @@ namespace Rhino.Input.Custom
         string prompt = "", defaultString;
         double? defaultNumber;
         bool acceptNothing, acceptNumber, gotDefault;
-        GetResult result = GetResult.NoResult;
+        internal GetResult result = GetResult.NoResult;
         CommandLineOption option;
         internal Point3d point = Point3d.Unset;
         internal double number = RhinoMath.UnsetValue;
@@ -273,7 +273,8 @@ namespace Rhino.Input.Custom
         public ObjectType GeometryFilter { get; set; }
         public bool SubObjectSelect { get; set; } = true;
         public bool GroupSelect { get; set; }
-        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { }
+        bool preSelect = true, ignoreUnacceptable = true;
+        public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { preSelect = enable; ignoreUnacceptable = ignoreUnacceptablePreselectedObjects; }
         public void EnableClearObjectsOnEntry(bool enable) { }
         public void EnableUnselectObjectsOnExit(bool enable) { }
         public void EnablePostSelect(bool enable) { }
@@ -286,14 +287,14 @@ namespace Rhino.Input.Custom
         public GetResult Get()
         {
             picked.Clear();
-            return Run(a => Pick(a, false));
+            return PreSelected(1) ?? Run(a => Pick(a, false));
         }
 
         /// <summary>Takes picks until Enter (or until maximumNumber when it is above 0).</summary>
         public GetResult GetMultiple(int minimumNumber, int maximumNumber)
         {
             picked.Clear();
-            return Run(a =>
+            return PreSelected(maximumNumber) ?? Run(a =>
             {
                 var r = Pick(a, true);
                 return r == GetResult.Object && (maximumNumber <= 0 || picked.Count < maximumNumber) ? Again : r;
@@ -304,6 +305,21 @@ namespace Rhino.Input.Custom
                 HostIO.WriteLine("Select at least " + minimumNumber + " objects.");
                 return Again;
             });
+        }
+
+        // Pre-selection, as in Rhino (on unless EnablePreSelect(false, …)): objects already selected in the
+        // document that pass the filters are taken without a prompt; a single Get takes exactly one.
+        GetResult? PreSelected(int maximumNumber)
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            if (!preSelect || doc == null) return null;
+            var sel = doc.Objects.GetObjectList(ObjectType.AnyObject).Where(o => o.IsSelected(false) != 0).ToList();
+            var filter = GeometryFilter == 0 ? ObjectType.AnyObject : GeometryFilter;
+            var ok = doc.Objects.GetObjectList(filter).Where(o => o.IsSelected(false) != 0)
+                .Where(o => custom == null || custom(o, o.Geometry, ComponentIndex.Unset)).ToList();
+            if (ok.Count == 0 || (!ignoreUnacceptable && ok.Count < sel.Count) || (maximumNumber == 1 && ok.Count > 1)) return null;
+            foreach (var o in maximumNumber > 0 ? ok.Take(maximumNumber) : ok) picked.Add(new ObjRef(doc, o.Id));
+            return result = GetResult.Object;
         }
 
         // An id or a name picks objects of the active document that pass the filters (a name picks every
