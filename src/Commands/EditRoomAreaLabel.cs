@@ -364,8 +364,10 @@ namespace MIVENIX.Commands
             // === 判定は改行の有無だけで ===
             vertical = (plainText.IndexOf('\n') >= 0) || (plainText.IndexOf('\r') >= 0);
 
-            // 行ロジック
-            var lines = plainText.Split(new[] { '\r', '\n' }, StringSplitOptions.None);
+            // 行ロジック（水平表記は 2 スペース区切りの 1 行なので、その区切りで分ける。空行は飛ばす）
+            var lines = vertical
+                ? plainText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                : plainText.Split(new[] { "  " }, StringSplitOptions.RemoveEmptyEntries);
 
             var unitRe = new string[] { "㎡", "畳", "坪" };
             foreach (var line in lines)
@@ -642,6 +644,7 @@ namespace MIVENIX.Commands
             go.SetCommandPrompt("閉曲線を1本選択");
             go.GeometryFilter = ObjectType.Curve;
             go.SubObjectSelect = false;
+            go.EnablePreSelect(false, true); // 選択中の旧基準線を自動で拾わない
             go.Get();
             if (go.CommandResult() != Result.Success)
                 return null;
