@@ -320,10 +320,10 @@ namespace MIVENIX.Commands
                             double nextZ = zValues[currentZIndex + 1];
                             if (sectionCurves.TryGetValue(nextZ, out var nextZCurveList))
                             {
-                                nextCurve = nextZCurveList[0];
-                                // Drops the next layer's first curve to the current Z, so the
-                                // travel line and the detour are tested in the current layer's
-                                // plane.
+                                nextCurve = nextZCurveList[0].DuplicateCurve();
+                                // Drops a copy of the next layer's first curve to the current Z,
+                                // so the travel line and the detour are tested in the current
+                                // layer's plane.
                                 Vector3d moveVector = new Vector3d(0, 0, z - nextZ);
                                 nextCurve.Transform(Transform.Translation(moveVector));
                                 nextTravelLine = new Line(lastPoint, nextCurve.PointAtStart).ToNurbsCurve();
