@@ -87,8 +87,8 @@ namespace MIVENIX.Commands
                     fileDictionary[layerIndex] = new List<string>();
             }
 
-            // This second pass assigns each folder's file list to its layer. When several folders
-            // map to the same index, the list from the folder enumerated last is the one kept.
+            // This second pass adds each folder's files to its layer's list, so folders that map
+            // to the same index are merged.
             foreach (var ld in layerDirs)
             {
                 var folderName = Path.GetFileName(ld);
@@ -99,7 +99,7 @@ namespace MIVENIX.Commands
                     .GetFiles(ld, "*.gcode", SearchOption.TopDirectoryOnly)
                     .ToList();
 
-                fileDictionary[layerIndex] = layerGcodeFiles;
+                fileDictionary[layerIndex].AddRange(layerGcodeFiles);
             }
 
             return fileDictionary;
