@@ -111,11 +111,8 @@ namespace Rhino.DocObjects
             {
                 case Curve _: return new CurveObject(g);
                 case Brep _: return new BrepObject(g);
-                case Rhino.Geometry.Point _: return new PointObject(g);
-                case PointCloud _: return new PointCloudObject(g);
                 case TextEntity _: return new TextObject(g);
                 case TextDot _: return new TextDotObject(g);
-                case Hatch _: return new HatchObject(g);
                 case InstanceReferenceGeometry _: return new InstanceObject(g);
                 case null: return null;
                 default: return new RhinoObject(g);
@@ -135,18 +132,6 @@ namespace Rhino.DocObjects
         public Brep BrepGeometry => Geometry as Brep;
     }
 
-    public class PointObject : RhinoObject
-    {
-        internal PointObject(GeometryBase g) : base(g) { }
-        public Rhino.Geometry.Point PointGeometry => Geometry as Rhino.Geometry.Point;
-    }
-
-    public class PointCloudObject : RhinoObject
-    {
-        internal PointCloudObject(GeometryBase g) : base(g) { }
-        public PointCloud PointCloudGeometry => Geometry as PointCloud;
-    }
-
     public class TextObject : RhinoObject
     {
         internal TextObject(GeometryBase g) : base(g) { }
@@ -156,13 +141,6 @@ namespace Rhino.DocObjects
     public class TextDotObject : RhinoObject
     {
         internal TextDotObject(GeometryBase g) : base(g) { }
-        public TextDot TextDotGeometry => Geometry as TextDot;
-    }
-
-    public class HatchObject : RhinoObject
-    {
-        internal HatchObject(GeometryBase g) : base(g) { }
-        public Hatch HatchGeometry => Geometry as Hatch;
     }
 
     public class InstanceObject : RhinoObject

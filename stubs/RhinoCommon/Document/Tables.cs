@@ -27,10 +27,8 @@ namespace Rhino.DocObjects.Tables
         public Guid AddCurve(Curve curve, ObjectAttributes attributes = null) => Add(curve, attributes);
         public Guid AddLine(Line line, ObjectAttributes attributes = null) => AddObject(new LineCurve(line), attributes, Guid.Empty);
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes = null) => AddObject(new PolylineCurve(points), attributes, Guid.Empty);
-        public Guid AddPoint(Point3d point, ObjectAttributes attributes = null) => AddObject(new Rhino.Geometry.Point(point), attributes, Guid.Empty);
         public Guid AddPointCloud(PointCloud cloud, ObjectAttributes attributes = null) => Add(cloud, attributes);
         public Guid AddText(TextEntity text, ObjectAttributes attributes = null) => Add(text, attributes);
-        public Guid AddTextDot(TextDot dot, ObjectAttributes attributes = null) => Add(dot, attributes);
         public Guid AddHatch(Hatch hatch, ObjectAttributes attributes = null) => Add(hatch, attributes);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes = null) => Add(brep, attributes);
 

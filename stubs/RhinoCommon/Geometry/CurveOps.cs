@@ -183,11 +183,5 @@ namespace Rhino.Geometry
             var clip = ToPaths(subs, plane, sc);
             return FromPaths(Clipper.Difference(subj, clip, FillRule.NonZero), plane, sc);
         }
-        public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance)
-        {
-            if (curveA == null || curveB == null || !curveA.IsClosed || !curveB.IsClosed) return null;
-            var plane = BooleanPlane(new[] { curveA }); double sc = BooleanScale(tolerance);
-            return FromPaths(Clipper.Intersect(ToPaths(new[] { curveA }, plane, sc), ToPaths(new[] { curveB }, plane, sc), FillRule.NonZero), plane, sc);
-        }
     }
 }
