@@ -5,6 +5,7 @@ cd "$(dirname "$0")"
 dotnet build MIVENIX.sln -nologo -v q
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 log=$(mktemp)
+trap 'rm -f "$log"' EXIT
 set +e
 xvfb-run -a mono "$runner" tests/MIVENIX.Tests/bin/Debug/net48/MIVENIX.Tests.dll -parallel none -noshadow | tee "$log"
 rc=${PIPESTATUS[0]}
