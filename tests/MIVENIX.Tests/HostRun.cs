@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
+using Rhino.Geometry;
 using Rhino.Runtime;
 using Xunit;
 
@@ -22,9 +23,14 @@ namespace MIVENIX.Tests
 
         public static RhinoDoc OpenDoc(string json)
         {
-            Load();
             var path = Path.Combine(Path.GetTempPath(), "mivenix-test-" + System.Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, json);
+            return OpenFile(path);
+        }
+
+        public static RhinoDoc OpenFile(string path)
+        {
+            Load();
             return DocumentFile.Open(path);
         }
 
@@ -48,10 +54,11 @@ namespace MIVENIX.Tests
             return output.ToString();
         }
 
-        public static RhinoObject[] OnLayer(RhinoDoc doc, string fullPath)
-        {
-            int index = doc.Layers.FindByFullPath(fullPath, -1);
-            return index < 0 ? new RhinoObject[0] : doc.Objects.Where(o => o.Attributes.LayerIndex == index).ToArray();
-        }
+        public static RhinoObject[] OnLayer(RhinoDoc doc, string fullPath) =>
+            doc.Objects.FindByLayer(doc.Layers[doc.Layers.FindByFullPath(fullPath, -1)]);
+
+        public static Curve[] Curves(RhinoDoc doc, string layer) => OnLayer(doc, layer).Select(o => (Curve)o.Geometry).ToArray();
+
+        public static RhinoObject Named(RhinoDoc doc, string name) => doc.Objects.First(o => o.Attributes.Name == name);
     }
 }

@@ -31,14 +31,20 @@ namespace MIVENIX.Tests
         static string[] Ids(RhinoDoc doc, string layer) => HostRun.OnLayer(doc, layer)
             .OrderByDescending(o => o.Geometry.GetBoundingBox(true).Min.X).Select(o => o.Id.ToString()).ToArray();
 
-        static Curve[] Curves(RhinoDoc doc, string layer) => HostRun.OnLayer(doc, layer).Select(o => (Curve)o.Geometry)
+        static Curve[] Sorted(RhinoDoc doc, string layer) => HostRun.Curves(doc, layer)
             .OrderBy(c => c.PointAtStart.X).ThenBy(c => c.PointAtStart.Z).ToArray();
 
-        // Job 14 on Doc, then job 15 with the given blocks (default: x 3000 first, then x 0), printer at (2000,500) facing +Y.
+        // Job 14 on Doc: project "Test" with 2 phases from all four curves; returns what it printed.
+        static string CreateProject(out RhinoDoc doc)
+        {
+            doc = HostRun.OpenDoc(Doc);
+            return HostRun.Run("mivenixCreateProject", "2=Test", "4=2", "5", "a0", "b0", "a1", "b1", "");
+        }
+
+        // Job 14, then job 15 with the given blocks (default: x 3000 first, then x 0), printer at (2000,500) facing +Y.
         static RhinoDoc Phase(params string[] blocks)
         {
-            var doc = HostRun.OpenDoc(Doc);
-            HostRun.Run("mivenixCreateProject", "2=Test", "4=2", "5", "a0", "b0", "a1", "b1", "");
+            CreateProject(out var doc);
             var picks = blocks.Length > 0 ? blocks : Ids(doc, P + "Block");
             HostRun.Run(new[] { "mivenixConfigurePhaseSetting", "1 activate 2" }.Concat(picks)
                 .Concat(new[] { "", "2000,500", "2000,3000" }).ToArray());
@@ -71,11 +77,18 @@ namespace MIVENIX.Tests
 
         static string[] Lines(string run, string file) => File.ReadAllLines(Path.Combine(run, file));
 
+        // An empty workbook with one sheet "Data", for job 17.
+        static string DataBook(string dir)
+        {
+            var book = Path.Combine(dir, "book.xlsx");
+            using (var wb = new XLWorkbook()) { wb.Worksheets.Add("Data"); wb.SaveAs(book); }
+            return book;
+        }
+
         [Fact]
         public void CreateProject_BuildsLayersCopiesCurvesAndHatchesTheLowestBlocks()
         {
-            var doc = HostRun.OpenDoc(Doc);
-            var printed = HostRun.Run("mivenixCreateProject", "2=Test", "4=2", "5", "a0", "b0", "a1", "b1", "");
+            var printed = CreateProject(out var doc);
 
             Assert.Contains("プロジェクト名: Test が作成されました。", printed);
             foreach (var l in new[] { "Phase_1", "Phase_2", "AllCurves", "Block" })
@@ -107,8 +120,8 @@ namespace MIVENIX.Tests
         {
             var doc = Phase();
 
-            var s1 = Curves(doc, P + "Phase_1::Section_1");
-            var s2 = Curves(doc, P + "Phase_1::Section_2");
+            var s1 = Sorted(doc, P + "Phase_1::Section_1");
+            var s2 = Sorted(doc, P + "Phase_1::Section_2");
             Assert.Equal(new[] { 0.0, 20 }, s1.Select(c => c.PointAtStart.Z));
             Assert.All(s1, c => Assert.Equal(3000, c.PointAtStart.X));
             Assert.Equal(new[] { 0.0, 20 }, s2.Select(c => c.PointAtStart.Z));
@@ -132,9 +145,9 @@ namespace MIVENIX.Tests
             HostRun.Run("mivenixCreateProject", "2=Test", "5", "a0", "b0", "a1", "b1", "");
             HostRun.Run("mivenixConfigurePhaseSetting", "1 activate 2", Ids(doc, P + "Block")[0], "", "2000,500", "2000,3000");
 
-            Assert.Equal(2, Curves(doc, P + "Phase_1::Section_1").Length);
+            Assert.Equal(2, Sorted(doc, P + "Phase_1::Section_1").Length);
             Assert.Equal(-1, doc.Layers.FindByFullPath(P + "Phase_1::Section_2", -1));
-            Assert.All(Curves(doc, P + "AllCurves"), c => Assert.Equal(0, c.PointAtStart.X));
+            Assert.All(Sorted(doc, P + "AllCurves"), c => Assert.Equal(0, c.PointAtStart.X));
             Assert.Equal(2, HostRun.OnLayer(doc, P + "AllCurves").Length);
         }
 
@@ -185,8 +198,7 @@ namespace MIVENIX.Tests
         {
             var run = Generate(out _);
             var dir = Path.GetDirectoryName(run);
-            var book = Path.Combine(dir, "book.xlsx");
-            using (var wb = new XLWorkbook()) { wb.Worksheets.Add("Data"); wb.SaveAs(book); }
+            var book = DataBook(dir);
 
             HostRun.Run("mivenixAnalyzeGCode", "2=" + book, "5=" + run, "enter");
 
@@ -254,8 +266,7 @@ namespace MIVENIX.Tests
             var dir = NewDir();
             HostRun.NewDoc();
             Assert.Contains("No G-code files found.", HostRun.Run("mivenixPreviewGCode", "2=" + dir, "4"));
-            var book = Path.Combine(dir, "book.xlsx");
-            using (var wb = new XLWorkbook()) { wb.Worksheets.Add("Data"); wb.SaveAs(book); }
+            var book = DataBook(dir);
             Assert.Contains("No G-code files found.", HostRun.Run("mivenixAnalyzeGCode", "2=" + book, "5=" + dir, "enter"));
             Assert.Single(Directory.GetFiles(dir));
         }

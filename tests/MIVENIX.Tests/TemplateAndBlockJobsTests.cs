@@ -70,7 +70,7 @@ namespace MIVENIX.Tests
         [Fact]
         public void CreateSoilWallBlocks_LaysEndsModulesAndCorner()
         {
-            var doc = HostRun.OpenDoc(File.ReadAllText(TemplatePath));
+            var doc = HostRun.OpenFile(TemplatePath);
             HostRun.Run("mivenixCreateSoilWallBlocks 0,0 2000,0 2000,1000 _Enter");
 
             Assert.Equal(new[] { "Mid-I-N 455 0", "Mid-E-N 910 0", "Mid-I-N 1365 0", "RightCap-E-N 0 0",
@@ -126,7 +126,7 @@ namespace MIVENIX.Tests
         [Fact]
         public void BlockInsertOrReplace_PlacesByDirection_ReplacesPicked()
         {
-            var doc = HostRun.OpenDoc(File.ReadAllText(TemplatePath));
+            var doc = HostRun.OpenFile(TemplatePath);
             // 3DPwall → Mid-I-N, OK; base point, a direction snapped from 42° to 45°, Enter ends.
             HostRun.Run("mivenixBlockInsertOrReplace NewPlacement", "2 row 1", "3 row 4", "4", "0,0", "1000,900", "");
 
@@ -156,7 +156,7 @@ namespace MIVENIX.Tests
         [Fact]
         public void BlockInsertOrReplace_UndoBlockChangeAndCancel()
         {
-            var doc = HostRun.OpenDoc(File.ReadAllText(TemplatePath));
+            var doc = HostRun.OpenFile(TemplatePath);
             var output = HostRun.Run("mivenixBlockInsertOrReplace NewPlacement", "2 row 1", "3 row 6", "4",
                 "0,0", "", "Undo", "Undo", "BlockChange", "esc", "100,0", "", "BlockChange", "2 row 1", "3 row 1", "enter", "200,0", "", "");
 

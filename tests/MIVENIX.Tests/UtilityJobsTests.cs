@@ -1,8 +1,6 @@
 using System.IO;
 using System.Linq;
 using MIVENIX.Utilities;
-using Rhino;
-using Rhino.DocObjects;
 using Xunit;
 
 namespace MIVENIX.Tests
@@ -14,8 +12,6 @@ namespace MIVENIX.Tests
   ""objects"": [
     { ""name"": ""b1"", ""block"": { ""name"": ""3DPwall_Mid-I-N"", ""point"": [0,0,0] }, ""userStrings"": { ""InnerWallHeight"": ""2400"", ""OuterWallHeight"": ""3000"" } },
     { ""name"": ""b2"", ""block"": { ""name"": ""3DPwall_Mid-I-N"", ""point"": [1000,0,0] }, ""userStrings"": { ""InnerWallHeight"": ""2400"", ""OuterWallHeight"": ""3000"", ""Note"": ""a,b"" } } ] }";
-
-        static RhinoObject Named(RhinoDoc doc, string name) => doc.Objects.First(o => o.Attributes.Name == name);
 
         static string Csv() => Path.Combine(Path.GetTempPath(), "mivenix-ut-" + System.Guid.NewGuid().ToString("N") + ".csv");
 
@@ -29,10 +25,10 @@ namespace MIVENIX.Tests
                 "6 row 1 col 3=2000", "6 row 1 col 4=n1", "4", "5", csv, "0 close");
 
             Assert.Contains("ブロック名 | 3 InnerWallHeight* | 4 Note* | 5 OuterWallHeight*", output);
-            var b1 = Named(doc, "b1").Attributes;
+            var b1 = HostRun.Named(doc, "b1").Attributes;
             Assert.Equal("2000", b1.GetUserString("InnerWallHeight"));
             Assert.Equal("n1", b1.GetUserString("Note"));
-            Assert.Equal("2400", Named(doc, "b2").Attributes.GetUserString("InnerWallHeight"));
+            Assert.Equal("2400", HostRun.Named(doc, "b2").Attributes.GetUserString("InnerWallHeight"));
             Assert.Contains("CSV出力が完了しました。", output);
             Assert.Equal(new[] { "ID,BlockName,InnerWallHeight,Note,OuterWallHeight", "00,3DPwall_Mid-I-N,2000,n1,3000", "01,3DPwall_Mid-I-N,2400,a\\,b,3000" },
                 File.ReadAllLines(csv));
@@ -48,7 +44,7 @@ namespace MIVENIX.Tests
 
             HostRun.Run("mivenixShowBlockUserText", "b1", "b2", "");
             // The user changes b2 in Rhino while the table still shows the old values.
-            var b2 = Named(doc, "b2");
+            var b2 = HostRun.Named(doc, "b2");
             var attr = b2.Attributes.Duplicate();
             attr.SetUserString("InnerWallHeight", "2222");
             attr.SetUserString("Extra", "x");
@@ -56,8 +52,8 @@ namespace MIVENIX.Tests
 
             // Only the edited cell of row 1 is written: row 2's stale 2400 must not overwrite 2222.
             var output = HostRun.Run("6 row 1 col 5=3100", "4");
-            Assert.Equal("3100", Named(doc, "b1").Attributes.GetUserString("OuterWallHeight"));
-            Assert.Equal("2222", Named(doc, "b2").Attributes.GetUserString("InnerWallHeight"));
+            Assert.Equal("3100", HostRun.Named(doc, "b1").Attributes.GetUserString("OuterWallHeight"));
+            Assert.Equal("2222", HostRun.Named(doc, "b2").Attributes.GetUserString("InnerWallHeight"));
             // The write-back reloads from Rhino: the new key becomes a column and row 2 shows 2222.
             Assert.Contains("3 Extra* |", output);
             Assert.Contains("2: 01 | 3DPwall_Mid-I-N | x | 2222 | a,b | 3000", output);

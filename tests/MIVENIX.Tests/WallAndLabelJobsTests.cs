@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Rhino;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
 
@@ -13,9 +12,7 @@ namespace MIVENIX.Tests
         const string Wall = "図面::平面図::壁", TextLayer = "図面::平面図::寸法,文字::文字", CurveLayer = "図面::平面図::通芯,補助線::面積基準線";
         const string OldId = "0f8b3c52-6d7e-4d55-9b1e-2f4a1c9d7e10", OtherId = "3f2504e0-4f89-41d3-9a0c-0305e82c3301";
 
-        static Curve[] Curves(RhinoDoc doc, string layer) => HostRun.OnLayer(doc, layer).Select(o => (Curve)o.Geometry).ToArray();
         static double Area(Curve c) => AreaMassProperties.Compute(c).Area;
-        static RhinoObject Named(RhinoDoc doc, string name) => doc.Objects.FirstOrDefault(o => o.Attributes.Name == name);
         static string Field(string id, string tail) => $"%<Area(\"{id}\",\"Meters\"){tail}>%";
 
         /// <summary>A 3000 x 4000 boundary with id OldId and a label made as job 6 makes it.</summary>
@@ -37,7 +34,7 @@ namespace MIVENIX.Tests
             var output = HostRun.Run("mivenixCreateTraditionalWall 0,0 3000,0 _Enter Column=Custom 200 Wall=2 1500,-1500 1500,1500 _Enter _Enter");
 
             Assert.Contains("2 個の壁ラインを作成しました。", output);
-            var c = Curves(doc, Wall).OrderByDescending(Area).ToArray();
+            var c = HostRun.Curves(doc, Wall).OrderByDescending(Area).ToArray();
             Assert.Equal(2, c.Length);
             // walls 3025x130 (105 + 2x12.5) and 230x3030 (200 + 2x15, capped ends), overlap 230x130
             Assert.Equal(3025 * 130 + 230 * 3030 - 230 * 130, Area(c[0]), 3);
@@ -57,7 +54,7 @@ namespace MIVENIX.Tests
 
             // No caps: two open-ended strips along the column band.
             HostRun.Run("mivenixCreateTraditionalWall CapStart CapEnd 0,0 3000,0 _Enter _Enter");
-            var strips = Curves(doc, Wall);
+            var strips = HostRun.Curves(doc, Wall);
             Assert.Equal(2, strips.Length);
             Assert.All(strips, s => Assert.Equal(3000 * 12.5, Area(s), 3));
             foreach (var o in HostRun.OnLayer(doc, Wall)) doc.Objects.Delete(o, true);
@@ -67,7 +64,7 @@ namespace MIVENIX.Tests
             var output = HostRun.Run("mivenixCreateTraditionalWall CapEnd 7000,0 _Enter 0,0 Undo 3000,0 4000,0 Undo _Enter _Enter");
             Assert.Contains("点が不足しています。", output);
             Assert.Contains("取り消せる点がありません。", output);
-            var loop = Curves(doc, Wall).Single();
+            var loop = HostRun.Curves(doc, Wall).Single();
             Assert.Equal(3012.5 * 130 - 3000 * 105, Area(loop), 3);
             var bb = loop.GetBoundingBox(true);
             Assert.Equal(-12.5, bb.Min.X, 6); Assert.Equal(3000, bb.Max.X, 6);
@@ -125,7 +122,7 @@ namespace MIVENIX.Tests
             Assert.Null(doc.Objects.FindId(new Guid(OldId)));
             var curve = HostRun.OnLayer(doc, CurveLayer).Single();
             Assert.Equal(18e6, Area((Curve)curve.Geometry), 3);
-            var te = (TextEntity)Named(doc, "RoomAreaLabel").Geometry;
+            var te = (TextEntity)HostRun.Named(doc, "RoomAreaLabel").Geometry;
             Assert.Equal(VerticalLabel(curve.Id.ToString()), te.PlainText);
             Assert.Equal(new Point3d(3000, 1500, 0), te.Plane.Origin);
         }
@@ -138,7 +135,7 @@ namespace MIVENIX.Tests
 
             var curve = HostRun.OnLayer(doc, CurveLayer).Single();
             Assert.Equal(18e6, Area((Curve)curve.Geometry), 3);
-            Assert.Equal(new Point3d(3000, 1500, 0), ((TextEntity)Named(doc, "RoomAreaLabel").Geometry).Plane.Origin);
+            Assert.Equal(new Point3d(3000, 1500, 0), ((TextEntity)HostRun.Named(doc, "RoomAreaLabel").Geometry).Plane.Origin);
             Assert.NotNull(doc.Objects.FindId(new Guid(OtherId)));
         }
 
@@ -151,7 +148,7 @@ namespace MIVENIX.Tests
             Assert.Contains("[3] text: \"洋室\"", output);
             Assert.Contains("[9] check: [x] ㎡", output);
             Assert.Contains("表記内容を更新しました。", output);
-            var label = Named(doc, "RoomAreaLabel");
+            var label = HostRun.Named(doc, "RoomAreaLabel");
             Assert.Equal(TextLayer, doc.Layers[label.Attributes.LayerIndex].FullPath);
             Assert.Equal("洋室" + Environment.NewLine + Field(OldId, "*0.3025") + " 坪" + Environment.NewLine + "(" + Field(OldId, "") + " ㎡)",
                 ((TextEntity)label.Geometry).PlainText);
@@ -164,7 +161,7 @@ namespace MIVENIX.Tests
                 doc = LabelDoc(text);
                 output = HostRun.Run("mivenixEditRoomAreaLabel RoomAreaLabel ラベルオプション", "17");
                 Assert.DoesNotContain("[Error]", output);
-                Assert.Equal(expected, ((TextEntity)Named(doc, "RoomAreaLabel").Geometry).PlainText);
+                Assert.Equal(expected, ((TextEntity)HostRun.Named(doc, "RoomAreaLabel").Geometry).PlainText);
             }
         }
 
@@ -182,14 +179,14 @@ namespace MIVENIX.Tests
 
             Assert.Contains("Not a valid object for this prompt: C", output);
             Assert.Contains("編集テキスト数: 2 / 置換GUID総数: 3 / スキップ: 1", output);
-            Assert.Equal($"ref \"{OldId}\" and \"{OldId}\" bare 99999999-2222-3333-4444-555555555555", ((TextEntity)Named(doc, "T1").Geometry).PlainText);
-            Assert.Equal("id " + OldId, ((TextDot)Named(doc, "D1").Geometry).Text);
-            Assert.Equal("no guid", ((TextEntity)Named(doc, "T2").Geometry).PlainText);
+            Assert.Equal($"ref \"{OldId}\" and \"{OldId}\" bare 99999999-2222-3333-4444-555555555555", ((TextEntity)HostRun.Named(doc, "T1").Geometry).PlainText);
+            Assert.Equal("id " + OldId, ((TextDot)HostRun.Named(doc, "D1").Geometry).Text);
+            Assert.Equal("no guid", ((TextEntity)HostRun.Named(doc, "T2").Geometry).PlainText);
 
             // Escape at the source prompt changes nothing.
             output = HostRun.Run("mivenixReplaceGuidsInTexts D1 _Enter _Cancel");
             Assert.DoesNotContain("編集テキスト数", output);
-            Assert.Equal("id " + OldId, ((TextDot)Named(doc, "D1").Geometry).Text);
+            Assert.Equal("id " + OldId, ((TextDot)HostRun.Named(doc, "D1").Geometry).Text);
         }
     }
 }
