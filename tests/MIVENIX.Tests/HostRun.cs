@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Rhino;
@@ -14,6 +15,7 @@ namespace MIVENIX.Tests
     internal static class HostRun
     {
         static bool loaded;
+        static readonly List<string> temps = new List<string>();
 
         public static RhinoDoc NewDoc()
         {
@@ -23,7 +25,7 @@ namespace MIVENIX.Tests
 
         public static RhinoDoc OpenDoc(string json)
         {
-            var path = Path.Combine(Path.GetTempPath(), "mivenix-test-" + System.Guid.NewGuid().ToString("N") + ".json");
+            var path = TempPath("mivenix-test-", ".json");
             File.WriteAllText(path, json);
             return OpenFile(path);
         }
@@ -32,6 +34,23 @@ namespace MIVENIX.Tests
         {
             Load();
             return DocumentFile.Open(path);
+        }
+
+        /// <summary>A new path in the temp folder (file or folder); <see cref="DeleteTemps"/> removes what was made there.</summary>
+        public static string TempPath(string prefix, string ext = "")
+        {
+            var path = Path.Combine(Path.GetTempPath(), prefix + System.Guid.NewGuid().ToString("N") + ext);
+            temps.Add(path);
+            return path;
+        }
+
+        /// <summary>Called by each test class's Dispose, that is after each of its tests.</summary>
+        public static void DeleteTemps()
+        {
+            foreach (var path in temps)
+                if (Directory.Exists(path)) Directory.Delete(path, true);
+                else if (File.Exists(path)) File.Delete(path);
+            temps.Clear();
         }
 
         static void Load()

@@ -11,7 +11,7 @@ using Xunit;
 namespace MIVENIX.Tests
 {
     /// <summary>Jobs 14-18: print project, phase setting, G-code writing, analysis and preview.</summary>
-    public class ProjectAndGCodeJobsTests
+    public class ProjectAndGCodeJobsTests : IDisposable
     {
         // Two blocks at two heights; the block at x 0 is a bow-tie (self-crossing) at z 0, a square at z 20.
         const string Doc = @"{ ""objects"": [
@@ -21,9 +21,11 @@ namespace MIVENIX.Tests
  { ""name"": ""b1"", ""curve"": { ""points"": [[3000,200,20],[4000,200,20],[4000,1200,20],[3000,1200,20]], ""closed"": true } } ] }";
         const string P = "_Project::0_Test::";
 
+        public void Dispose() => HostRun.DeleteTemps();
+
         static string NewDir()
         {
-            var d = Path.Combine(Path.GetTempPath(), "mivenix-gcode-" + Guid.NewGuid().ToString("N"));
+            var d = HostRun.TempPath("mivenix-gcode-");
             Directory.CreateDirectory(d);
             return d;
         }

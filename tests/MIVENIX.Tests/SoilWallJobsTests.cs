@@ -6,11 +6,13 @@ using Xunit;
 namespace MIVENIX.Tests
 {
     /// <summary>Jobs 10-13: outlines, solids, path totals and print paths from soil-wall blocks.</summary>
-    public class SoilWallJobsTests
+    public class SoilWallJobsTests : System.IDisposable
     {
         const string Blk = "図面::土壁ブロック::";
         // A quarter turn about Z, then a move to (2000, 0): local (x, y) lands at (2000 - y, x).
         const string Turned = "'transform': [[0,-1,0,2000],[1,0,0,0],[0,0,1,0],[0,0,0,1]]";
+
+        public void Dispose() => HostRun.DeleteTemps();
 
         static RhinoDoc Doc(string json) => HostRun.OpenDoc(json.Replace('\'', '"'));
 

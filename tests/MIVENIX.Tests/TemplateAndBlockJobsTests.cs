@@ -8,10 +8,12 @@ using Xunit;
 namespace MIVENIX.Tests
 {
     // Jobs 2 (mivenixOpenTemplateFromAssets), 5 (mivenixBlockInsertOrReplace), 9 (mivenixCreateSoilWallBlocks).
-    public class TemplateAndBlockJobsTests
+    public class TemplateAndBlockJobsTests : IDisposable
     {
         static readonly string TemplatePath = Path.Combine(
             Path.GetDirectoryName(typeof(MIVENIXPlugin).Assembly.Location), "assets", "MIVENIX_template.3dm");
+
+        public void Dispose() => HostRun.DeleteTemps();
 
         static InstanceObject[] Instances(RhinoDoc doc) => doc.Objects.OfType<InstanceObject>().ToArray();
 
@@ -31,7 +33,7 @@ namespace MIVENIX.Tests
         public void OpenTemplate_OpensACopy_SoilWallJobsRunOnIt()
         {
             HostRun.NewDoc();
-            var dest = Path.Combine(Path.GetTempPath(), "mivenix-" + Guid.NewGuid().ToString("N"), "house.3dm");
+            var dest = Path.Combine(HostRun.TempPath("mivenix-"), "house.3dm");
             var output = HostRun.Run("mivenixOpenTemplateFromAssets", "2", dest);
 
             Assert.Contains("MIVENIX_template.3dm", output);

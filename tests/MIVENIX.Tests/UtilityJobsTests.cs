@@ -6,20 +6,20 @@ using Xunit;
 namespace MIVENIX.Tests
 {
     /// <summary>Jobs 19-21 (utility tab), and rules of jobs 1 and 3.</summary>
-    public class UtilityJobsTests
+    public class UtilityJobsTests : System.IDisposable
     {
         const string TwoBlocks = @"{ ""blocks"": [ { ""name"": ""3DPwall_Mid-I-N"", ""objects"": [ { ""curve"": { ""points"": [[0,0],[455,0]] } } ] } ],
   ""objects"": [
     { ""name"": ""b1"", ""block"": { ""name"": ""3DPwall_Mid-I-N"", ""point"": [0,0,0] }, ""userStrings"": { ""InnerWallHeight"": ""2400"", ""OuterWallHeight"": ""3000"" } },
     { ""name"": ""b2"", ""block"": { ""name"": ""3DPwall_Mid-I-N"", ""point"": [1000,0,0] }, ""userStrings"": { ""InnerWallHeight"": ""2400"", ""OuterWallHeight"": ""3000"", ""Note"": ""a,b"" } } ] }";
 
-        static string Csv() => Path.Combine(Path.GetTempPath(), "mivenix-ut-" + System.Guid.NewGuid().ToString("N") + ".csv");
+        public void Dispose() => HostRun.DeleteTemps();
 
         [Fact]
         public void ShowBlockUserText_EditsWriteBackAndExportCsv()
         {
             var doc = HostRun.OpenDoc(TwoBlocks);
-            var csv = Csv();
+            var csv = HostRun.TempPath("mivenix-ut-", ".csv");
             // Grid [6]: columns ID, ブロック名, InnerWallHeight, Note, OuterWallHeight; [4] write back, [5] CSV.
             var output = HostRun.Run("mivenixShowBlockUserText", "b1", "b2", "",
                 "6 row 1 col 3=2000", "6 row 1 col 4=n1", "4", "5", csv, "0 close");

@@ -7,10 +7,12 @@ using Xunit;
 namespace MIVENIX.Tests
 {
     /// <summary>Jobs 4 (CreateTraditionalWall), 6 (LabelRoomArea), 7 (EditRoomAreaLabel), 8 (ReplaceGuidsInTexts).</summary>
-    public class WallAndLabelJobsTests
+    public class WallAndLabelJobsTests : IDisposable
     {
         const string Wall = "図面::平面図::壁", TextLayer = "図面::平面図::寸法,文字::文字", CurveLayer = "図面::平面図::通芯,補助線::面積基準線";
         const string OldId = "0f8b3c52-6d7e-4d55-9b1e-2f4a1c9d7e10", OtherId = "3f2504e0-4f89-41d3-9a0c-0305e82c3301";
+
+        public void Dispose() => HostRun.DeleteTemps();
 
         static double Area(Curve c) => AreaMassProperties.Compute(c).Area;
         static string Field(string id, string tail) => $"%<Area(\"{id}\",\"Meters\"){tail}>%";
