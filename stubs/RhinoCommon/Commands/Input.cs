@@ -124,6 +124,8 @@ namespace Rhino.Input.Custom
 
         internal static string Format(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
         internal static bool TryNumber(string s, out double v) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+        internal static void SayRange(double lower, double upper, string answer) =>
+            HostIO.WriteLine("Number between " + Format(lower) + " and " + Format(upper) + " required: " + answer);
         static bool IsCancel(string a) => a == null || a.Equals("_Cancel", StringComparison.OrdinalIgnoreCase);
         static bool IsEnter(string a) => a.Length == 0 || a.Equals("_Enter", StringComparison.OrdinalIgnoreCase);
 
@@ -205,7 +207,7 @@ namespace Rhino.Input.Custom
                     HostIO.WriteLine("Unknown value: " + value);
                 }
                 else if (TryNumber(value, out var d) && d >= o.Double.Lower && d <= o.Double.Upper) { o.Double.CurrentValue = d; return GetResult.Option; }
-                else HostIO.WriteLine("Number between " + Format(o.Double.Lower) + " and " + Format(o.Double.Upper) + " required: " + value);
+                else SayRange(o.Double.Lower, o.Double.Upper, value);
                 value = null;
             }
         }
@@ -228,7 +230,7 @@ namespace Rhino.Input.Custom
             if (!TryNumber(a, out var n)) return null;
             if (n < lower || n > upper || (lowerStrict && n == lower) || (upperStrict && n == upper))
             {
-                HostIO.WriteLine("Number between " + Format(lower) + " and " + Format(upper) + " required: " + a);
+                SayRange(lower, upper, a);
                 return Again;
             }
             number = n;
@@ -307,6 +309,11 @@ namespace Rhino.Input.Custom
             });
         }
 
+        /// <summary>Whether an object passes the geometry filter and the custom filter.</summary>
+        bool Accepts(RhinoObject o) =>
+            (o.ObjectType & (GeometryFilter == 0 ? ObjectType.AnyObject : GeometryFilter)) != 0
+            && (custom == null || custom(o, o.Geometry, ComponentIndex.Unset));
+
         // Pre-selection, as in Rhino (on unless EnablePreSelect(false, …)): objects already selected in the
         // document that pass the filters are taken without a prompt; a single Get takes exactly one.
         GetResult? PreSelected(int maximumNumber)
@@ -314,9 +321,7 @@ namespace Rhino.Input.Custom
             var doc = RhinoDoc.ActiveDoc;
             if (!preSelect || doc == null) return null;
             var sel = doc.Objects.GetObjectList(ObjectType.AnyObject).Where(o => o.IsSelected(false) != 0).ToList();
-            var filter = GeometryFilter == 0 ? ObjectType.AnyObject : GeometryFilter;
-            var ok = doc.Objects.GetObjectList(filter).Where(o => o.IsSelected(false) != 0)
-                .Where(o => custom == null || custom(o, o.Geometry, ComponentIndex.Unset)).ToList();
+            var ok = sel.Where(Accepts).ToList();
             if (ok.Count == 0 || (!ignoreUnacceptable && ok.Count < sel.Count) || (maximumNumber == 1 && ok.Count > 1)) return null;
             foreach (var o in maximumNumber > 0 ? ok.Take(maximumNumber) : ok) picked.Add(new ObjRef(doc, o.Id));
             return result = GetResult.Object;
@@ -328,13 +333,10 @@ namespace Rhino.Input.Custom
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null) return null;
-            var filter = GeometryFilter == 0 ? ObjectType.AnyObject : GeometryFilter;
             var isId = Guid.TryParse(a, out var id);
-            Func<RhinoObject, bool> match = o => isId ? o.Id == id : o.Attributes.Name == a;
-            var all = doc.Objects.GetObjectList(ObjectType.AnyObject).Where(match).ToList();
+            var all = doc.Objects.GetObjectList(ObjectType.AnyObject).Where(o => isId ? o.Id == id : o.Attributes.Name == a).ToList();
             if (all.Count == 0) return null;
-            var ok = doc.Objects.GetObjectList(filter).Where(match)
-                .Where(o => custom == null || custom(o, o.Geometry, ComponentIndex.Unset)).ToList();
+            var ok = all.Where(Accepts).ToList();
             if (ok.Count == 0) { HostIO.WriteLine("Not a valid object for this prompt: " + a); return Again; }
             foreach (var o in many ? ok : ok.Take(1))
                 if (!picked.Any(p => p.ObjectId == o.Id)) picked.Add(new ObjRef(doc, o.Id));
