@@ -47,36 +47,23 @@ namespace Rhino.UI
 
         internal static void ShowWindow(Window w)
         {
-            var h = H(w);
-            if (!h.IsOpen)
-            {
-                h.IsOpen = true;
-                h.WindowNumber = ++lastNumber;
-                open.Add(w);
-                Raise(w, "OnShown", EventArgs.Empty);
-                if (!h.IsOpen) return;
-                Print(w);
-                Say($"(window lines, between commands: [{h.WindowNumber}:]{Syntax})");
-            }
-            else Print(w);
+            if (H(w).IsOpen) { Print(w); return; }
+            int number = ++lastNumber;
+            open.Add(w);
+            Opened(w, number, $"(window lines, between commands: [{number}:]{Syntax})");
         }
 
         internal static void RunModal(Window w)
         {
+            if (!Opened(w, 0, $"(dialog lines: {Syntax})")) return;
             var h = H(w);
-            h.IsOpen = true;
-            h.WindowNumber = 0;
-            Raise(w, "OnShown", EventArgs.Empty);
-            if (!h.IsOpen) return;
-            Print(w);
-            Say($"(dialog lines: {Syntax})");
             while (h.IsOpen)
             {
                 var line = HostIO.ReadLine();
                 if (line == null)
                 {
                     Act(w, "esc");
-                    if (h.IsOpen) { h.IsOpen = false; Say($"[closed] {w.Title}"); Raise(w, "OnClosed", EventArgs.Empty); }
+                    if (h.IsOpen) Closed(w);
                     break;
                 }
                 if (line.Length == 0) continue;
@@ -87,12 +74,30 @@ namespace Rhino.UI
 
         internal static void CloseWindow(Window w)
         {
-            var h = H(w);
-            if (!h.IsOpen) return;
+            if (!H(w).IsOpen) return;
             var ce = new CancelEventArgs();
             Raise(w, "OnClosing", ce);
             if (ce.Cancel) return;
-            h.IsOpen = false;
+            Closed(w);
+        }
+
+        /// <summary>Marks the window open under number (0 = modal) and raises OnShown; unless that closed it,
+        /// prints the window and the hint. False when it was closed.</summary>
+        static bool Opened(Window w, int number, string hint)
+        {
+            var h = H(w);
+            h.IsOpen = true;
+            h.WindowNumber = number;
+            Raise(w, "OnShown", EventArgs.Empty);
+            if (!h.IsOpen) return false;
+            Print(w);
+            Say(hint);
+            return true;
+        }
+
+        static void Closed(Window w)
+        {
+            H(w).IsOpen = false;
             open.Remove(w);
             Say($"[closed] {w.Title}");
             Raise(w, "OnClosed", EventArgs.Empty);
