@@ -216,7 +216,7 @@ namespace Rhino.UI
                 case Grid g:
                     r.Add((g is TreeGridView ? "tree" : "grid") + ": columns " + string.Join(" | ", g.Columns.Select((col, i) =>
                         $"{i + 1} {(string.IsNullOrEmpty(col.HeaderText) ? (col.DataCell is CheckBoxCell ? "(check)" : "(text)") : col.HeaderText)}{(col.Editable ? "*" : "")}")));
-                    var rows = GridRows(g); var selected = Selected(g);
+                    var rows = GridRows(g); var selected = Selected(g, rows);
                     for (int i = 0; i < rows.Count; i++)
                     {
                         var (item, level) = rows[i];
@@ -251,21 +251,31 @@ namespace Rhino.UI
             return rows;
         }
 
-        static List<int> Selected(Grid g)
+        /// <summary>The selected row numbers; rows are the grid's GridRows.</summary>
+        static List<int> Selected(Grid g, List<(object item, int level)> rows)
         {
-            if (g is TreeGridView tv) { var sel = tv.SelectedItem; return GridRows(g).Select((x, i) => (x, i)).Where(p => sel != null && ReferenceEquals(p.x.item, sel)).Select(p => p.i).ToList(); }
+            if (g is TreeGridView tv) { var sel = tv.SelectedItem; return rows.Select((x, i) => (x, i)).Where(p => sel != null && ReferenceEquals(p.x.item, sel)).Select(p => p.i).ToList(); }
             return H(g).Rows();
         }
+
+        /// <summary>A column's cell binding and the binding's value type (null when the cell has none).</summary>
+        static (object binding, Type type) CellBinding(GridColumn col)
+        {
+            var binding = col.DataCell?.GetType().GetProperty("Binding")?.GetValue(col.DataCell);
+            var bi = binding?.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IIndirectBinding<>));
+            return (binding, bi?.GetGenericArguments()[0]);
+        }
+
+        /// <summary>Calls GetValue or SetValue of a cell binding whose value type is type.</summary>
+        static object CallBinding(object binding, Type type, string method, object[] args) =>
+            typeof(IIndirectBinding<>).MakeGenericType(type).GetMethod(method).Invoke(binding, args);
 
         /// <summary>A cell's value through its column's cell binding; type is the binding's value type.</summary>
         static object CellValue(GridColumn col, object item, out Type type)
         {
-            type = null;
-            var binding = col.DataCell?.GetType().GetProperty("Binding")?.GetValue(col.DataCell);
-            var bi = binding?.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IIndirectBinding<>));
-            if (bi == null) return null;
-            type = bi.GetGenericArguments()[0];
-            return bi.GetMethod("GetValue").Invoke(binding, new[] { item });
+            object binding;
+            (binding, type) = CellBinding(col);
+            return type == null ? null : CallBinding(binding, type, "GetValue", new[] { item });
         }
 
         // ---- acting on a line ----
@@ -360,8 +370,9 @@ namespace Rhino.UI
                     else { rb.Checked = r; if (r) Raise(rb, "OnClick", EventArgs.Empty); }
                     break;
                 case ListControl lc:
-                    int i = Find(ItemTexts(lc), v);
-                    if (lc is ComboBox co && (i < 0 || ItemTexts(lc)[i] != v))
+                    var texts = ItemTexts(lc);
+                    int i = Find(texts, v);
+                    if (lc is ComboBox co && (i < 0 || texts[i] != v))
                     {
                         if (i >= 0 && !int.TryParse(v.Trim(), out _)) i = -1;
                         if (i < 0) { if (co.ReadOnly) { Say($"? no item '{v}'"); return; } lc.SelectedIndex = -1; co.Text = v; return; }
@@ -389,16 +400,19 @@ namespace Rhino.UI
             }
         }
 
-        static bool SelectRow(Control c, int n, int k)
+        static bool SelectRow(Control c, int n, int k) => SelectRow(c, n, k, c is Grid g ? GridRows(g) : null);
+
+        /// <summary>Selects row k (1-based) of a list, tab or grid control; rows are a grid's GridRows.</summary>
+        static bool SelectRow(Control c, int n, int k, List<(object item, int level)> rows)
         {
-            int count = c is ListControl lc0 ? ItemTexts(lc0).Count : c is TabControl tc0 ? tc0.Pages.Count : c is Grid g0 ? GridRows(g0).Count : -1;
+            int count = c is ListControl lc0 ? ItemTexts(lc0).Count : c is TabControl tc0 ? tc0.Pages.Count : rows?.Count ?? -1;
             if (count < 0) { Say($"? control {n} has no rows"); return false; }
             if (k < 1 || k > count) { Say($"? control {n} has no row {k}"); return false; }
             switch (c)
             {
                 case ListControl lc: H(lc).Values.Remove("Text"); lc.SelectedIndex = k - 1; break;
                 case TabControl tc: tc.SelectedIndex = k - 1; break;
-                case TreeGridView tv: tv.SelectedItem = (ITreeGridItem)GridRows(tv)[k - 1].item; break;
+                case TreeGridView tv: tv.SelectedItem = (ITreeGridItem)rows[k - 1].item; break;
                 case GridView gv: H(gv).SetSelectedRows(new[] { k - 1 }); break;
             }
             return true;
@@ -408,7 +422,7 @@ namespace Rhino.UI
         {
             object item = null; int row = -1;
             if (c is ListBox lb) { row = lb.SelectedIndex; }
-            else if (c is Grid g) { var sel = Selected(g); if (sel.Count > 0) { row = sel[0]; item = GridRows(g)[row].item; } }
+            else if (c is Grid g) { var rows = GridRows(g); var sel = Selected(g, rows); if (sel.Count > 0) { row = sel[0]; item = rows[row].item; } }
             else { Say($"? control {n} cannot be activated"); return; }
             if (row < 0) { Say($"? select a row first: {n} activate K"); return; }
             bool Open() => H(w).IsOpen;
@@ -423,12 +437,14 @@ namespace Rhino.UI
         {
             if (!(c is Grid g)) { Say($"? control {n} has no cells"); return; }
             if (j < 1 || j > g.Columns.Count) { Say($"? control {n} has no column {j}"); return; }
-            if (!SelectRow(c, n, k)) return;
+            var rows = GridRows(g);
+            if (!SelectRow(c, n, k, rows)) return;
             var col = g.Columns[j - 1];
             if (!col.Editable) { Say($"? column {j} is read-only"); return; }
-            var item = GridRows(g)[k - 1].item;
-            var cur = CellValue(col, item, out var type);
+            var item = rows[k - 1].item;
+            var (binding, type) = CellBinding(col);
             if (type == null) { Say($"? column {j} has no cell binding"); return; }
+            var cur = CallBinding(binding, type, "GetValue", new[] { item });
             bool isBool = type == typeof(bool) || type == typeof(bool?);
             object value;
             if (v == null) { if (!isBool) { Say($"? give a value: {n} row {k} col {j}=value"); return; } value = !(cur is bool b0 && b0); }
@@ -437,8 +453,7 @@ namespace Rhino.UI
             else value = Convert.ChangeType(v.Trim(), Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
             var args = new GridViewCellEventArgs(col, k - 1, j - 1, item);
             Raise(g, "OnCellEditing", args);
-            var binding = col.DataCell.GetType().GetProperty("Binding").GetValue(col.DataCell);
-            typeof(IIndirectBinding<>).MakeGenericType(type).GetMethod("SetValue").Invoke(binding, new[] { item, value });
+            CallBinding(binding, type, "SetValue", new[] { item, value });
             Raise(g, "OnCellEdited", args);
         }
     }
