@@ -378,7 +378,6 @@ namespace Rhino.UI
                         if (i < 0) { if (co.ReadOnly) { Say($"? no item '{v}'"); return; } lc.SelectedIndex = -1; co.Text = v; return; }
                     }
                     if (i < 0) { Say($"? no item '{v}' in control {n}"); return; }
-                    H(lc).Values.Remove("Text");
                     lc.SelectedIndex = i;
                     break;
                 case TabControl tab:
@@ -410,7 +409,7 @@ namespace Rhino.UI
             if (k < 1 || k > count) { Say($"? control {n} has no row {k}"); return false; }
             switch (c)
             {
-                case ListControl lc: H(lc).Values.Remove("Text"); lc.SelectedIndex = k - 1; break;
+                case ListControl lc: lc.SelectedIndex = k - 1; break;
                 case TabControl tc: tc.SelectedIndex = k - 1; break;
                 case TreeGridView tv: tv.SelectedItem = (ITreeGridItem)rows[k - 1].item; break;
                 case GridView gv: H(gv).SetSelectedRows(new[] { k - 1 }); break;

@@ -130,6 +130,8 @@ namespace Rhino.UI
                 if (name == "Value") value = Clamp((double)value);
                 if (name == "MinValue" || name == "MaxValue") { Values[name] = value; Set("Value", Get("Value", typeof(double))); return; }
             }
+            // Picking a ComboBox item drops the text typed into it, so Text shows the item again.
+            if (name == "SelectedIndex" && Is<ComboBox.IHandler>() && (int)value >= 0) Values.Remove("Text");
             if (name == "SelectedRows") { SetSelectedRows((IEnumerable<int>)value ?? new int[0]); return; }
             if (name == "DataStore")
             {
