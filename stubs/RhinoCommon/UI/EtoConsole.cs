@@ -121,8 +121,7 @@ namespace Rhino.UI
             if (typeof(MessageBox.IHandler).IsAssignableFrom(iface))
             {
                 Say($"[{V("Caption") ?? (h.Values.TryGetValue("Type", out var mt) ? mt.ToString() : "Message")}] {V("Text")}");
-                var b = h.Values.TryGetValue("Buttons", out var bv) ? (MessageBoxButtons)bv : MessageBoxButtons.OK;
-                return b == MessageBoxButtons.YesNo || b == MessageBoxButtons.YesNoCancel ? DialogResult.Yes : DialogResult.Ok;
+                return DialogResult.Ok;
             }
             bool folder = typeof(SelectFolderDialog.IHandler).IsAssignableFrom(iface);
             bool openFile = typeof(OpenFileDialog.IHandler).IsAssignableFrom(iface);

@@ -76,11 +76,9 @@ namespace Rhino.UI
             {
                 case "HandleEvent": Events.Add((string)a[0]); return null;
                 case "ShowModal": EtoConsole.RunModal((Window)Widget); return null;
-                case "ShowModalAsync": EtoConsole.RunModal((Window)Widget); return Task.FromResult<object>(null);
                 case "Show" when Is<Form.IHandler>(): EtoConsole.ShowWindow((Window)Widget); return null;
                 case "Close" when Is<Window.IHandler>(): EtoConsole.CloseWindow((Window)Widget); return null;
                 case "ShowDialog": return EtoConsole.ShowCommonDialog(this, Iface);
-                case "Invoke":
                 case "AsyncInvoke": ((Action)a[0])(); return null;
                 case "Create" when Is<RadioButton.IHandler>():
                     var rb = (RadioButton)Widget; var ctl = (RadioButton)a[0] ?? rb;
@@ -95,14 +93,6 @@ namespace Rhino.UI
                     if ((int)Get("SelectedIndex", typeof(int)) < 0) Values["SelectedIndex"] = 0;
                     return null;
                 case "ClearTabs": Values["SelectedIndex"] = -1; return null;
-                case "RemoveTab":
-                    int cnt = ((TabControl)Widget).Pages.Count - 1, sel = (int)Get("SelectedIndex", typeof(int));
-                    if (sel >= cnt) Values["SelectedIndex"] = cnt - 1;
-                    return null;
-                case "SelectRow": SetSelectedRows(Rows().Concat(new[] { (int)a[0] })); return null;
-                case "UnselectRow": SetSelectedRows(Rows().Where(r => r != (int)a[0])); return null;
-                case "UnselectAll": SetSelectedRows(new int[0]); return null;
-                case "SelectAll": SetSelectedRows(Enumerable.Range(0, StoreItems().Count)); return null;
             }
             return Default(n, m.ReturnType);
         }
@@ -116,9 +106,6 @@ namespace Rhino.UI
                 var lc = (ListControl)Widget; var items = StoreItems(); int i = (int)Get("SelectedIndex", typeof(int));
                 return i >= 0 ? lc.ItemTextBinding?.GetValue(items[i]) ?? "" : "";
             }
-            if (name == "SelectedItems" && Is<GridView.IHandler>()) { var items = StoreItems(); return Rows().Where(r => r < items.Count).Select(r => items[r]).ToArray(); }
-            if (name == "SelectedItems" && Is<TreeGridView.IHandler>())
-                return Values.TryGetValue("SelectedItem", out var it) && it != null ? new object[] { it } : new object[0];
             if (Values.TryGetValue(name, out var v)) return v;
             return Default(name, type);
         }
@@ -132,7 +119,6 @@ namespace Rhino.UI
             }
             // Picking a ComboBox item drops the text typed into it, so Text shows the item again.
             if (name == "SelectedIndex" && Is<ComboBox.IHandler>() && (int)value >= 0) Values.Remove("Text");
-            if (name == "SelectedRows") { SetSelectedRows((IEnumerable<int>)value ?? new int[0]); return; }
             if (name == "DataStore")
             {
                 Values[name] = value;
