@@ -26,20 +26,26 @@ namespace Rhino.UI
         static EtoHandlerProxy H(Widget w) => (EtoHandlerProxy)w.Handler;
         static void Say(string s) => HostIO.WriteLine(s);
 
+        // A callback type's two-parameter interface methods of one name, in interface order.
+        static readonly Dictionary<(Type, string), MethodInfo[]> callbackMethods = new Dictionary<(Type, string), MethodInfo[]>();
+
         /// <summary>Raises a widget's event the way a platform does: through its callback's On… method.</summary>
         internal static bool Raise(Widget w, string method, EventArgs e)
         {
             var cb = ((ICallbackSource)w).Callback;
             if (cb == null) return false;
-            foreach (var i in cb.GetType().GetInterfaces())
-                foreach (var m in i.GetMethods())
-                {
-                    var ps = m.GetParameters();
-                    if (m.Name != method || ps.Length != 2 || !ps[0].ParameterType.IsInstanceOfType(w) || !ps[1].ParameterType.IsInstanceOfType(e)) continue;
-                    try { m.Invoke(cb, new object[] { w, e }); }
-                    catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); }
-                    return true;
-                }
+            var key = (cb.GetType(), method);
+            if (!callbackMethods.TryGetValue(key, out var ms))
+                callbackMethods[key] = ms = cb.GetType().GetInterfaces().SelectMany(i => i.GetMethods())
+                    .Where(x => x.Name == method && x.GetParameters().Length == 2).ToArray();
+            foreach (var m in ms)
+            {
+                var ps = m.GetParameters();
+                if (!ps[0].ParameterType.IsInstanceOfType(w) || !ps[1].ParameterType.IsInstanceOfType(e)) continue;
+                try { m.Invoke(cb, new object[] { w, e }); }
+                catch (TargetInvocationException ex) { ExceptionDispatchInfo.Capture(ex.InnerException).Throw(); }
+                return true;
+            }
             return false;
         }
 
