@@ -8,9 +8,9 @@ using Rhino.Runtime;
 
 namespace Rhino.UI
 {
-    public enum ShowMessageButton { OK, OKCancel, YesNo, YesNoCancel }
+    public enum ShowMessageButton { OK }
 
-    public enum ShowMessageIcon { None, Error, Warning, Information }
+    public enum ShowMessageIcon { None, Error, Information }
 
     public static class RhinoEtoApp
     {
