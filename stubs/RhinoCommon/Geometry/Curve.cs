@@ -147,28 +147,6 @@ namespace Rhino.Geometry
             var c = (Curve)MemberwiseClone(); c.Points = pts; return c;
         }
 
-        public Curve[] Split(double t) => Split(new[] { t });
-        public Curve[] Split(IEnumerable<double> t)
-        {
-            double L = GetLength();
-            var ts = t.Where(x => x > RhinoMath.SqrtEpsilon && x < L - RhinoMath.SqrtEpsilon).Distinct().OrderBy(x => x).ToList();
-            if (ts.Count == 0) return null;
-            var res = new List<Curve>();
-            if (IsClosed)
-            {
-                // a closed curve split at n points gives n pieces; the last wraps through the seam
-                for (int i = 0; i + 1 < ts.Count; i++) res.Add(Trim(ts[i], ts[i + 1]));
-                if (ts.Count == 1) res.Add(MakeLike(Trim(ts[0], L).Points.Concat(Trim(0.0, ts[0]).Points.Skip(1)).ToList()));
-                else res.Add(Trim(ts[ts.Count - 1], ts[0]));
-            }
-            else
-            {
-                ts.Insert(0, 0); ts.Add(L);
-                for (int i = 0; i + 1 < ts.Count; i++) res.Add(Trim(ts[i], ts[i + 1]));
-            }
-            return res.Where(c => c != null).ToArray();
-        }
-
         /// <summary>Extends an open curve's ends by length along their end directions (every style is
         /// treated as Line; the end point moves, no vertex is added).</summary>
         public Curve Extend(CurveEnd side, double length, CurveExtensionStyle style)
