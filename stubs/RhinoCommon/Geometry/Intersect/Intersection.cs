@@ -6,22 +6,18 @@ using System.Linq;
 
 namespace Rhino.Geometry.Intersect
 {
-    public enum IntersectionEventType { Point = 1, Overlap = 2 }
+    internal enum IntersectionEventType { Point = 1, Overlap = 2 }
 
     public class IntersectionEvent
     {
         public bool IsPoint => EventType == IntersectionEventType.Point;
-        public bool IsOverlap => EventType == IntersectionEventType.Overlap;
-        public IntersectionEventType EventType { get; internal set; } = IntersectionEventType.Point;
+        internal bool IsOverlap => EventType == IntersectionEventType.Overlap;
+        internal IntersectionEventType EventType { get; set; } = IntersectionEventType.Point;
         public Point3d PointA { get; internal set; }
-        public Point3d PointA2 { get; internal set; }
-        public Point3d PointB { get; internal set; }
-        public Point3d PointB2 { get; internal set; }
-        public double ParameterA { get; internal set; }
-        public double ParameterB { get; internal set; }
-        public Interval OverlapA { get; internal set; }
-        public Interval OverlapB { get; internal set; }
-        internal double SurfaceU, SurfaceV; // curve/surface events
+        internal Point3d PointA2 { get; set; }
+        internal Point3d PointB { get; set; }
+        internal double ParameterA { get; set; }
+        internal Interval OverlapA { get; set; }
     }
 
     public class CurveIntersections : IEnumerable<IntersectionEvent>, IDisposable
@@ -29,7 +25,6 @@ namespace Rhino.Geometry.Intersect
         readonly List<IntersectionEvent> events;
         internal CurveIntersections(IEnumerable<IntersectionEvent> e) { events = e.ToList(); }
         public int Count => events.Count;
-        public IntersectionEvent this[int i] => events[i];
         public IEnumerator<IntersectionEvent> GetEnumerator() => events.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => events.GetEnumerator();
         public void Dispose() { }
@@ -106,15 +101,14 @@ namespace Rhino.Geometry.Intersect
                     Add(ev, s1, s2, u, ProjectParam(s2, s1.P + d1 * u));
                     return;
                 }
-                double v0 = ProjectParam(s2, s1.P + d1 * lo), v1 = ProjectParam(s2, s1.P + d1 * hi);
+                double v0 = ProjectParam(s2, s1.P + d1 * lo);
                 ev.Add(new IntersectionEvent
                 {
                     EventType = IntersectionEventType.Overlap,
                     PointA = s1.P + d1 * lo, PointA2 = s1.P + d1 * hi,
-                    PointB = s2.P + d2 * v0, PointB2 = s2.P + d2 * v1,
-                    ParameterA = s1.T0 + lo * s1.Len, ParameterB = s2.T0 + v0 * s2.Len,
+                    PointB = s2.P + d2 * v0,
+                    ParameterA = s1.T0 + lo * s1.Len,
                     OverlapA = new Interval(s1.T0 + lo * s1.Len, s1.T0 + hi * s1.Len),
-                    OverlapB = new Interval(s2.T0 + v0 * s2.Len, s2.T0 + v1 * s2.Len),
                 });
                 return;
             }
@@ -134,10 +128,9 @@ namespace Rhino.Geometry.Intersect
             var pb = v == 0 ? s2.P : v == 1 ? s2.Q : s2.P + (s2.Q - s2.P) * v;
             ev.Add(new IntersectionEvent
             {
-                PointA = pa, PointA2 = pa, PointB = pb, PointB2 = pb,
-                ParameterA = s1.T0 + u * s1.Len, ParameterB = s2.T0 + v * s2.Len,
+                PointA = pa, PointA2 = pa, PointB = pb,
+                ParameterA = s1.T0 + u * s1.Len,
                 OverlapA = new Interval(s1.T0 + u * s1.Len, s1.T0 + u * s1.Len),
-                OverlapB = new Interval(s2.T0 + v * s2.Len, s2.T0 + v * s2.Len),
             });
         }
         /// <summary>Sorts along A; joins overlaps that touch and drops points repeated at shared vertices
@@ -152,8 +145,7 @@ namespace Rhino.Geometry.Intersect
                 if (last != null && o.OverlapA.Min <= last.OverlapA.Max + tol && o.PointA.DistanceTo(last.PointA2) <= tol)
                 {
                     last.OverlapA = new Interval(last.OverlapA.T0, o.OverlapA.T1);
-                    last.OverlapB = new Interval(last.OverlapB.T0, o.OverlapB.T1);
-                    last.PointA2 = o.PointA2; last.PointB2 = o.PointB2;
+                    last.PointA2 = o.PointA2;
                 }
                 else merged.Add(o);
             }

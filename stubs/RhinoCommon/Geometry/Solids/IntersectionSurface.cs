@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon's Intersection.CurveSurface: each polyline segment of the curve against each side
 // quad of the extrusion surface. Crossings give point events, segments lying in a quad give overlap events.
-// ParameterA is the curve's length parameter; the surface (u,v) are lengths along profile and direction.
+// ParameterA is the curve's length parameter.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +12,7 @@ namespace Rhino.Geometry.Intersect
         public static CurveIntersections CurveSurface(Curve curve, Surface surface, double tolerance, double overlapTolerance)
         {
             if (curve == null || surface == null) return null;
-            double tol = Math.Max(tolerance, 1e-9), vLen = surface.Dir.Length;
+            double tol = Math.Max(tolerance, 1e-9);
             var ev = new List<IntersectionEvent>();
             var pts = curve.Points; double acc = 0;
             var quads = surface.Quads().ToList();
@@ -34,22 +34,13 @@ namespace Rhino.Geometry.Intersect
                     }
                     var l0 = Loc(P); var l1 = Loc(Q);
                     double es = tol / e.Length, et = tol / d.Length;
-                    void Hit(double w0, double w1)
+                    void Hit(double w0, double w1) => ev.Add(new IntersectionEvent
                     {
-                        double Cl(double x) => x < 0 ? 0 : x > 1 ? 1 : x;
-                        double S(double w) => l0.s + (l1.s - l0.s) * w;
-                        double T(double w) => l0.t + (l1.t - l0.t) * w;
-                        Point3d OnSrf(double w) => a + e * Cl(S(w)) + d * Cl(T(w));
-                        var pa = P + (Q - P) * w0; var pa2 = P + (Q - P) * w1;
-                        ev.Add(new IntersectionEvent
-                        {
-                            EventType = (w1 - w0) * len > tol ? IntersectionEventType.Overlap : IntersectionEventType.Point,
-                            PointA = pa, PointA2 = pa2, PointB = OnSrf(w0), PointB2 = OnSrf(w1),
-                            ParameterA = acc + w0 * len, ParameterB = u0 + Cl(S(w0)) * e.Length,
-                            OverlapA = new Interval(acc + w0 * len, acc + w1 * len),
-                            SurfaceU = u0 + Cl(S(w0)) * e.Length, SurfaceV = Cl(T(w0)) * vLen,
-                        });
-                    }
+                        EventType = (w1 - w0) * len > tol ? IntersectionEventType.Overlap : IntersectionEventType.Point,
+                        PointA = P + (Q - P) * w0,
+                        ParameterA = acc + w0 * len,
+                        OverlapA = new Interval(acc + w0 * len, acc + w1 * len),
+                    });
                     if (Math.Abs(l0.n) <= tol && Math.Abs(l1.n) <= tol)
                     {
                         // in the quad's plane: clip the segment to the quad (Liang-Barsky in s,t)
