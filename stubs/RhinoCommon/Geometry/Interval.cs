@@ -10,14 +10,10 @@ namespace Rhino.Geometry
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
-        public double Mid => 0.5 * (T0 + T1);
         public double Length => T1 - T0;
-        public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public bool Equals(Interval o) => T0 == o.T0 && T1 == o.T1;
         public override bool Equals(object obj) => obj is Interval i && Equals(i);
         public override int GetHashCode() => T0.GetHashCode() ^ (T1.GetHashCode() * 397);
-        public static bool operator ==(Interval a, Interval b) => a.Equals(b);
-        public static bool operator !=(Interval a, Interval b) => !a.Equals(b);
         public override string ToString() => FormattableString.Invariant($"{T0},{T1}");
     }
 
@@ -40,15 +36,7 @@ namespace Rhino.Geometry
             max = new Point3d(Math.Max(max.X, p.X), Math.Max(max.Y, p.Y), Math.Max(max.Z, p.Z));
         }
         public void Union(BoundingBox b) { if (!b.IsValid) return; Union(b.min); Union(b.max); }
-        public bool Contains(Point3d p) => IsValid && p.X >= min.X && p.X <= max.X && p.Y >= min.Y && p.Y <= max.Y && p.Z >= min.Z && p.Z <= max.Z;
         public void Inflate(double d) { if (!IsValid) return; min = new Point3d(min.X - d, min.Y - d, min.Z - d); max = new Point3d(max.X + d, max.Y + d, max.Z + d); }
-        public bool Transform(Transform xf)
-        {
-            if (!IsValid) return false;
-            var a = min; var b = max; this = Empty;
-            for (int i = 0; i < 8; i++) Union(xf * new Point3d((i & 1) == 0 ? a.X : b.X, (i & 2) == 0 ? a.Y : b.Y, (i & 4) == 0 ? a.Z : b.Z));
-            return true;
-        }
         public override string ToString() => $"{min} - {max}";
     }
 }

@@ -27,9 +27,6 @@ namespace Rhino.Geometry
     {
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
-        public bool IsValid => Count >= 2 && Length > 0;
-        public bool IsClosed => Count >= 4 && this[0].DistanceTo(this[Count - 1]) <= Curve.CloseEps;
-        public double Length { get { double s = 0; for (int i = 1; i < Count; i++) s += this[i - 1].DistanceTo(this[i]); return s; } }
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this, false);
     }
@@ -41,7 +38,6 @@ namespace Rhino.Geometry
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
         /// <summary>Circle parallel to world XY.</summary>
         public Circle(Point3d center, double radius) { Plane = Plane.WorldXY; Plane.Origin = center; Radius = radius; }
-        public Point3d Center => Plane.Origin;
         /// <summary>Closed polyline starting on the plane's X axis, counter-clockwise about its normal.</summary>
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(Arc.Sample(Plane, Radius, 0, 2 * Math.PI), true);
     }
@@ -56,7 +52,6 @@ namespace Rhino.Geometry
         public Arc(Plane plane, double radius, double angleRadians) { Plane = plane; Radius = radius; Angle = angleRadians; }
         /// <summary>As above, with the plane moved to center.</summary>
         public Arc(Plane plane, Point3d center, double radius, double angleRadians) : this(plane, radius, angleRadians) { Plane.Origin = center; }
-        public Point3d Center => Plane.Origin;
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(Sample(Plane, Radius, 0, Angle), false);
 
         internal const double SampleStep = Math.PI / 360.0; // half a degree

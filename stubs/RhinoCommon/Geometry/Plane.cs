@@ -34,7 +34,6 @@ namespace Rhino.Geometry
         public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
 
         public Vector3d Normal => ZAxis;
-        public bool IsValid => Origin.IsValid && XAxis.IsValid && ZAxis.IsValid && !ZAxis.IsTiny(1e-12) && !XAxis.IsTiny(1e-12);
 
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
         public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
@@ -55,8 +54,6 @@ namespace Rhino.Geometry
         public bool Equals(Plane o) => Origin == o.Origin && XAxis == o.XAxis && YAxis == o.YAxis && ZAxis == o.ZAxis;
         public override bool Equals(object obj) => obj is Plane p && Equals(p);
         public override int GetHashCode() => Origin.GetHashCode() ^ ZAxis.GetHashCode();
-        public static bool operator ==(Plane a, Plane b) => a.Equals(b);
-        public static bool operator !=(Plane a, Plane b) => !a.Equals(b);
         public override string ToString() => $"Origin={Origin} XAxis={XAxis}, YAxis={YAxis}, ZAxis={ZAxis}";
     }
 }

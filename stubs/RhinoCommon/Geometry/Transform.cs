@@ -9,8 +9,6 @@ namespace Rhino.Geometry
 
         public Transform(double diagonal) : this() { M00 = M11 = M22 = diagonal; M33 = 1; }
         public static Transform Identity => new Transform(1.0);
-        public bool IsValid => RhinoMath.IsValidDouble(M00) && RhinoMath.IsValidDouble(M33);
-        public double this[int row, int column] { get => Get(row, column); set => Set(row, column, value); }
         double Get(int r, int c)
         {
             switch (r * 4 + c)
@@ -105,7 +103,5 @@ namespace Rhino.Geometry
         }
         public override bool Equals(object obj) => obj is Transform t && Equals(t);
         public override int GetHashCode() => M00.GetHashCode() ^ M03.GetHashCode() ^ M13.GetHashCode() ^ M23.GetHashCode();
-        public static bool operator ==(Transform a, Transform b) => a.Equals(b);
-        public static bool operator !=(Transform a, Transform b) => !a.Equals(b);
     }
 }

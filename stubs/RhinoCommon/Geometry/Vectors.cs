@@ -98,7 +98,6 @@ namespace Rhino.Geometry
             if (!(l > 0) || double.IsInfinity(l)) return false;
             X /= l; Y /= l; Z /= l; return true;
         }
-        public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         public void Transform(Transform xf)
         {
             double x = xf.M00 * X + xf.M01 * Y + xf.M02 * Z, y = xf.M10 * X + xf.M11 * Y + xf.M12 * Z, z = xf.M20 * X + xf.M21 * Y + xf.M22 * Z;
