@@ -11,15 +11,13 @@ namespace Rhino.Geometry
     public struct MeshFace
     {
         public int A, B, C, D;
-        public MeshFace(int a, int b, int c) { A = a; B = b; C = c; D = c; }
-        public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
         public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
     }
 
     public class Mesh : GeometryBase
     {
-        public Mesh() { }
+        internal Mesh() { }
         public MeshVertexList Vertices { get; } = new MeshVertexList();
         public MeshFaceList Faces { get; } = new MeshFaceList();
         public override bool IsValid => Vertices.Count >= 3 && Faces.Count > 0
@@ -31,7 +29,7 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => DuplicateMesh();
         public override bool Transform(Transform xform)
         {
-            for (int i = 0; i < Vertices.Count; i++) Vertices[i] = (Point3f)(xform * (Point3d)Vertices[i]);
+            for (int i = 0; i < Vertices.Count; i++) Vertices.L[i] = (Point3f)(xform * (Point3d)Vertices.L[i]);
             return true;
         }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.L.Select(p => (Point3d)p));
@@ -66,10 +64,7 @@ namespace Rhino.Geometry.Collections
     {
         internal readonly List<Point3f> L = new List<Point3f>();
         public int Count => L.Count;
-        public Point3f this[int index] { get => L[index]; set => L[index] = value; }
-        public int Add(float x, float y, float z) { L.Add(new Point3f(x, y, z)); return L.Count - 1; }
-        public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
-        public int Add(Point3d p) => Add(p.X, p.Y, p.Z);
+        public Point3f this[int index] => L[index];
         public IEnumerator<Point3f> GetEnumerator() => L.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => L.GetEnumerator();
     }
@@ -78,10 +73,7 @@ namespace Rhino.Geometry.Collections
     {
         internal readonly List<MeshFace> L = new List<MeshFace>();
         public int Count => L.Count;
-        public MeshFace this[int index] { get => L[index]; set => L[index] = value; }
-        public int AddFace(MeshFace f) { L.Add(f); return L.Count - 1; }
-        public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
-        public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
+        public MeshFace this[int index] => L[index];
         public IEnumerator<MeshFace> GetEnumerator() => L.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => L.GetEnumerator();
     }
