@@ -81,7 +81,6 @@ namespace Rhino.Geometry
             return new Curve[] { new PolylineCurve(world) };
         }
 
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => JoinCurves(inputCurves, RhinoMath.SqrtEpsilon, false);
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) => JoinCurves(inputCurves, joinTolerance, false);
         /// <summary>Chains curves whose ends meet within joinTolerance (closest match first); with
         /// preserveDirection only an end meets a start, otherwise copies may be reversed. A chain whose

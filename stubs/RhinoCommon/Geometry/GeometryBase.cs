@@ -9,10 +9,6 @@ namespace Rhino.Geometry
         public abstract BoundingBox GetBoundingBox(bool accurate);
         public abstract GeometryBase Duplicate();
         public virtual bool IsValid => true;
-        public BoundingBox GetBoundingBox(Transform xform)
-        {
-            var g = Duplicate(); g.Transform(xform); return g.GetBoundingBox(true);
-        }
         public void Dispose() { }
     }
 

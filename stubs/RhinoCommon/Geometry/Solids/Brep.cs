@@ -106,8 +106,7 @@ namespace Rhino.Geometry
         internal IEnumerable<List<Point3d>> AllLoops => new[] { Outer }.Concat(Holes);
         public BrepLoop OuterLoop => new BrepLoop(Outer);
         public IEnumerable<BrepLoop> Loops => AllLoops.Select(l => new BrepLoop(l));
-        public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
-        public bool IsPlanar(double tolerance) => new PolylineCurve(AllLoops.SelectMany(l => l)).TryGetPlane(out _, tolerance);
+        public bool IsPlanar() => new PolylineCurve(AllLoops.SelectMany(l => l)).TryGetPlane(out _, RhinoMath.ZeroTolerance);
         internal BrepFace Copy() => new BrepFace(Outer, Holes);
     }
 

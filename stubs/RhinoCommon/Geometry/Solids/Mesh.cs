@@ -42,14 +42,13 @@ namespace Rhino.Geometry
         public PointCloud() { }
         public PointCloud(IEnumerable<Point3d> points) { Points.AddRange(points); }
         public int Count => Points.Count;
-        public bool ContainsColors => Colors.Count > 0;
+        internal bool ContainsColors => Colors.Count > 0;
         public void Add(Point3d point) { Points.Add(point); if (ContainsColors) Colors.Add(Color.Black); }
         public void Add(Point3d point, Color color)
         {
             while (Colors.Count < Points.Count) Colors.Add(Color.Black);
             Points.Add(point); Colors.Add(color);
         }
-        public void AddRange(IEnumerable<Point3d> points) { foreach (var p in points) Add(p); }
         public Point3d[] GetPoints() => Points.ToArray();
         public Color[] GetColors() => Colors.ToArray();
         public override bool Transform(Transform xform) { for (int i = 0; i < Points.Count; i++) Points[i] = xform * Points[i]; return true; }
