@@ -66,9 +66,7 @@ namespace Rhino.Geometry
                 int m = idx.Count, bad = -1;
                 for (int k = 0; k < m && bad < 0; k++)
                 {
-                    P2 a, b;
-                    if (closed) { a = pts[k]; b = pts[(k + 1) % m]; }
-                    else { a = pts[k]; b = pts[k + 1]; }
+                    P2 a = pts[k], b = pts[(k + 1) % pts.Count];
                     if (P2.Dot(b - a, Dir(idx[k])) < 0) bad = k;
                 }
                 if (bad < 0 || m <= (closed ? 3 : 1)) break;
