@@ -27,7 +27,8 @@ namespace Rhino.Geometry
             for (int i = 1; i < Points.Count; i++) c[i] = c[i - 1] + Points[i - 1].DistanceTo(Points[i]);
             return c;
         }
-        public double GetLength() { double s = 0; for (int i = 1; i < Points.Count; i++) s += Points[i - 1].DistanceTo(Points[i]); return s; }
+        static double Total(double[] cum) => cum.Length > 0 ? cum[cum.Length - 1] : 0;
+        public double GetLength() => Total(Cumulative());
 
         // segment index and fraction at length parameter t (clamped)
         void Locate(double t, double[] cum, out int seg, out double f)
@@ -41,14 +42,16 @@ namespace Rhino.Geometry
             double len = cum[lo + 1] - cum[lo];
             seg = lo; f = len > 0 ? (t - cum[lo]) / len : 0;
         }
-        public Point3d PointAt(double t)
+        public Point3d PointAt(double t) => PointAt(t, Cumulative());
+        /// <summary>PointAt with the cumulative lengths already built (one Cumulative() per operation).</summary>
+        internal Point3d PointAt(double t, double[] cum)
         {
             if (Points.Count == 0) return Point3d.Unset;
             if (Points.Count == 1) return Points[0];
-            Locate(t, Cumulative(), out int i, out double f);
+            Locate(t, cum, out int i, out double f);
             return Points[i] + (Points[i + 1] - Points[i]) * f;
         }
-        public Point3d PointAtNormalizedLength(double s) => PointAt(s * GetLength());
+        public Point3d PointAtNormalizedLength(double s) { var cum = Cumulative(); return PointAt(s * Total(cum), cum); }
         public bool LengthParameter(double segmentLength, out double t)
         {
             double L = GetLength(); t = segmentLength;
@@ -86,7 +89,7 @@ namespace Rhino.Geometry
         {
             points = null;
             if (segmentCount < 1 || Points.Count < 2) return null;
-            double L = GetLength();
+            var cum = Cumulative(); double L = Total(cum);
             var ts = new List<double>();
             for (int i = 0; i <= segmentCount; i++)
             {
@@ -94,27 +97,27 @@ namespace Rhino.Geometry
                 if (IsClosed && i == segmentCount) continue; // a closed curve's end is its start
                 ts.Add(L * i / segmentCount);
             }
-            points = ts.Select(PointAt).ToArray();
+            points = ts.Select(t => PointAt(t, cum)).ToArray();
             return ts.ToArray();
         }
         public double[] DivideByLength(double segmentLength, bool includeEnds, out Point3d[] points)
         {
             points = null;
             if (!(segmentLength > 0) || Points.Count < 2) return null;
-            double L = GetLength();
+            var cum = Cumulative(); double L = Total(cum);
             if (segmentLength > L + RhinoMath.SqrtEpsilon) return null;
             var ts = new List<double>();
             if (includeEnds) ts.Add(0);
             for (double d = segmentLength; d < L - RhinoMath.SqrtEpsilon * Math.Max(1, L); d += segmentLength) ts.Add(d);
             if (includeEnds && !IsClosed) ts.Add(L);
-            points = ts.Select(PointAt).ToArray();
+            points = ts.Select(t => PointAt(t, cum)).ToArray();
             return ts.ToArray();
         }
 
         /// <summary>Part of the curve from t0 to t1. On a closed curve t0 &gt; t1 wraps through the seam.</summary>
         public Curve Trim(double t0, double t1)
         {
-            double L = GetLength();
+            var cum = Cumulative(); double L = Total(cum);
             if (Points.Count < 2) return null;
             if (t0 > t1 && IsClosed)
             {
@@ -122,22 +125,21 @@ namespace Rhino.Geometry
                 else if (t0 >= L) t0 = 0;
                 else
                 {
-                    var a = SubPoints(t0, L); a.AddRange(SubPoints(0, t1).Skip(1));
+                    var a = SubPoints(t0, L, cum); a.AddRange(SubPoints(0, t1, cum).Skip(1));
                     return MakeLike(a);
                 }
             }
             if (t0 > t1) { var x = t0; t0 = t1; t1 = x; }
             t0 = Math.Max(0, t0); t1 = Math.Min(L, t1);
             if (t1 - t0 <= RhinoMath.ZeroTolerance) return null;
-            return MakeLike(SubPoints(t0, t1));
+            return MakeLike(SubPoints(t0, t1, cum));
         }
-        internal List<Point3d> SubPoints(double t0, double t1)
+        List<Point3d> SubPoints(double t0, double t1, double[] cum)
         {
-            var cum = Cumulative();
-            var r = new List<Point3d> { PointAt(t0) };
+            var r = new List<Point3d> { PointAt(t0, cum) };
             for (int i = 0; i < Points.Count; i++)
                 if (cum[i] > t0 + 1e-12 && cum[i] < t1 - 1e-12 && Points[i].DistanceTo(r[r.Count - 1]) > 0) r.Add(Points[i]);
-            var e = PointAt(t1);
+            var e = PointAt(t1, cum);
             if (e.DistanceTo(r[r.Count - 1]) > 0 || r.Count < 2) r.Add(e);
             return r;
         }
