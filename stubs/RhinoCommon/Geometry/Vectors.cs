@@ -12,6 +12,7 @@ namespace Rhino
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
         public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         internal static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
+        internal static double Clamp01(double x) => x < 0 ? 0 : x > 1 ? 1 : x;
         static double MetersPer(UnitSystem u)
         {
             switch (u)

@@ -47,8 +47,8 @@ namespace Rhino.Geometry.Intersect
             return new CurveIntersections(Merge(Pairs(curve, curve, tolerance, true), tolerance));
         }
 
-        struct Seg { public Point3d P, Q; public double T0, Len; public BoundingBox Box; }
-        static List<Seg> Segs(Curve c, double tol)
+        internal struct Seg { public Point3d P, Q; public double T0, Len; public BoundingBox Box; }
+        internal static List<Seg> Segs(Curve c, double tol)
         {
             var r = new List<Seg>(); double acc = 0; var pts = c.Points;
             for (int i = 0; i + 1 < pts.Count; i++)
@@ -112,15 +112,14 @@ namespace Rhino.Geometry.Intersect
                 });
                 return;
             }
-            double s = Clamp((b * f - c * e) / den);
+            double s = RhinoMath.Clamp01((b * f - c * e) / den);
             double t = (b * s + f) / e;
-            if (t < 0) { t = 0; s = Clamp(-c / a); }
-            else if (t > 1) { t = 1; s = Clamp((b - c) / a); }
+            if (t < 0) { t = 0; s = RhinoMath.Clamp01(-c / a); }
+            else if (t > 1) { t = 1; s = RhinoMath.Clamp01((b - c) / a); }
             var pa = s1.P + d1 * s; var pb = s2.P + d2 * t;
             if (pa.DistanceTo(pb) <= tol) Add(ev, s1, s2, s, t);
         }
-        static double Clamp(double x) => x < 0 ? 0 : x > 1 ? 1 : x;
-        static double ProjectParam(Seg s, Point3d p) { var d = s.Q - s.P; return Clamp(((p - s.P) * d) / (d * d)); }
+        static double ProjectParam(Seg s, Point3d p) { var d = s.Q - s.P; return RhinoMath.Clamp01(((p - s.P) * d) / (d * d)); }
         static void Add(List<IntersectionEvent> ev, Seg s1, Seg s2, double u, double v)
         {
             // a point at a segment end is reported once, at the vertex itself

@@ -40,26 +40,11 @@ namespace Rhino.Geometry
             u = v = 0; double best = double.MaxValue;
             foreach (var (a, e, u0) in Quads())
             {
-                var (s, t) = QuadClosest(a, e, Dir, testPoint);
+                var (s, t) = new QuadFrame(a, e, Dir).Closest(testPoint);
                 double dist = (a + e * s + Dir * t).DistanceTo(testPoint);
                 if (dist < best) { best = dist; u = u0 + s * e.Length; v = t * Dir.Length; }
             }
             return best < double.MaxValue;
-        }
-
-        // (s,t) in [0,1]^2 minimising |a + s e + t d - p|
-        internal static (double, double) QuadClosest(Point3d a, Vector3d e, Vector3d d, Point3d p)
-        {
-            var r = p - a;
-            double ee = e * e, ed = e * d, dd = d * d, er = e * r, dr = d * r, det = ee * dd - ed * ed;
-            if (det > 1e-12 * ee * dd)
-            {
-                double s = (er * dd - dr * ed) / det, t = (dr * ee - er * ed) / det;
-                if (s >= 0 && s <= 1 && t >= 0 && t <= 1) return (s, t);
-            }
-            double C(double x) => x < 0 ? 0 : x > 1 ? 1 : x;
-            var cands = new[] { (0.0, C(dr / dd)), (1.0, C((dr - ed) / dd)), (C(er / ee), 0.0), (C((er - ed) / ee), 1.0) };
-            return cands.OrderBy(c => (a + e * c.Item1 + d * c.Item2).DistanceToSquared(p)).First();
         }
 
         public Brep ToBrep()
@@ -79,6 +64,34 @@ namespace Rhino.Geometry
         }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Profile.Concat(Profile.Select(p => p + Dir)));
         public override GeometryBase Duplicate() => new Surface(Profile, Dir);
+    }
+
+    /// <summary>A side quad a + s e + t d (s, t in [0,1]) with the products of e and d computed once.</summary>
+    internal struct QuadFrame
+    {
+        public readonly Point3d A; public readonly Vector3d E, D;
+        readonly double ee, ed, dd, det;
+        public QuadFrame(Point3d a, Vector3d e, Vector3d d) { A = a; E = e; D = d; ee = e * e; ed = e * d; dd = d * d; det = ee * dd - ed * ed; }
+        /// <summary>(s,t) with s e + t d nearest to r (the 2x2 normal equations).</summary>
+        public (double s, double t) Coords(Vector3d r)
+        {
+            double er = E * r, dr = D * r;
+            return ((er * dd - dr * ed) / det, (dr * ee - er * ed) / det);
+        }
+        /// <summary>(s,t) in [0,1]^2 minimising |a + s e + t d - p|.</summary>
+        public (double, double) Closest(Point3d p)
+        {
+            var r = p - A;
+            if (det > 1e-12 * ee * dd)
+            {
+                var (s, t) = Coords(r);
+                if (s >= 0 && s <= 1 && t >= 0 && t <= 1) return (s, t);
+            }
+            double er = E * r, dr = D * r;
+            var cands = new[] { (0.0, RhinoMath.Clamp01(dr / dd)), (1.0, RhinoMath.Clamp01((dr - ed) / dd)), (RhinoMath.Clamp01(er / ee), 0.0), (RhinoMath.Clamp01((er - ed) / ee), 1.0) };
+            Point3d a = A; Vector3d e = E, d = D;
+            return cands.OrderBy(c => (a + e * c.Item1 + d * c.Item2).DistanceToSquared(p)).First();
+        }
     }
 
     public class BrepLoop

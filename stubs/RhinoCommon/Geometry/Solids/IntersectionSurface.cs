@@ -14,26 +14,27 @@ namespace Rhino.Geometry.Intersect
             if (curve == null || surface == null) return null;
             double tol = Math.Max(tolerance, 1e-9);
             var ev = new List<IntersectionEvent>();
-            var pts = curve.Points; double acc = 0;
-            var quads = surface.Quads().ToList();
-            for (int i = 0; i + 1 < pts.Count; i++)
+            // per side quad: its frame, unit normal N and the tolerance as fractions of e and d
+            var d = surface.Dir;
+            var quads = new List<(QuadFrame q, Vector3d N, double es, double et)>();
+            foreach (var (a, e, _) in surface.Quads())
             {
-                Point3d P = pts[i], Q = pts[i + 1]; double len = P.DistanceTo(Q);
-                if (len <= 0) continue;
-                foreach (var (a, e, u0) in quads)
+                var N = Vector3d.CrossProduct(e, d);
+                if (N.Unitize()) quads.Add((new QuadFrame(a, e, d), N, tol / e.Length, tol / d.Length));
+            }
+            foreach (var seg in Segs(curve, tol))
+            {
+                Point3d P = seg.P, Q = seg.Q; double len = seg.Len, acc = seg.T0;
+                foreach (var (q, N, es, et) in quads)
                 {
-                    var d = surface.Dir; var N = Vector3d.CrossProduct(e, d);
-                    if (!N.Unitize()) continue;
                     // plane coordinates (s along e, t along d, n along N) of a point
-                    double ee = e * e, ed = e * d, dd = d * d, det = ee * dd - ed * ed;
                     (double s, double t, double n) Loc(Point3d x)
                     {
-                        var r = x - a; double nn = r * N; r -= N * nn;
-                        double er = e * r, dr = d * r;
-                        return ((er * dd - dr * ed) / det, (dr * ee - er * ed) / det, nn);
+                        var r = x - q.A; double nn = r * N; r -= N * nn;
+                        var (s, t) = q.Coords(r);
+                        return (s, t, nn);
                     }
                     var l0 = Loc(P); var l1 = Loc(Q);
-                    double es = tol / e.Length, et = tol / d.Length;
                     void Hit(double w0, double w1) => ev.Add(new IntersectionEvent
                     {
                         EventType = (w1 - w0) * len > tol ? IntersectionEventType.Overlap : IntersectionEventType.Point,
@@ -69,7 +70,6 @@ namespace Rhino.Geometry.Intersect
                     double sc = l0.s + (l1.s - l0.s) * wc, tc = l0.t + (l1.t - l0.t) * wc;
                     if (sc >= -es && sc <= 1 + es && tc >= -et && tc <= 1 + et) Hit(wc, wc);
                 }
-                acc += len;
             }
             // sort along the curve; drop points repeated at shared quad edges or segment ends, and points on overlaps
             var res = new List<IntersectionEvent>();
