@@ -140,8 +140,7 @@ namespace Rhino.Geometry
         /// an empty array when no curve is closed and planar.</summary>
         public static Hatch[] Create(IEnumerable<Curve> curves, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
         {
-            var loops = (curves ?? Enumerable.Empty<Curve>()).Where(c => c != null && c.IsClosed).Select(c => c.Points.ToList());
-            return Brep.Regions(loops, tolerance).Select(r => new Hatch(r.outer, r.holes, hatchPatternIndex, rotationRadians, scale)).ToArray();
+            return Brep.Regions(Brep.ClosedLoops(curves ?? Enumerable.Empty<Curve>()), tolerance).Select(r => new Hatch(r.outer, r.holes, hatchPatternIndex, rotationRadians, scale)).ToArray();
         }
 
         /// <summary>The outer boundary (outer = true) or the hole boundaries as closed curves.</summary>

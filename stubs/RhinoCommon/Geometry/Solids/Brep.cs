@@ -139,27 +139,30 @@ namespace Rhino.Geometry
         /// <summary>One single-face brep per planar region: outer curves with the curves directly inside them as holes.</summary>
         public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
         {
-            var loops = inputLoops.Where(c => c != null && c.IsClosed).Select(c => c.Points.ToList());
-            var res = Regions(loops, tolerance).Select(r => { var b = new Brep(); b.AddFace(r.outer, r.holes); return b; }).ToArray();
+            var res = Regions(ClosedLoops(inputLoops), tolerance).Select(r => { var b = new Brep(); b.AddFace(r.outer, r.holes); return b; }).ToArray();
             return res.Length > 0 ? res : null;
         }
+
+        /// <summary>The point lists of the closed curves (null entries skipped).</summary>
+        internal static IEnumerable<List<Point3d>> ClosedLoops(IEnumerable<Curve> curves)
+            => curves.Where(c => c != null && c.IsClosed).Select(c => c.Points.ToList());
 
         /// <summary>Groups closed planar loops into regions: a loop inside an even number of others is an outer
         /// boundary; the loops one level deeper inside it are its holes.</summary>
         internal static List<(List<Point3d> outer, List<List<Point3d>> holes)> Regions(IEnumerable<List<Point3d>> loops, double tol)
         {
             tol = Math.Max(tol, 1e-9);
-            var ls = new List<(List<Point3d> pts, Plane pl)>();
+            var ls = new List<(List<Point3d> pts, Plane pl, List<P2> uv)>(); // uv: the loop in its own plane
             foreach (var l in loops)
-                if (l.Count >= 4 && new PolylineCurve(l).TryGetPlane(out var pl, tol)) ls.Add((l, pl));
+                if (l.Count >= 4 && new PolylineCurve(l).TryGetPlane(out var pl, tol)) ls.Add((l, pl, Geo2.ToUV(l, pl)));
             bool Inside(int i, int j) // loop i inside loop j
             {
                 if (i == j || ls[i].pts.Any(p => Math.Abs(ls[j].pl.DistanceTo(p)) > tol)) return false;
-                var uv = Geo2.ToUV(ls[j].pts, ls[j].pl); bool any = false;
+                bool any = false;
                 foreach (var p in ls[i].pts)
                 {
                     ls[j].pl.ClosestParameter(p, out double x, out double y);
-                    var c = Geo2.Containment(uv, x, y, tol);
+                    var c = Geo2.Containment(ls[j].uv, x, y, tol);
                     if (c == PointContainment.Outside) return false;
                     if (c == PointContainment.Inside) any = true;
                 }
