@@ -87,7 +87,7 @@ namespace Rhino.Runtime
             // Definitions first get their names, then their objects, so blocks may nest in any order.
             var blocks = (j["blocks"] ?? new JArray()).ToList();
             foreach (var b in blocks)
-                if (doc.InstanceDefinitions.Add((string)b["name"], (string)b["description"], Point3d.Origin, null, null) < 0)
+                if (doc.InstanceDefinitions.Add((string)b["name"], (string)b["description"]) < 0)
                     throw new InvalidDataException("block without a name or named twice: " + (string)b["name"]);
             foreach (var b in blocks)
             {

@@ -13,7 +13,7 @@ namespace Rhino
         {
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
-            InstanceDefinitions = new InstanceDefinitionTable(this);
+            InstanceDefinitions = new InstanceDefinitionTable();
             DimStyles = new DimStyleTable();
             HatchPatterns = new HatchPatternTable();
             Strings = new StringTable();

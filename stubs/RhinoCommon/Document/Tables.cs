@@ -196,9 +196,8 @@ namespace Rhino.DocObjects.Tables
 
     public sealed class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
     {
-        readonly RhinoDoc _doc;
         readonly List<InstanceDefinition> _list = new List<InstanceDefinition>();
-        internal InstanceDefinitionTable(RhinoDoc doc) { _doc = doc; }
+        internal InstanceDefinitionTable() { }
 
         public int Count => _list.Count;
         public InstanceDefinition this[int index] => index >= 0 && index < _list.Count ? _list[index] : null;
@@ -209,31 +208,13 @@ namespace Rhino.DocObjects.Tables
             _list.FirstOrDefault(d => !d.IsDeleted && string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
         public InstanceDefinition FindId(Guid id) => _list.FirstOrDefault(d => !d.IsDeleted && d.Id == id);
 
-        // Geometry is copied and moved so that basePoint becomes the definition's origin; returns
-        // the new index, or -1 for an empty or taken name.
-        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
+        // Adds an empty definition (the document file fills in its objects); returns the new index,
+        // or -1 for an empty or taken name.
+        internal int Add(string name, string description)
         {
             if (string.IsNullOrWhiteSpace(name) || Find(name) != null) return -1;
-            var def = new InstanceDefinition { Name = name, Description = description ?? "", Id = Guid.NewGuid(), Index = _list.Count };
-            var attrs = attributes?.ToList() ?? new List<ObjectAttributes>();
-            var move = Transform.Translation(Point3d.Origin - basePoint);
-            int i = 0;
-            foreach (var g in geometry ?? Enumerable.Empty<GeometryBase>())
-            {
-                var a = i < attrs.Count ? attrs[i] : null;
-                i++;
-                var copy = g?.Duplicate();
-                if (copy is Surface s) copy = s.ToBrep();
-                if (copy == null) continue;
-                copy.Transform(move);
-                var obj = RhinoObject.Create(copy);
-                obj.Id = Guid.NewGuid(); obj.Document = _doc;
-                obj.Attributes = a ?? new ObjectAttributes();
-                _doc.Layers.Resolve(obj.Attributes);
-                def.Objects.Add(obj);
-            }
-            _list.Add(def);
-            return def.Index;
+            _list.Add(new InstanceDefinition { Name = name, Description = description ?? "", Id = Guid.NewGuid(), Index = _list.Count });
+            return _list.Count - 1;
         }
     }
 
