@@ -64,7 +64,12 @@ namespace Rhino.DocObjects
         GeometryBase _edited;
         // As in Rhino, the geometry handed out is a copy: edits reach the document only through CommitChanges.
         public GeometryBase Geometry => _edited = Stored?.Duplicate();
-        public ObjectAttributes Attributes { get => _attr; set => _attr = value?.Duplicate() ?? new ObjectAttributes(); }
+        // Stores a copy; an unset or invalid layer is put on the document's current layer.
+        public ObjectAttributes Attributes
+        {
+            get => _attr;
+            set { _attr = value?.Duplicate() ?? new ObjectAttributes(); Document?.Layers.Resolve(_attr); }
+        }
         public bool IsDeleted { get; internal set; }
         public string Name => _attr.Name;
         public ObjectType ObjectType => TypeOf(Stored);
@@ -104,19 +109,22 @@ namespace Rhino.DocObjects
             }
         }
 
-        // Makes the typed object for a piece of geometry (the geometry is taken as it is).
-        internal static RhinoObject Create(GeometryBase g)
+        // Makes the typed document object for a piece of geometry (taken as it is), with a copy of
+        // the attributes.
+        internal static RhinoObject Create(RhinoDoc doc, GeometryBase g, ObjectAttributes a, Guid id)
         {
+            RhinoObject obj;
             switch (g)
             {
-                case Curve _: return new CurveObject(g);
-                case Brep _: return new BrepObject(g);
-                case TextEntity _: return new TextObject(g);
-                case TextDot _: return new TextDotObject(g);
-                case InstanceReferenceGeometry _: return new InstanceObject(g);
-                case null: return null;
-                default: return new RhinoObject(g);
+                case Curve _: obj = new CurveObject(g); break;
+                case Brep _: obj = new BrepObject(g); break;
+                case TextEntity _: obj = new TextObject(g); break;
+                case TextDot _: obj = new TextDotObject(g); break;
+                case InstanceReferenceGeometry _: obj = new InstanceObject(g); break;
+                default: obj = new RhinoObject(g); break;
             }
+            obj.Id = id; obj.Document = doc; obj.Attributes = a;
+            return obj;
         }
     }
 

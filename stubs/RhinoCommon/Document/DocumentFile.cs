@@ -93,12 +93,7 @@ namespace Rhino.Runtime
             {
                 var def = doc.InstanceDefinitions.Find((string)b["name"]);
                 foreach (var o in b["objects"] ?? new JArray())
-                {
-                    var obj = RhinoObject.Create(ReadGeometry(doc, o));
-                    obj.Id = Guid.NewGuid(); obj.Document = doc;
-                    obj.Attributes = ReadAttributes(doc, o);
-                    def.Objects.Add(obj);
-                }
+                    def.Objects.Add(RhinoObject.Create(doc, ReadGeometry(doc, o), ReadAttributes(doc, o), Guid.NewGuid()));
             }
             foreach (var o in j["objects"] ?? new JArray())
             {

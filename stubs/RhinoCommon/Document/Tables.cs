@@ -44,12 +44,8 @@ namespace Rhino.DocObjects.Tables
             // Surfaces become breps, as they do in Rhino; invalid geometry is refused.
             if (g is Surface s) g = s.ToBrep();
             if (g == null || !g.IsValid) return Guid.Empty;
-            var obj = RhinoObject.Create(g);
             if (id == Guid.Empty || _byId.ContainsKey(id)) id = Guid.NewGuid();
-            obj.Id = id;
-            obj.Document = _doc;
-            obj.Attributes = attributes ?? new ObjectAttributes();
-            _doc.Layers.Resolve(obj.Attributes);
+            var obj = RhinoObject.Create(_doc, g, attributes, id);
             _list.Add(obj);
             _byId[id] = obj;
             return id;
@@ -78,9 +74,8 @@ namespace Rhino.DocObjects.Tables
         public bool Replace(Guid objectId, GeometryBase geometry)
         {
             var old = FindId(objectId);
-            var obj = RhinoObject.Create(geometry?.Duplicate());
-            if (old == null || obj == null) return false;
-            obj.Id = objectId; obj.Document = _doc; obj.Attributes = old.Attributes;
+            if (old == null || geometry == null) return false;
+            var obj = RhinoObject.Create(_doc, geometry.Duplicate(), old.Attributes, objectId);
             _list[_list.IndexOf(old)] = obj;
             _byId[objectId] = obj;
             old.IsDeleted = true;
@@ -91,7 +86,6 @@ namespace Rhino.DocObjects.Tables
         {
             if (obj == null || newAttributes == null || FindId(obj.Id) != obj) return false;
             obj.Attributes = newAttributes;
-            _doc.Layers.Resolve(obj.Attributes);
             return true;
         }
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet) => ModifyAttributes(FindId(objectId), newAttributes, quiet);
