@@ -18,7 +18,7 @@ namespace Rhino.Runtime
     {
         // An empty document (layer "Default", dimension style "Default", hatch pattern "Solid"),
         // made the active document.
-        public static RhinoDoc New() => RhinoDoc.ActiveDoc = new RhinoDoc();
+        public static RhinoDoc New() => RhinoDoc.ActiveDoc = Read(new JObject());
 
         // Reads a document file and makes it the active document.
         public static RhinoDoc Open(string path)
@@ -65,7 +65,7 @@ namespace Rhino.Runtime
 
         static RhinoDoc Read(JObject j)
         {
-            var doc = new RhinoDoc(false);
+            var doc = new RhinoDoc();
             doc.ModelAbsoluteTolerance = (double?)j["tolerance"] ?? 0.01;
             if (j["units"] != null) doc.ModelUnitSystem = (UnitSystem)Enum.Parse(typeof(UnitSystem), (string)j["units"], true);
             foreach (var p in (j["strings"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())

@@ -8,8 +8,8 @@ namespace Rhino
     {
         uint _undoSerial;
 
-        // An empty document: layer "Default", dimension style "Default", hatch pattern "Solid".
-        internal RhinoDoc(bool withDefaults = true)
+        // Empty tables; Runtime.DocumentFile fills them in.
+        internal RhinoDoc()
         {
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
@@ -18,10 +18,6 @@ namespace Rhino
             HatchPatterns = new HatchPatternTable();
             Strings = new StringTable();
             Views = new ViewTable();
-            if (!withDefaults) return;
-            Layers.Add(new DocObjects.Layer { Name = "Default" });
-            DimStyles.Add("Default");
-            HatchPatterns.Add(new DocObjects.HatchPattern { Name = "Solid" });
         }
 
         public static RhinoDoc ActiveDoc { get; internal set; }
