@@ -214,7 +214,8 @@ namespace Rhino.DocObjects
         public override string ToString() => Name;
     }
 
-    public class DimensionStyle
+    // What dimension styles and hatch patterns share: a name, an id and an index in their table.
+    public abstract class ModelComponent
     {
         public string Name { get; set; }
         public Guid Id { get; internal set; }
@@ -222,13 +223,9 @@ namespace Rhino.DocObjects
         public override string ToString() => Name;
     }
 
-    public class HatchPattern
-    {
-        public string Name { get; set; }
-        public Guid Id { get; internal set; }
-        public int Index { get; internal set; }
-        public override string ToString() => Name;
-    }
+    public class DimensionStyle : ModelComponent { }
+
+    public class HatchPattern : ModelComponent { }
 
     // A reference to a document object, resolved again by id on each call.
     public class ObjRef : IDisposable

@@ -82,7 +82,7 @@ namespace Rhino.Runtime
             // Objects without a layer go on the current layer, "Default" unless named.
             doc.Layers.CurrentLayerIndex = doc.Layers.Ensure((string)j["currentLayer"] ?? "Default");
             foreach (var name in j["dimStyles"] ?? new JArray("Default")) doc.DimStyles.Add((string)name);
-            foreach (var name in j["hatchPatterns"] ?? new JArray("Solid")) doc.HatchPatterns.Add(new HatchPattern { Name = (string)name });
+            foreach (var name in j["hatchPatterns"] ?? new JArray("Solid")) doc.HatchPatterns.Add((string)name);
 
             // Definitions first get their names, then their objects, so blocks may nest in any order.
             var blocks = (j["blocks"] ?? new JArray()).ToList();

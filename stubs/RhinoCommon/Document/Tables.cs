@@ -212,42 +212,36 @@ namespace Rhino.DocObjects.Tables
         }
     }
 
-    public sealed class DimStyleTable : IEnumerable<DimensionStyle>
+    // A table of named components (dimension styles, hatch patterns); names ignore case.
+    public abstract class NamedTable<T> : IEnumerable<T> where T : ModelComponent, new()
     {
-        readonly List<DimensionStyle> _list = new List<DimensionStyle>();
-        internal DimStyleTable() { }
+        readonly List<T> _list = new List<T>();
+        internal NamedTable() { }
         public int Count => _list.Count;
-        public DimensionStyle this[int index] => index >= 0 && index < _list.Count ? _list[index] : null;
-        public IEnumerator<DimensionStyle> GetEnumerator() => _list.ToList().GetEnumerator();
+        public T this[int index] => index >= 0 && index < _list.Count ? _list[index] : null;
+        public IEnumerator<T> GetEnumerator() => _list.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        internal int CurrentIndex;
-        public DimensionStyle Current => this[CurrentIndex];
-        public DimensionStyle FindId(Guid id) => _list.FirstOrDefault(d => d.Id == id);
-        internal DimensionStyle FindName(string name) => _list.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+        public T FindId(Guid id) => _list.FirstOrDefault(d => d.Id == id);
+        public T FindName(string name) => _list.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
         internal int Add(string name)
         {
             if (string.IsNullOrWhiteSpace(name) || FindName(name) != null) return -1;
-            _list.Add(new DimensionStyle { Name = name, Id = Guid.NewGuid(), Index = _list.Count });
+            _list.Add(new T { Name = name, Id = Guid.NewGuid(), Index = _list.Count });
             return _list.Count - 1;
         }
     }
 
-    public sealed class HatchPatternTable : IEnumerable<HatchPattern>
+    public sealed class DimStyleTable : NamedTable<DimensionStyle>
     {
-        readonly List<HatchPattern> _list = new List<HatchPattern>();
+        internal DimStyleTable() { }
+        // The first style is the current one.
+        public DimensionStyle Current => this[0];
+    }
+
+    public sealed class HatchPatternTable : NamedTable<HatchPattern>
+    {
         internal HatchPatternTable() { }
-        public int Count => _list.Count;
-        public HatchPattern this[int index] => index >= 0 && index < _list.Count ? _list[index] : null;
-        public IEnumerator<HatchPattern> GetEnumerator() => _list.ToList().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public int CurrentHatchPatternIndex { get; set; }
-        public HatchPattern FindName(string name) => _list.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
-        internal int Add(HatchPattern pattern)
-        {
-            if (pattern == null || string.IsNullOrWhiteSpace(pattern.Name) || FindName(pattern.Name) != null) return -1;
-            _list.Add(new HatchPattern { Name = pattern.Name, Id = Guid.NewGuid(), Index = _list.Count });
-            return _list.Count - 1;
-        }
     }
 
     // The document's user text (key/value strings), in the order the keys were first set.
