@@ -231,25 +231,14 @@ namespace Rhino.DocObjects
     public class ObjRef : IDisposable
     {
         readonly RhinoDoc _doc;
-        readonly RhinoObject _obj;
 
-        public ObjRef(RhinoObject rhinoObject)
-        {
-            _obj = rhinoObject; _doc = rhinoObject?.Document; ObjectId = rhinoObject?.Id ?? Guid.Empty;
-        }
         public ObjRef(RhinoDoc doc, Guid id) { _doc = doc; ObjectId = id; }
 
         public Guid ObjectId { get; }
 
-        public RhinoObject Object()
-        {
-            var found = (_doc ?? RhinoDoc.ActiveDoc)?.Objects.FindId(ObjectId);
-            if (found != null) return found;
-            return _obj != null && !_obj.IsDeleted ? _obj : null;
-        }
+        public RhinoObject Object() => (_doc ?? RhinoDoc.ActiveDoc)?.Objects.FindId(ObjectId);
         public GeometryBase Geometry() => Object()?.Geometry;
         public Curve Curve() => Geometry() as Curve;
-        public Brep Brep() => Geometry() as Brep;
         public Hatch Hatch() => Geometry() as Hatch;
         public void Dispose() { }
         public override string ToString() => ObjectId.ToString();
