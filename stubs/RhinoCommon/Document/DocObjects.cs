@@ -7,7 +7,6 @@ using System.Collections.Specialized;
 using System.Drawing;
 using System.Linq;
 using Rhino.Geometry;
-using Rhino.Render;
 
 namespace Rhino.DocObjects
 {
@@ -54,7 +53,6 @@ namespace Rhino.DocObjects
     {
         ObjectAttributes _attr = new ObjectAttributes();
         bool _selected;
-        internal Dictionary<int, TextureMapping> Mappings;
 
         internal RhinoObject(GeometryBase geometry) { Stored = geometry; }
 

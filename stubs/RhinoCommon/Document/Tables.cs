@@ -91,13 +91,8 @@ namespace Rhino.DocObjects.Tables
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet) => ModifyAttributes(FindId(objectId), newAttributes, quiet);
         public bool ModifyAttributes(ObjRef objref, ObjectAttributes newAttributes, bool quiet) => ModifyAttributes(objref?.Object(), newAttributes, quiet);
 
-        public bool ModifyTextureMapping(ObjRef objref, int channel, TextureMapping mapping)
-        {
-            var obj = objref?.Object();
-            if (obj == null || mapping == null) return false;
-            (obj.Mappings ??= new Dictionary<int, TextureMapping>())[channel] = mapping;
-            return true;
-        }
+        // There is no renderer here: the mapping is only checked, not stored.
+        public bool ModifyTextureMapping(ObjRef objref, int channel, TextureMapping mapping) => objref?.Object() != null && mapping != null;
 
         public bool Select(Guid objectId) => Select(objectId, true);
         public bool Select(Guid objectId, bool select) => FindId(objectId)?.Select(select) == 1;
