@@ -260,11 +260,8 @@ namespace Rhino.Runtime
             {
                 case Curve c:
                     {
-                        var pts = CurvePoints(c);
-                        bool closed = c.IsClosed;
-                        if (closed) pts.RemoveAt(pts.Count - 1);
-                        var o = new JObject { ["points"] = PointsJ(pts) };
-                        if (closed) o["closed"] = true;
+                        var o = new JObject { ["points"] = PointsJ(Open(c)) };
+                        if (c.IsClosed) o["closed"] = true;
                         return ("curve", o);
                     }
                 case Rhino.Geometry.Point p: return ("point", PJ(p.Location));
@@ -321,8 +318,8 @@ namespace Rhino.Runtime
             }
         }
 
-        static List<Point3d> CurvePoints(Curve c) => c.TryGetPolyline(out var pl) ? pl.ToList() : c.ToPolyline(0, 0, 0, 0).ToPolyline().ToList();
-        static List<Point3d> Open(Curve c) { var p = CurvePoints(c); if (c.IsClosed) p.RemoveAt(p.Count - 1); return p; }
+        // A curve's points without the closing one.
+        static List<Point3d> Open(Curve c) { var p = c.Points.ToList(); if (c.IsClosed) p.RemoveAt(p.Count - 1); return p; }
         static JArray PointsJ(IEnumerable<Point3d> pts) => new JArray(pts.Select(PJ));
         static JArray PJ(Point3d p) => Nums(p.X, p.Y, p.Z);
         // Whole numbers are written without a fraction.

@@ -167,7 +167,6 @@ namespace Rhino.Geometry
             polyline = new Polyline(Points);
             return Points.Count >= 2;
         }
-        public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength) => new PolylineCurve(Points);
 
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
         /// <summary>Plane holding the curve within tolerance (a straight curve gets the one nearest to
@@ -229,7 +228,6 @@ namespace Rhino.Geometry
     {
         public PolylineCurve() { }
         public PolylineCurve(IEnumerable<Point3d> points) : base(points) { }
-        public Polyline ToPolyline() => new Polyline(Points);
     }
 
     public class LineCurve : Curve
