@@ -152,7 +152,7 @@ namespace Rhino.DocObjects
     public class InstanceObject : RhinoObject
     {
         internal InstanceObject(GeometryBase g) : base(g) { }
-        InstanceReferenceGeometry Ref => (InstanceReferenceGeometry)Geometry;
+        InstanceReferenceGeometry Ref => (InstanceReferenceGeometry)Stored;
         public Transform InstanceXform => Ref.Xform;
         public InstanceDefinition InstanceDefinition
         {

@@ -239,7 +239,7 @@ namespace Rhino.Runtime
 
         static JObject WriteObject(RhinoDoc doc, RhinoObject obj, bool withId)
         {
-            var geometry = WriteGeometry(doc, obj.Geometry);
+            var geometry = WriteGeometry(doc, obj.Stored);
             if (geometry == null) return null;
             var a = obj.Attributes;
             var o = new JObject();

@@ -22,8 +22,8 @@ namespace Rhino.Geometry
             var box = BoundingBox.Empty;
             var def = RhinoDoc.ActiveDoc?.InstanceDefinitions.FindId(ParentIdefId);
             foreach (var o in def?.GetObjects() ?? new DocObjects.RhinoObject[0])
-                {
-                var g = o.Geometry?.Duplicate();
+            {
+                var g = o.DuplicateGeometry();
                 if (g != null && g.Transform(Xform)) box.Union(g.GetBoundingBox(true));
             }
             return box;
