@@ -17,7 +17,6 @@ namespace Rhino
         static int depth;
 
         public static void WriteLine(string message) => HostIO.WriteLine(message);
-        public static void Write(string message) => HostIO.Out.Write(message);
 
         /// <summary>Runs a macro: the first word names a command, the other words answer its prompts.</summary>
         public static bool RunScript(string script, bool echo)

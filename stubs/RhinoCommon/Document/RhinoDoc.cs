@@ -34,7 +34,6 @@ namespace Rhino
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         // The file the document was read from; null for a new document.
         public string Path { get; internal set; }
-        public string Name => Path == null ? null : System.IO.Path.GetFileName(Path);
 
         public uint BeginUndoRecord(string description) => ++_undoSerial;
         public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= _undoSerial;

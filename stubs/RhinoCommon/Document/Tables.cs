@@ -18,7 +18,6 @@ namespace Rhino.DocObjects.Tables
         readonly Dictionary<Guid, RhinoObject> _byId = new Dictionary<Guid, RhinoObject>();
         internal ObjectTable(RhinoDoc doc) { _doc = doc; }
 
-        public int Count => _list.Count;
         public IEnumerator<RhinoObject> GetEnumerator() => _list.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -67,7 +66,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
         public bool Delete(Guid id, bool quiet) => Delete(FindId(id), quiet);
-        public bool Delete(ObjRef objref, bool quiet) => Delete(objref?.Object(), quiet);
 
         // The object keeps its id and attributes and gets (a copy of) the new geometry; its type
         // follows the geometry.
@@ -89,7 +87,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet) => ModifyAttributes(FindId(objectId), newAttributes, quiet);
-        public bool ModifyAttributes(ObjRef objref, ObjectAttributes newAttributes, bool quiet) => ModifyAttributes(objref?.Object(), newAttributes, quiet);
 
         // There is no renderer here: the mapping is only checked, not stored.
         public bool ModifyTextureMapping(ObjRef objref, int channel, TextureMapping mapping) => objref?.Object() != null && mapping != null;

@@ -15,15 +15,15 @@ namespace Rhino.Runtime
         static readonly Queue<string> macroWords = new Queue<string>();
 
         /// <summary>Words of the running macro (RhinoApp.RunScript), answered before typed lines.</summary>
-        public static void PushMacroWords(IEnumerable<string> words)
+        internal static void PushMacroWords(IEnumerable<string> words)
         {
             foreach (var w in words) macroWords.Enqueue(w);
         }
 
-        public static void ClearMacroWords() => macroWords.Clear();
+        internal static void ClearMacroWords() => macroWords.Clear();
 
         /// <summary>The next answer to a command-line prompt: the next macro word, else the next typed line. null = end of input.</summary>
-        public static string NextAnswer()
+        internal static string NextAnswer()
         {
             if (macroWords.Count > 0) return macroWords.Dequeue();
             return ReadLine();
