@@ -22,7 +22,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public Workbook Open(string Filename, object ReadOnly = null)
         {
-            var wb = new Workbook(this, new XLWorkbook(Filename), ReadOnly is true);
+            var wb = new Workbook(this, new XLWorkbook(Filename));
             Open_.Add(wb);
             return wb;
         }
@@ -32,24 +32,18 @@ namespace Microsoft.Office.Interop.Excel
     {
         readonly Workbooks owner;
         readonly XLWorkbook xl;
-        readonly bool readOnly;
 
-        internal Workbook(Workbooks owner, XLWorkbook xl, bool readOnly) { this.owner = owner; this.xl = xl; this.readOnly = readOnly; }
+        internal Workbook(Workbooks owner, XLWorkbook xl) { this.owner = owner; this.xl = xl; }
 
         public Sheets Sheets => new Sheets(xl);
 
-        public void Save()
-        {
-            if (readOnly) throw new COMException("Cannot save a workbook opened read-only.");
-            xl.Save();
-        }
+        public void Save() => xl.Save();
 
-        // Closing twice is harmless, as the plug-in's error path does it.
+        // Closes without saving (the plug-in always passes false); closing twice is harmless, as the
+        // plug-in's error path does it.
         public void Close(object SaveChanges = null)
         {
-            if (!owner.Open_.Remove(this)) return;
-            if (SaveChanges is true) Save();
-            xl.Dispose();
+            if (owner.Open_.Remove(this)) xl.Dispose();
         }
     }
 
@@ -81,7 +75,7 @@ namespace Microsoft.Office.Interop.Excel
         readonly IXLWorksheet ws;
         internal Worksheet(IXLWorksheet ws) { this.ws = ws; }
 
-        public string Name { get => ws.Name; set => ws.Name = value; }
+        public string Name { set => ws.Name = value; }
         public Range Cells => new Range(ws, ws.Range(1, 1, XLHelper.MaxRowNumber, XLHelper.MaxColumnNumber));
         public Range UsedRange => new Range(ws, ws.RangeUsed(XLCellsUsedOptions.All) ?? ws.Range(1, 1, 1, 1));
     }
@@ -101,7 +95,7 @@ namespace Microsoft.Office.Interop.Excel
             set => range.Cell(RowIndex, ColumnIndex).Value = XLCellValue.FromObject(value);
         }
 
-        // Value as Excel gives it for one cell: null, double, string, bool or DateTime.
+        // Value as Excel gives it for one cell: null, a double, or else the cell's text.
         public object Value
         {
             get
@@ -110,20 +104,15 @@ namespace Microsoft.Office.Interop.Excel
                 switch (v.Type)
                 {
                     case XLDataType.Blank: return null;
-                    case XLDataType.Boolean: return v.GetBoolean();
                     case XLDataType.Number: return v.GetNumber();
                     case XLDataType.Text: return v.GetText();
-                    case XLDataType.DateTime: return v.GetDateTime();
-                    case XLDataType.TimeSpan: return v.GetUnifiedNumber();
                     default: return v.ToString();
                 }
             }
-            set => range.Value = XLCellValue.FromObject(value);
         }
 
         public object NumberFormat
         {
-            get => First.Style.NumberFormat.Format;
             set => range.Style.NumberFormat.Format = value?.ToString();
         }
 

@@ -6,7 +6,6 @@ namespace Rhino.Collections
 {
     public class Point3dList : List<Point3d>
     {
-        public Point3dList() { }
         public Point3dList(IEnumerable<Point3d> points) : base(points) { }
     }
 }

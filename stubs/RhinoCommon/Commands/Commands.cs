@@ -3,9 +3,9 @@
 // them and RhinoApp.RunScript runs the commands.
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4 }
+    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
 
-    public enum RunMode { Interactive = 0, Scripted = 1 }
+    public enum RunMode { Interactive = 0 }
 
     public abstract class Command
     {
@@ -17,7 +17,7 @@ namespace Rhino.Commands
 
 namespace Rhino.PlugIns
 {
-    public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
+    public enum LoadReturnCode { Success = 1, ErrorNoDialog = -1 }
 
     public abstract class PlugIn
     {

@@ -9,7 +9,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { Simple = 1, ControlPoint = 2, ActivePoint = 3 }
+    public enum PointStyle { ControlPoint = 2, ActivePoint = 3 }
 
     public class DrawEventArgs : EventArgs
     {
@@ -58,7 +58,6 @@ namespace Rhino.Display
 
         public bool Enabled
         {
-            get => _enabled;
             set
             {
                 lock (enabled)

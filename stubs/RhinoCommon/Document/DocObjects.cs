@@ -13,15 +13,15 @@ namespace Rhino.DocObjects
     [Flags]
     public enum ObjectType : uint
     {
-        None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20,
-        Annotation = 0x200, InstanceDefinition = 0x800, InstanceReference = 0x1000,
+        None = 0, PointSet = 2, Curve = 4, Brep = 0x10,
+        Annotation = 0x200, InstanceReference = 0x1000,
         TextDot = 0x2000, Hatch = 0x10000,
         // The texts among annotations; the only annotation objects here are texts.
         AnnotationText = Annotation,
         AnyObject = 0xFFFFFFFF
     }
 
-    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
+    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1 }
 
     public class ObjectAttributes
     {
@@ -87,17 +87,12 @@ namespace Rhino.DocObjects
         public int Select(bool on) { if (IsDeleted) return 0; _selected = on; return 1; }
         public int IsSelected(bool checkSubObjects) => _selected && !IsDeleted ? 2 : 0;
 
-        public override string ToString() => $"{ObjectType} {Id}";
-
         internal static ObjectType TypeOf(GeometryBase g)
         {
             switch (g)
             {
                 case Curve _: return ObjectType.Curve;
                 case Brep _: return ObjectType.Brep;
-                case Surface _: return ObjectType.Surface;
-                case Mesh _: return ObjectType.Mesh;
-                case Rhino.Geometry.Point _: return ObjectType.Point;
                 case PointCloud _: return ObjectType.PointSet;
                 case TextEntity _: return ObjectType.Annotation;
                 case TextDot _: return ObjectType.TextDot;
@@ -195,8 +190,6 @@ namespace Rhino.DocObjects
             IsLocked = l.IsLocked; PlotWeight = l.PlotWeight; LinetypeIndex = l.LinetypeIndex;
             RenderMaterialIndex = l.RenderMaterialIndex;
         }
-
-        public override string ToString() => FullPath;
     }
 
     public class InstanceDefinition
@@ -209,7 +202,6 @@ namespace Rhino.DocObjects
         public bool IsDeleted { get; internal set; }
         public bool IsReference => false;
         public RhinoObject[] GetObjects() => Objects.ToArray();
-        public override string ToString() => Name;
     }
 
     // What dimension styles and hatch patterns share: a name, an id and an index in their table.
@@ -218,7 +210,6 @@ namespace Rhino.DocObjects
         public string Name { get; set; }
         public Guid Id { get; internal set; }
         public int Index { get; internal set; }
-        public override string ToString() => Name;
     }
 
     public class DimensionStyle : ModelComponent { }
@@ -226,7 +217,7 @@ namespace Rhino.DocObjects
     public class HatchPattern : ModelComponent { }
 
     // A reference to a document object, resolved again by id on each call.
-    public class ObjRef : IDisposable
+    public class ObjRef
     {
         readonly RhinoDoc _doc;
 
@@ -238,7 +229,5 @@ namespace Rhino.DocObjects
         public GeometryBase Geometry() => Object()?.Geometry;
         public Curve Curve() => Geometry() as Curve;
         public Hatch Hatch() => Geometry() as Hatch;
-        public void Dispose() { }
-        public override string ToString() => ObjectId.ToString();
     }
 }

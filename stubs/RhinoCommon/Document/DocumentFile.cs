@@ -126,7 +126,6 @@ namespace Rhino.Runtime
         {
             JToken g;
             if ((g = o["curve"]) != null) return Polyline(Points(g["points"]), (bool?)g["closed"] ?? false);
-            if ((g = o["point"]) != null) return new Rhino.Geometry.Point(P(g));
             if ((g = o["pointCloud"]) != null)
             {
                 var cloud = new PointCloud();
@@ -264,7 +263,6 @@ namespace Rhino.Runtime
                         if (c.IsClosed) o["closed"] = true;
                         return ("curve", o);
                     }
-                case Rhino.Geometry.Point p: return ("point", PJ(p.Location));
                 case PointCloud pc:
                     {
                         var o = new JObject { ["points"] = PointsJ(pc.GetPoints()) };

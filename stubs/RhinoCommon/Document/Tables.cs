@@ -40,8 +40,7 @@ namespace Rhino.DocObjects.Tables
 
         internal Guid AddObject(GeometryBase g, ObjectAttributes attributes, Guid id)
         {
-            // Surfaces become breps, as they do in Rhino; invalid geometry is refused.
-            if (g is Surface s) g = s.ToBrep();
+            // Invalid geometry is refused.
             if (g == null || !g.IsValid) return Guid.Empty;
             if (id == Guid.Empty || _byId.ContainsKey(id)) id = Guid.NewGuid();
             var obj = RhinoObject.Create(_doc, g, attributes, id);
@@ -185,7 +184,6 @@ namespace Rhino.DocObjects.Tables
         readonly List<InstanceDefinition> _list = new List<InstanceDefinition>();
         internal InstanceDefinitionTable() { }
 
-        public int Count => _list.Count;
         public InstanceDefinition this[int index] => index >= 0 && index < _list.Count ? _list[index] : null;
         public IEnumerator<InstanceDefinition> GetEnumerator() => _list.Where(d => !d.IsDeleted).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -12,7 +12,6 @@ namespace Rhino.Geometry
         internal List<Point3d> Points = new List<Point3d>();
         internal const double CloseEps = 1e-9;
 
-        internal Curve() { }
         internal Curve(IEnumerable<Point3d> pts) { Points = pts.ToList(); }
 
         public override bool IsValid => Points.Count >= 2 && GetLength() > 0;
@@ -226,13 +225,11 @@ namespace Rhino.Geometry
 
     public class PolylineCurve : Curve
     {
-        public PolylineCurve() { }
         public PolylineCurve(IEnumerable<Point3d> points) : base(points) { }
     }
 
     public class LineCurve : Curve
     {
-        public LineCurve() { }
         public LineCurve(Line line) : base(new[] { line.From, line.To }) { }
         public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
     }

@@ -19,8 +19,8 @@ namespace Rhino.Geometry
         public static ComponentIndex Unset => new ComponentIndex { Index = -1 };
     }
 
-    public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
-    public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
-    public enum CurveOffsetCornerStyle { None = 0, Sharp = 1, Round = 2, Smooth = 3, Chamfer = 4 }
+    public enum CurveEnd { Start = 1, End = 2 }
+    public enum CurveExtensionStyle { Line = 0 }
+    public enum CurveOffsetCornerStyle { Sharp = 1 }
     public enum PointContainment { Unset = 0, Inside = 1, Outside = 2, Coincident = 3 }
 }

@@ -4,17 +4,13 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry
 {
-    public struct Interval : IEquatable<Interval>
+    public struct Interval
     {
         public double T0, T1;
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
         public double Length => T1 - T0;
-        public bool Equals(Interval o) => T0 == o.T0 && T1 == o.T1;
-        public override bool Equals(object obj) => obj is Interval i && Equals(i);
-        public override int GetHashCode() => T0.GetHashCode() ^ (T1.GetHashCode() * 397);
-        public override string ToString() => FormattableString.Invariant($"{T0},{T1}");
     }
 
     public struct BoundingBox
@@ -23,8 +19,8 @@ namespace Rhino.Geometry
         public BoundingBox(Point3d min, Point3d max) { this.min = min; this.max = max; }
         public BoundingBox(IEnumerable<Point3d> points) { this = Empty; foreach (var p in points) Union(p); }
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
-        public Point3d Min { get => min; set => min = value; }
-        public Point3d Max { get => max; set => max = value; }
+        public Point3d Min => min;
+        public Point3d Max => max;
         public bool IsValid => min.IsValid && max.IsValid && min.X <= max.X && min.Y <= max.Y && min.Z <= max.Z;
         public Point3d Center => new Point3d(0.5 * (min.X + max.X), 0.5 * (min.Y + max.Y), 0.5 * (min.Z + max.Z));
         public Vector3d Diagonal => max - min;
@@ -37,6 +33,5 @@ namespace Rhino.Geometry
         }
         public void Union(BoundingBox b) { if (!b.IsValid) return; Union(b.min); Union(b.max); }
         public void Inflate(double d) { if (!IsValid) return; min = new Point3d(min.X - d, min.Y - d, min.Z - d); max = new Point3d(max.X + d, max.Y + d, max.Z + d); }
-        public override string ToString() => $"{min} - {max}";
     }
 }

@@ -5,7 +5,7 @@ using Rhino.Collections;
 
 namespace Rhino.Geometry
 {
-    public struct Line : IEquatable<Line>
+    public struct Line
     {
         public Point3d From, To;
         public Line(Point3d from, Point3d to) { From = from; To = to; }
@@ -18,14 +18,10 @@ namespace Rhino.Geometry
             return l2 > 0 ? ((p - From) * d) / l2 : 0;
         }
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(new[] { From, To }, false);
-        public bool Equals(Line o) => From == o.From && To == o.To;
-        public override bool Equals(object obj) => obj is Line l && Equals(l);
-        public override int GetHashCode() => From.GetHashCode() ^ (To.GetHashCode() * 31);
     }
 
     public class Polyline : Point3dList
     {
-        public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this, false);

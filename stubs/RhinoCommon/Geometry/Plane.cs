@@ -3,7 +3,7 @@ using System;
 
 namespace Rhino.Geometry
 {
-    public struct Plane : IEquatable<Plane>
+    public struct Plane
     {
         public Point3d Origin;
         public Vector3d XAxis, YAxis, ZAxis;
@@ -50,10 +50,5 @@ namespace Rhino.Geometry
             this = new Plane(o, x, y);
             return true;
         }
-
-        public bool Equals(Plane o) => Origin == o.Origin && XAxis == o.XAxis && YAxis == o.YAxis && ZAxis == o.ZAxis;
-        public override bool Equals(object obj) => obj is Plane p && Equals(p);
-        public override int GetHashCode() => Origin.GetHashCode() ^ ZAxis.GetHashCode();
-        public override string ToString() => $"Origin={Origin} XAxis={XAxis}, YAxis={YAxis}, ZAxis={ZAxis}";
     }
 }

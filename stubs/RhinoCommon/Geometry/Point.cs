@@ -1,12 +1,13 @@
-// Stand-in for RhinoCommon's Rhino.Geometry.Point (a point object's geometry).
+// Stand-in for RhinoCommon's Rhino.Geometry.Point (a point object's geometry). Only its name and
+// Location are needed: no point object is made here.
 namespace Rhino.Geometry
 {
     public class Point : GeometryBase
     {
-        public Point(Point3d location) { Location = location; }
-        public Point3d Location { get; set; }
-        public override bool Transform(Transform xform) { Location = xform * Location; return true; }
-        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Location, Location);
-        public override GeometryBase Duplicate() => new Point(Location);
+        Point() { }
+        public Point3d Location { get; }
+        public override bool Transform(Transform xform) => false;
+        public override BoundingBox GetBoundingBox(bool accurate) => BoundingBox.Empty;
+        public override GeometryBase Duplicate() => this;
     }
 }

@@ -3,7 +3,7 @@ using System;
 
 namespace Rhino.Geometry
 {
-    public struct Transform : IEquatable<Transform>
+    public struct Transform
     {
         public double M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33;
 
@@ -94,14 +94,5 @@ namespace Rhino.Geometry
             if (w != 0 && w != 1) { x /= w; y /= w; z /= w; }
             return new Point3d(x, y, z);
         }
-        public static Vector3d operator *(Transform t, Vector3d v) { v.Transform(t); return v; }
-
-        public bool Equals(Transform o)
-        {
-            for (int i = 0; i < 16; i++) if (Get(i / 4, i % 4) != o.Get(i / 4, i % 4)) return false;
-            return true;
-        }
-        public override bool Equals(object obj) => obj is Transform t && Equals(t);
-        public override int GetHashCode() => M00.GetHashCode() ^ M03.GetHashCode() ^ M13.GetHashCode() ^ M23.GetHashCode();
     }
 }

@@ -29,7 +29,7 @@ namespace Rhino
         public static double UnitScale(UnitSystem from, UnitSystem to) => MetersPer(from) / MetersPer(to);
     }
 
-    public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9 }
+    public enum UnitSystem { Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9 }
 }
 
 namespace Rhino.Geometry
@@ -38,8 +38,6 @@ namespace Rhino.Geometry
     {
         public double X, Y, Z;
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point3d(Point3d p) { X = p.X; Y = p.Y; Z = p.Z; }
-        public Point3d(Point3f p) { X = p.X; Y = p.Y; Z = p.Z; }
         public Point3d(Vector3d v) { X = v.X; Y = v.Y; Z = v.Z; }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
@@ -48,36 +46,22 @@ namespace Rhino.Geometry
         public double DistanceToSquared(Point3d o) { double dx = X - o.X, dy = Y - o.Y, dz = Z - o.Z; return dx * dx + dy * dy + dz * dz; }
         public void Transform(Transform xf) { this = xf * this; }
         public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Point3d operator +(Point3d a, Point3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Point3d operator -(Point3d a, Vector3d b) => new Point3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator -(Point3d a) => new Point3d(-a.X, -a.Y, -a.Z);
-        public static Point3d operator *(Point3d a, double t) => new Point3d(a.X * t, a.Y * t, a.Z * t);
-        public static Point3d operator *(double t, Point3d a) => new Point3d(a.X * t, a.Y * t, a.Z * t);
-        public static Point3d operator /(Point3d a, double t) => new Point3d(a.X / t, a.Y / t, a.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
-        public static implicit operator Point3d(Point3f p) => new Point3d(p.X, p.Y, p.Z);
         public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
         public static explicit operator Vector3d(Point3d p) => new Vector3d(p.X, p.Y, p.Z);
         public bool Equals(Point3d o) => this == o;
-        public override bool Equals(object obj) => obj is Point3d p && this == p;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
-    public struct Point3f : IEquatable<Point3f>
+    public struct Point3f
     {
         public float X, Y, Z;
-        public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-        public bool Equals(Point3f o) => X == o.X && Y == o.Y && Z == o.Z;
-        public override bool Equals(object obj) => obj is Point3f p && Equals(p);
-        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
-        public static explicit operator Point3f(Point3d p) => new Point3f((float)p.X, (float)p.Y, (float)p.Z);
     }
 
-    public struct Vector3d : IEquatable<Vector3d>
+    public struct Vector3d
     {
         public double X, Y, Z;
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -130,10 +114,6 @@ namespace Rhino.Geometry
         public static Vector3d operator /(Vector3d a, double t) => new Vector3d(a.X / t, a.Y / t, a.Z / t);
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
-        public bool Equals(Vector3d o) => this == o;
-        public override bool Equals(object obj) => obj is Vector3d v && this == v;
-        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
 }

@@ -10,7 +10,7 @@ namespace Rhino.UI
 {
     public enum ShowMessageButton { OK }
 
-    public enum ShowMessageIcon { None, Error, Information }
+    public enum ShowMessageIcon { Error, Information }
 
     public static class RhinoEtoApp
     {
@@ -37,7 +37,7 @@ namespace Rhino.UI
     {
         public static void ShowMessage(string message, string title, ShowMessageButton buttons, ShowMessageIcon icon)
         {
-            HostIO.WriteLine($"[{title}{(icon == ShowMessageIcon.None ? "" : " " + icon)}] {message}");
+            HostIO.WriteLine($"[{title} {icon}] {message}");
         }
     }
 

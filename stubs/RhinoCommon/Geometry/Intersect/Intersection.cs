@@ -20,14 +20,13 @@ namespace Rhino.Geometry.Intersect
         internal Interval OverlapA { get; set; }
     }
 
-    public class CurveIntersections : IEnumerable<IntersectionEvent>, IDisposable
+    public class CurveIntersections : IEnumerable<IntersectionEvent>
     {
         readonly List<IntersectionEvent> events;
         internal CurveIntersections(IEnumerable<IntersectionEvent> e) { events = e.ToList(); }
         public int Count => events.Count;
         public IEnumerator<IntersectionEvent> GetEnumerator() => events.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => events.GetEnumerator();
-        public void Dispose() { }
     }
 
     public static partial class Intersection

@@ -1,12 +1,12 @@
 // Stand-in for RhinoCommon's Rhino.Geometry.AreaMassProperties: area and area centroid of a closed
-// (planar) curve, a brep's planar faces (outer boundary minus holes) or a hatch.
+// (planar) curve or a brep's planar faces (outer boundary minus holes).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Rhino.Geometry
 {
-    public class AreaMassProperties : IDisposable
+    public class AreaMassProperties
     {
         public double Area { get; private set; }
         public Point3d Centroid { get; private set; }
@@ -18,8 +18,6 @@ namespace Rhino.Geometry
             => closedPlanarCurve == null || !closedPlanarCurve.IsClosed ? null : Make(new[] { Polygon(closedPlanarCurve.Points) });
         public static AreaMassProperties Compute(Brep brep)
             => brep == null ? null : Make(brep.FaceList.SelectMany(f => FaceParts(f.Outer, f.Holes)));
-        public static AreaMassProperties Compute(Hatch hatch)
-            => hatch == null ? null : Make(FaceParts(hatch.Outer, hatch.Holes));
 
         static IEnumerable<(double a, Point3d c)> FaceParts(List<Point3d> outer, List<List<Point3d>> holes)
             => new[] { Polygon(outer) }.Concat(holes.Select(h => { var p = Polygon(h); return (-p.a, p.c); }));
@@ -46,7 +44,5 @@ namespace Rhino.Geometry
             }
             return A > 0 ? (A, new Point3d(m / A)) : (0, o);
         }
-
-        public void Dispose() { }
     }
 }

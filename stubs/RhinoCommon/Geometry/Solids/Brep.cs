@@ -10,7 +10,7 @@ using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
 {
-    public class Surface : GeometryBase
+    public class Surface
     {
         internal List<Point3d> Profile;
         internal Vector3d Dir;
@@ -19,7 +19,6 @@ namespace Rhino.Geometry
         public static Surface CreateExtrusion(Curve profile, Vector3d direction)
             => profile == null || profile.Points.Count < 2 || direction.IsTiny() ? null : new Surface(profile.Points, direction);
 
-        public Interval Domain(int direction) => direction == 0 ? new Interval(0, new PolylineCurve(Profile).GetLength()) : new Interval(0, Dir.Length);
         Vector3d Unit { get { var d = Dir; d.Unitize(); return d; } }
         public Point3d PointAt(double u, double v) => new PolylineCurve(Profile).PointAt(u) + Unit * v;
 
@@ -53,17 +52,6 @@ namespace Rhino.Geometry
             foreach (var (a, e, _) in Quads()) b.AddFace(new[] { a, a + e, a + e + Dir, a + Dir, a });
             return b.FaceList.Count > 0 ? b : null;
         }
-
-        public override bool Transform(Transform xform)
-        {
-            if (Profile.Count == 0) return false;
-            var p0 = Profile[0];
-            Dir = (xform * (p0 + Dir)) - (xform * p0);
-            for (int i = 0; i < Profile.Count; i++) Profile[i] = xform * Profile[i];
-            return true;
-        }
-        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Profile.Concat(Profile.Select(p => p + Dir)));
-        public override GeometryBase Duplicate() => new Surface(Profile, Dir);
     }
 
     /// <summary>A side quad a + s e + t d (s, t in [0,1]) with the products of e and d computed once.</summary>

@@ -1,9 +1,8 @@
 // Stand-in for RhinoCommon's Rhino.Geometry.Mesh, MeshFace, PointCloud and
-// Rhino.Geometry.Collections.MeshVertexList / MeshFaceList: plain vertex, face and point lists.
-using System.Collections;
+// Rhino.Geometry.Collections.MeshVertexList / MeshFaceList. Only the mesh types' names and the members
+// MIVENIX reads are needed: no mesh is made here. A point cloud is a plain point list.
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
@@ -17,22 +16,13 @@ namespace Rhino.Geometry
 
     public class Mesh : GeometryBase
     {
-        internal Mesh() { }
+        Mesh() { }
         public MeshVertexList Vertices { get; } = new MeshVertexList();
         public MeshFaceList Faces { get; } = new MeshFaceList();
-        public override bool IsValid => Vertices.Count >= 3 && Faces.Count > 0
-            && Faces.All(f => new[] { f.A, f.B, f.C, f.D }.All(i => i >= 0 && i < Vertices.Count));
-        public Mesh DuplicateMesh()
-        {
-            var m = new Mesh(); m.Vertices.L.AddRange(Vertices.L); m.Faces.L.AddRange(Faces.L); return m;
-        }
-        public override GeometryBase Duplicate() => DuplicateMesh();
-        public override bool Transform(Transform xform)
-        {
-            for (int i = 0; i < Vertices.Count; i++) Vertices.L[i] = (Point3f)(xform * (Point3d)Vertices.L[i]);
-            return true;
-        }
-        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.L.Select(p => (Point3d)p));
+        public Mesh DuplicateMesh() => this;
+        public override GeometryBase Duplicate() => this;
+        public override bool Transform(Transform xform) => false;
+        public override BoundingBox GetBoundingBox(bool accurate) => BoundingBox.Empty;
     }
 
     public class PointCloud : GeometryBase
@@ -59,21 +49,17 @@ namespace Rhino.Geometry
 
 namespace Rhino.Geometry.Collections
 {
-    public class MeshVertexList : IEnumerable<Point3f>
+    public class MeshVertexList
     {
-        internal readonly List<Point3f> L = new List<Point3f>();
+        readonly List<Point3f> L = new List<Point3f>();
         public int Count => L.Count;
         public Point3f this[int index] => L[index];
-        public IEnumerator<Point3f> GetEnumerator() => L.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => L.GetEnumerator();
     }
 
-    public class MeshFaceList : IEnumerable<MeshFace>
+    public class MeshFaceList
     {
-        internal readonly List<MeshFace> L = new List<MeshFace>();
+        readonly List<MeshFace> L = new List<MeshFace>();
         public int Count => L.Count;
         public MeshFace this[int index] => L[index];
-        public IEnumerator<MeshFace> GetEnumerator() => L.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => L.GetEnumerator();
     }
 }
