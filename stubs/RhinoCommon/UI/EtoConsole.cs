@@ -1,9 +1,8 @@
 // Part of the headless Eto platform that stands in for Rhino's UI: prints shown windows as numbered
 // text and acts on them from typed lines (modal dialogs read lines until they close; non-modal
-// windows and panels take lines between commands). Line syntax: notes/dialog-lines.md.
+// windows and panels take lines between commands). Line syntax: README.md.
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -21,7 +20,7 @@ namespace Rhino.UI
     {
         static readonly List<Window> open = new List<Window>();
         static int lastNumber;
-        const string Syntax = "N=value | N click | N row K | N activate K | N row K col C[=value] | esc | enter | 0 close";
+        const string Syntax = "N=value | N click | N row K | N activate K | N row K col C=value | esc | enter | 0 close";
 
         static EtoHandlerProxy H(Widget w) => (EtoHandlerProxy)w.Handler;
         static void Say(string s) => HostIO.WriteLine(s);
@@ -80,11 +79,7 @@ namespace Rhino.UI
 
         internal static void CloseWindow(Window w)
         {
-            if (!H(w).IsOpen) return;
-            var ce = new CancelEventArgs();
-            Raise(w, "OnClosing", ce);
-            if (ce.Cancel) return;
-            Closed(w);
+            if (H(w).IsOpen) Closed(w);
         }
 
         /// <summary>Marks the window open under number (0 = modal) and raises OnShown; unless that closed it,
@@ -131,11 +126,6 @@ namespace Rhino.UI
             }
             bool folder = typeof(SelectFolderDialog.IHandler).IsAssignableFrom(iface);
             bool openFile = typeof(OpenFileDialog.IHandler).IsAssignableFrom(iface);
-            if (!folder && !typeof(FileDialog.IHandler).IsAssignableFrom(iface))
-            {
-                Say($"=== {V("Title") ?? iface.DeclaringType.Name} === (not available here: Cancel)");
-                return DialogResult.Cancel;
-            }
             string filters = h.Widget is FileDialog fd && fd.Filters.Count > 0
                 ? "; " + string.Join(", ", fd.Filters.Select(f => $"{f.Name} {string.Join(" ", f.Extensions)}")) : "";
             Say($"=== {V("Title") ?? (folder ? "Select folder" : "File")} === ({(folder ? "folder" : openFile ? "open file" : "save file")} dialog: type a path; empty line = Cancel{filters})");
@@ -171,7 +161,7 @@ namespace Rhino.UI
 
         static bool Printable(Control c) =>
             c is TextControl || c is NumericStepper || c is ListControl || c is Grid || c is TabControl || c is GroupBox || c is ProgressBar
-            || c is TextArea || IsCard(c);
+            || IsCard(c);
 
         /// <summary>A panel the plug-in listens to for mouse clicks (a launcher card).</summary>
         static bool IsCard(Control c) => c is Panel && !(c is Drawable) && !(c is GroupBox) && H(c).Events.Contains(Control.MouseDownEvent);
@@ -202,10 +192,9 @@ namespace Rhino.UI
             switch (c)
             {
                 case Button b: r.Add($"button: {One(b.Text)}{(dlg?.DefaultButton == b ? " (enter)" : "")}{(dlg?.AbortButton == b ? " (esc)" : "")}"); break;
-                case CheckBox cb: r.Add($"check: [{(cb.Checked == true ? "x" : cb.Checked == null ? "-" : " ")}] {One(cb.Text)}"); break;
+                case CheckBox cb: r.Add($"check: [{(cb.Checked == true ? "x" : " ")}] {One(cb.Text)}"); break;
                 case RadioButton rb: r.Add($"radio: ({(rb.Checked ? "o" : " ")}) {One(rb.Text)}"); break;
-                case TextBox t: r.Add($"text: \"{One(t.Text)}\"{(string.IsNullOrEmpty(t.Text) && !string.IsNullOrEmpty(t.PlaceholderText) ? $" ({t.PlaceholderText})" : "")}{(t.ReadOnly ? " (read-only)" : "")}"); break;
-                case TextArea ta: r.Add($"text: \"{One(ta.Text)}\""); break;
+                case TextBox t: r.Add($"text: \"{One(t.Text)}\"{(string.IsNullOrEmpty(t.Text) && !string.IsNullOrEmpty(t.PlaceholderText) ? $" ({t.PlaceholderText})" : "")}"); break;
                 case TextControl tc: r.Add($"label: {One(tc.Text)}"); break;
                 case NumericStepper ns: r.Add($"number: {ns.Value.ToString("F" + Math.Min(15, Math.Max(0, ns.DecimalPlaces)), CultureInfo.InvariantCulture)}"); break;
                 case ProgressBar pb: r.Add($"progress: {pb.Value} / {pb.MaxValue}"); break;
@@ -312,8 +301,8 @@ namespace Rhino.UI
             Match t;
             if (tail.StartsWith("=")) SetValue(c, n, tail.Substring(1));
             else if (tail.Length == 0 || tail.Equals("click", StringComparison.OrdinalIgnoreCase)) Click(c, n);
-            else if ((t = Regex.Match(tail, @"^row\s+(\d+)\s+col\s+(\d+)\s*(?:=(.*))?$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
-                EditCell(c, n, int.Parse(t.Groups[1].Value), int.Parse(t.Groups[2].Value), t.Groups[3].Success ? t.Groups[3].Value : null);
+            else if ((t = Regex.Match(tail, @"^row\s+(\d+)\s+col\s+(\d+)\s*=(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
+                EditCell(c, n, int.Parse(t.Groups[1].Value), int.Parse(t.Groups[2].Value), t.Groups[3].Value);
             else if ((t = Regex.Match(tail, @"^row\s+(\d+)$", RegexOptions.IgnoreCase)).Success) SelectRow(c, n, int.Parse(t.Groups[1].Value));
             else if ((t = Regex.Match(tail, @"^activate(?:\s+(\d+))?$", RegexOptions.IgnoreCase)).Success)
             {
@@ -340,7 +329,6 @@ namespace Rhino.UI
             switch (c)
             {
                 case Button b: Raise(b, "OnClick", EventArgs.Empty); break;
-                case CheckBox cb: cb.Checked = cb.Checked != true; break;
                 case RadioButton rb: rb.Checked = true; Raise(rb, "OnClick", EventArgs.Empty); break;
                 case Panel p when IsCard(p):
                     Raise(p, "OnMouseDown", Mouse()); Raise(p, "OnMouseUp", Mouse()); break;
@@ -351,8 +339,8 @@ namespace Rhino.UI
         static bool Bool(string v, out bool b)
         {
             v = v.Trim().ToLowerInvariant();
-            b = v == "true" || v == "1" || v == "yes" || v == "on" || v == "x";
-            return b || v == "false" || v == "0" || v == "no" || v == "off" || v == "";
+            b = v == "true";
+            return b || v == "false" || v == "";
         }
 
         static int Find(List<string> texts, string v)
@@ -380,7 +368,7 @@ namespace Rhino.UI
                     if (lc is ComboBox co && (i < 0 || texts[i] != v))
                     {
                         if (i >= 0 && !int.TryParse(v.Trim(), out _)) i = -1;
-                        if (i < 0) { if (co.ReadOnly) { Say($"? no item '{v}'"); return; } lc.SelectedIndex = -1; co.Text = v; return; }
+                        if (i < 0) { lc.SelectedIndex = -1; co.Text = v; return; }
                     }
                     if (i < 0) { Say($"? no item '{v}' in control {n}"); return; }
                     lc.SelectedIndex = i;
@@ -389,15 +377,9 @@ namespace Rhino.UI
                     int p = Find(tab.Pages.Select(x => x.Text ?? "").ToList(), v);
                     if (p < 0) Say($"? no tab '{v}'"); else tab.SelectedIndex = p;
                     break;
-                case TextBox tb:
-                    if (tb.ReadOnly) Say($"? control {n} is read-only"); else tb.Text = v;
-                    break;
-                case TextArea ta:
-                    if (ta.ReadOnly) Say($"? control {n} is read-only"); else ta.Text = v;
-                    break;
+                case TextBox tb: tb.Text = v; break;
                 case NumericStepper ns:
-                    if (ns.ReadOnly) Say($"? control {n} is read-only");
-                    else if (double.TryParse(v.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) ns.Value = d;
+                    if (double.TryParse(v.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) ns.Value = d;
                     else Say($"? not a number: {v}");
                     break;
                 default: Say($"? control {n} takes no value"); break;
@@ -406,16 +388,15 @@ namespace Rhino.UI
 
         static bool SelectRow(Control c, int n, int k) => SelectRow(c, n, k, c is Grid g ? GridRows(g) : null);
 
-        /// <summary>Selects row k (1-based) of a list, tab or grid control; rows are a grid's GridRows.</summary>
+        /// <summary>Selects row k (1-based) of a list or grid control; rows are a grid's GridRows.</summary>
         static bool SelectRow(Control c, int n, int k, List<(object item, int level)> rows)
         {
-            int count = c is ListControl lc0 ? ItemTexts(lc0).Count : c is TabControl tc0 ? tc0.Pages.Count : rows?.Count ?? -1;
+            int count = c is ListControl lc0 ? ItemTexts(lc0).Count : rows?.Count ?? -1;
             if (count < 0) { Say($"? control {n} has no rows"); return false; }
             if (k < 1 || k > count) { Say($"? control {n} has no row {k}"); return false; }
             switch (c)
             {
                 case ListControl lc: lc.SelectedIndex = k - 1; break;
-                case TabControl tc: tc.SelectedIndex = k - 1; break;
                 case TreeGridView tv: tv.SelectedItem = (ITreeGridItem)rows[k - 1].item; break;
                 case GridView gv: H(gv).SetSelectedRows(new[] { k - 1 }); break;
             }
@@ -424,17 +405,13 @@ namespace Rhino.UI
 
         static void Activate(Window w, Control c, int n)
         {
-            object item = null; int row = -1;
-            if (c is ListBox lb) { row = lb.SelectedIndex; }
-            else if (c is Grid g) { var rows = GridRows(g); var sel = Selected(g, rows); if (sel.Count > 0) { row = sel[0]; item = rows[row].item; } }
+            int row;
+            if (c is ListBox lb) row = lb.SelectedIndex;
+            else if (c is Grid g) { var sel = Selected(g, GridRows(g)); row = sel.Count > 0 ? sel[0] : -1; }
             else { Say($"? control {n} cannot be activated"); return; }
             if (row < 0) { Say($"? select a row first: {n} activate K"); return; }
-            bool Open() => H(w).IsOpen;
             Raise(c, "OnMouseDoubleClick", Mouse());
-            if (Open() && c is Grid grid && grid.Columns.Count > 0)
-                Raise(c, "OnCellDoubleClick", new GridCellMouseEventArgs(grid.Columns[0], row, 0, item, MouseButtons.Primary, Keys.None, PointF.Empty, null, 1f));
-            if (Open() && c is ListBox) Raise(c, "OnActivated", EventArgs.Empty);
-            if (Open() && c is TreeGridView) Raise(c, "OnActivated", new TreeGridViewItemEventArgs((ITreeGridItem)item));
+            if (H(w).IsOpen && c is ListBox) Raise(c, "OnActivated", EventArgs.Empty);
         }
 
         static void EditCell(Control c, int n, int k, int j, string v)
@@ -448,17 +425,9 @@ namespace Rhino.UI
             var item = rows[k - 1].item;
             var (binding, type) = CellBinding(col);
             if (type == null) { Say($"? column {j} has no cell binding"); return; }
-            var cur = CallBinding(binding, type, "GetValue", new[] { item });
-            bool isBool = type == typeof(bool) || type == typeof(bool?);
-            object value;
-            if (v == null) { if (!isBool) { Say($"? give a value: {n} row {k} col {j}=value"); return; } value = !(cur is bool b0 && b0); }
-            else if (isBool) { if (!Bool(v, out var b)) { Say($"? {n} row {k} col {j}=true or =false"); return; } value = b; }
-            else if (type == typeof(string) || type == typeof(object)) value = v;
-            else value = Convert.ChangeType(v.Trim(), Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
-            var args = new GridViewCellEventArgs(col, k - 1, j - 1, item);
-            Raise(g, "OnCellEditing", args);
+            object value = v;
+            if (type == typeof(bool) || type == typeof(bool?)) { if (!Bool(v, out var b)) { Say($"? {n} row {k} col {j}=true or =false"); return; } value = b; }
             CallBinding(binding, type, "SetValue", new[] { item, value });
-            Raise(g, "OnCellEdited", args);
         }
     }
 }

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
 using Eto;
 using Eto.Drawing;
 using Eto.Forms;
@@ -46,7 +45,6 @@ namespace Rhino.UI
         sealed class HeadlessPlatform : Platform
         {
             public override string ID => "Headless";
-            public override bool IsDesktop => true;
         }
     }
 
@@ -61,9 +59,7 @@ namespace Rhino.UI
         internal int WindowNumber;
         internal Widget Widget => Values.TryGetValue("Widget", out var w) ? w as Widget : null;
 
-        static readonly HashSet<string> TrueByDefault = new HashSet<string> {
-            "Enabled", "Visible", "ShowHeader", "Resizable", "Closeable", "Maximizable", "Minimizable", "ShowInTaskbar",
-            "ShowBorder", "AllowEmptySelection", "ShowActivated", "CanFocus", "TabStop", "Sortable", "AutoSize" };
+        static readonly HashSet<string> TrueByDefault = new HashSet<string> { "Enabled", "Visible" };
 
         bool Is<T>() => typeof(T).IsAssignableFrom(Iface);
 
@@ -137,10 +133,6 @@ namespace Rhino.UI
                 case "Text": EtoConsole.Raise(w, "OnTextChanged", EventArgs.Empty); break;
                 case "Value": EtoConsole.Raise(w, "OnValueChanged", EventArgs.Empty); break;
                 case "SelectedIndex": EtoConsole.Raise(w, "OnSelectedIndexChanged", EventArgs.Empty); break;
-                case "Enabled": EtoConsole.Raise(w, "OnEnabledChanged", EventArgs.Empty); break;
-                case "SelectedItem":
-                    EtoConsole.Raise(w, "OnSelectedItemChanged", EventArgs.Empty);
-                    EtoConsole.Raise(w, "OnSelectionChanged", EventArgs.Empty); break;
                 case "Checked":
                     if (Values.TryGetValue("Group", out var g) && Equals(value, true))
                         foreach (var other in (List<RadioButton>)g)
@@ -152,7 +144,7 @@ namespace Rhino.UI
         double Clamp(double v)
         {
             double min = (double)Get("MinValue", typeof(double)), max = (double)Get("MaxValue", typeof(double));
-            int places = Math.Max((int)Get("DecimalPlaces", typeof(int)), (int)Get("MaximumDecimalPlaces", typeof(int)));
+            int places = (int)Get("DecimalPlaces", typeof(int));
             v = Math.Max(min, Math.Min(max, v));
             return places <= 15 ? Math.Round(v, places, MidpointRounding.AwayFromZero) : v;
         }
@@ -162,24 +154,15 @@ namespace Rhino.UI
 
         internal List<int> Rows() => (Values.TryGetValue("SelectedRows", out var r) ? r as IEnumerable<int> : null)?.ToList() ?? new List<int>();
 
-        internal void SetSelectedRows(IEnumerable<int> rows)
-        {
-            var list = rows.Distinct().ToList();
-            if (!(bool)Get("AllowMultipleSelection", typeof(bool)) && list.Count > 1) list = list.Skip(list.Count - 1).ToList();
-            if (list.SequenceEqual(Rows())) return;
-            Values["SelectedRows"] = list;
-            if (Widget != null) EtoConsole.Raise(Widget, "OnSelectionChanged", EventArgs.Empty);
-        }
+        internal void SetSelectedRows(IEnumerable<int> rows) => Values["SelectedRows"] = rows.ToList();
 
         static object Default(string name, Type t)
         {
             if (t == typeof(void)) return null;
             if (t == typeof(bool) || t == typeof(bool?)) return TrueByDefault.Contains(name);
-            if (t == typeof(int)) return name == "SelectedIndex" ? -1 : name == "MaxValue" ? 100 : name == "Width" || name == "Height" ? -1 : 0;
-            if (t == typeof(double)) return name == "MaxValue" ? double.MaxValue : name == "MinValue" ? double.MinValue : name == "Increment" || name == "Opacity" ? 1.0 : 0.0;
-            if (t == typeof(float)) return name.EndsWith("Zoom") ? 1f : 0f;
+            if (t == typeof(int)) return name == "SelectedIndex" || name == "Width" || name == "Height" ? -1 : 0;
+            if (t == typeof(double)) return name == "MaxValue" ? double.MaxValue : name == "MinValue" ? double.MinValue : 0.0;
             if (t == typeof(string)) return name == "Text" ? "" : null;
-            if (t == typeof(Task)) return Task.FromResult<object>(null);
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IEnumerable<>)) return Array.CreateInstance(t.GetGenericArguments()[0], 0);
             if (t.IsValueType) return Activator.CreateInstance(t);
             return null;
