@@ -138,8 +138,7 @@ namespace Rhino.Runtime
             if ((g = o["text"]) != null)
             {
                 var te = new TextEntity { PlainText = (string)g["text"] ?? "" };
-                te.Plane = new Plane(P(g["origin"] ?? new JArray(0, 0, 0)),
-                    g["xAxis"] != null ? (Vector3d)P(g["xAxis"]) : Vector3d.XAxis, g["yAxis"] != null ? (Vector3d)P(g["yAxis"]) : Vector3d.YAxis);
+                te.Plane = new Plane(P(g["origin"] ?? new JArray(0, 0, 0)), Vector3d.XAxis, Vector3d.YAxis);
                 var style = g["dimStyle"] != null ? doc.DimStyles.FindName((string)g["dimStyle"]) : doc.DimStyles.Current;
                 if (style != null) te.DimensionStyleId = style.Id;
                 if (g["justification"] != null) te.Justification = (TextJustification)Enum.Parse(typeof(TextJustification), (string)g["justification"], true);
@@ -272,10 +271,6 @@ namespace Rhino.Runtime
                 case TextEntity te:
                     {
                         var o = new JObject { ["text"] = te.PlainText, ["origin"] = PJ(te.Plane.Origin) };
-                        if (te.Plane.XAxis != Vector3d.XAxis || te.Plane.YAxis != Vector3d.YAxis)
-                        {
-                            o["xAxis"] = PJ((Point3d)te.Plane.XAxis); o["yAxis"] = PJ((Point3d)te.Plane.YAxis);
-                        }
                         var style = doc.DimStyles.FindId(te.DimensionStyleId);
                         if (style != null) o["dimStyle"] = style.Name;
                         o["justification"] = te.Justification.ToString();

@@ -10,7 +10,6 @@ namespace Rhino.Geometry
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
-        public double Length => T1 - T0;
     }
 
     public struct BoundingBox

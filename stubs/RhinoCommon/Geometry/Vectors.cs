@@ -13,23 +13,11 @@ namespace Rhino
         public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         internal static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
         internal static double Clamp01(double x) => x < 0 ? 0 : x > 1 ? 1 : x;
-        static double MetersPer(UnitSystem u)
-        {
-            switch (u)
-            {
-                case UnitSystem.Millimeters: return 0.001;
-                case UnitSystem.Centimeters: return 0.01;
-                case UnitSystem.Meters: return 1.0;
-                case UnitSystem.Kilometers: return 1000.0;
-                case UnitSystem.Inches: return 0.0254;
-                case UnitSystem.Feet: return 0.3048;
-                default: return 1.0;
-            }
-        }
+        static double MetersPer(UnitSystem u) => u == UnitSystem.Meters ? 1.0 : 0.001;
         public static double UnitScale(UnitSystem from, UnitSystem to) => MetersPer(from) / MetersPer(to);
     }
 
-    public enum UnitSystem { Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9 }
+    public enum UnitSystem { Millimeters = 2, Meters = 4 }
 }
 
 namespace Rhino.Geometry
@@ -50,7 +38,6 @@ namespace Rhino.Geometry
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
-        public static explicit operator Point3d(Vector3d v) => new Point3d(v.X, v.Y, v.Z);
         public static explicit operator Vector3d(Point3d p) => new Vector3d(p.X, p.Y, p.Z);
         public bool Equals(Point3d o) => this == o;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
@@ -112,8 +99,6 @@ namespace Rhino.Geometry
         public static Vector3d operator *(Vector3d a, double t) => new Vector3d(a.X * t, a.Y * t, a.Z * t);
         public static Vector3d operator *(double t, Vector3d a) => new Vector3d(a.X * t, a.Y * t, a.Z * t);
         public static Vector3d operator /(Vector3d a, double t) => new Vector3d(a.X / t, a.Y / t, a.Z / t);
-        public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
-        public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
     }
 
 }

@@ -26,14 +26,12 @@ namespace Rhino.Geometry
             get => plain;
             set => plain = value ?? string.Empty;
         }
-        /// <summary>RTF holding PlainText; setting RTF ("{\rtf...") takes its text content, a non-RTF string is plain text.</summary>
+        /// <summary>RTF holding PlainText; setting it takes the text content of RTF as TextToRtf writes it.</summary>
         public string RichText
         {
             get => TextToRtf(plain);
-            set => plain = IsRtf(value) ? RtfToText(value) : value ?? string.Empty;
+            set => plain = RtfToText(value);
         }
-
-        static bool IsRtf(string s) => s != null && s.TrimStart().StartsWith(@"{\rtf", StringComparison.Ordinal);
 
         internal static string TextToRtf(string text)
         {
@@ -49,26 +47,25 @@ namespace Rhino.Geometry
             return sb.Append('}').ToString();
         }
 
-        /// <summary>Text content of an RTF document: destinations ({\fonttbl..}, {\*..} and the like) are
-        /// skipped, \par and \line become line breaks, \uN and \'hh become characters.</summary>
+        /// <summary>Text content of RTF as TextToRtf writes it: the font table is skipped, \par becomes a line
+        /// break, \tab a tab, \uN a character (its fallback character dropped), \\, \{ and \} the character.</summary>
         internal static string RtfToText(string rtf)
         {
             var sb = new StringBuilder();
-            var skip = new Stack<bool>(); bool skipping = false; int uc = 1, pendingSkip = 0; bool groupStart = false;
-            var dests = new HashSet<string> { "fonttbl", "colortbl", "stylesheet", "info", "pict", "header", "footer", "listtable", "listoverridetable", "generator" };
-            void Put(string s)
+            var skip = new Stack<bool>(); bool skipping = false, pendingSkip = false, groupStart = false;
+            void Put(char ch)
             {
                 if (skipping) return;
-                foreach (char ch in s) { if (pendingSkip > 0) { pendingSkip--; continue; } sb.Append(ch); }
+                if (pendingSkip) pendingSkip = false; else sb.Append(ch);
             }
             for (int i = 0; i < rtf.Length; i++)
             {
                 char c = rtf[i];
                 if (c == '{') { skip.Push(skipping); groupStart = true; continue; }
                 bool atStart = groupStart; groupStart = false;
-                if (c == '}') { skipping = skip.Count > 0 ? skip.Pop() : false; pendingSkip = 0; continue; }
+                if (c == '}') { skipping = skip.Count > 0 ? skip.Pop() : false; pendingSkip = false; continue; }
                 if (c == '\r' || c == '\n') continue;
-                if (c != '\\') { Put(c.ToString()); continue; }
+                if (c != '\\') { Put(c); continue; }
                 if (++i >= rtf.Length) break;
                 c = rtf[i];
                 if (char.IsLetter(c))
@@ -79,21 +76,12 @@ namespace Rhino.Geometry
                     while (i < rtf.Length && char.IsDigit(rtf[i])) i++;
                     int? arg = i > ps && int.TryParse(rtf.Substring(ps, i - ps), out int a) ? a : (int?)null;
                     if (!(i < rtf.Length && rtf[i] == ' ')) i--; // a space ends the word and is dropped
-                    if (atStart && dests.Contains(word)) skipping = true;
-                    else if (word == "par" || word == "line") Put("\n");
-                    else if (word == "tab") Put("\t");
-                    else if (word == "uc" && arg.HasValue) uc = arg.Value;
-                    else if (word == "u" && arg.HasValue) { Put(((char)(arg.Value < 0 ? arg.Value + 65536 : arg.Value)).ToString()); if (!skipping) pendingSkip = uc; }
+                    if (atStart && word == "fonttbl") skipping = true;
+                    else if (word == "par") Put('\n');
+                    else if (word == "tab") Put('\t');
+                    else if (word == "u" && arg.HasValue) { Put((char)(arg.Value < 0 ? arg.Value + 65536 : arg.Value)); if (!skipping) pendingSkip = true; }
                 }
-                else if (c == '\'' && i + 2 < rtf.Length)
-                {
-                    int code = Convert.ToInt32(rtf.Substring(i + 1, 2), 16); i += 2;
-                    if (pendingSkip > 0) pendingSkip--; else Put(Encoding.GetEncoding(1252).GetString(new[] { (byte)code }));
-                }
-                else if (c == '*') skipping = true;
-                else if (c == '~') Put("\u00A0");
-                else if (c == '\r' || c == '\n') Put("\n");
-                else if (c == '\\' || c == '{' || c == '}') Put(c.ToString());
+                else Put(c);
             }
             return sb.ToString().TrimEnd('\n').Replace("\n", Environment.NewLine);
         }

@@ -1,9 +1,8 @@
 // Stand-in for RhinoCommon's Intersection.CurveSurface: each polyline segment of the curve against each side
-// quad of the extrusion surface. Crossings give point events, segments lying in a quad give overlap events.
-// ParameterA is the curve's length parameter.
+// quad of the extrusion surface. Each crossing, and each segment lying in a quad, gives one event; the events
+// carry no details, as MIVENIX only counts them.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Rhino.Geometry.Intersect
 {
@@ -24,7 +23,7 @@ namespace Rhino.Geometry.Intersect
             }
             foreach (var seg in Segs(curve, tol))
             {
-                Point3d P = seg.P, Q = seg.Q; double len = seg.Len, acc = seg.T0;
+                Point3d P = seg.P, Q = seg.Q;
                 foreach (var (q, N, es, et) in quads)
                 {
                     // plane coordinates (s along e, t along d, n along N) of a point
@@ -35,13 +34,6 @@ namespace Rhino.Geometry.Intersect
                         return (s, t, nn);
                     }
                     var l0 = Loc(P); var l1 = Loc(Q);
-                    void Hit(double w0, double w1) => ev.Add(new IntersectionEvent
-                    {
-                        EventType = (w1 - w0) * len > tol ? IntersectionEventType.Overlap : IntersectionEventType.Point,
-                        PointA = P + (Q - P) * w0,
-                        ParameterA = acc + w0 * len,
-                        OverlapA = new Interval(acc + w0 * len, acc + w1 * len),
-                    });
                     if (Math.Abs(l0.n) <= tol && Math.Abs(l1.n) <= tol)
                     {
                         // in the quad's plane: clip the segment to the quad (Liang-Barsky in s,t)
@@ -55,11 +47,7 @@ namespace Rhino.Geometry.Intersect
                             return lo <= hi;
                         }
                         bool In(double x, double y) { lo = 0; hi = 1; return Clip(l0.s, l1.s, -x, 1 + x) && Clip(l0.t, l1.t, -y, 1 + y); }
-                        if (In(0, 0) || In(es, et))
-                        {
-                            if ((hi - lo) * len <= tol) lo = hi = 0.5 * (lo + hi);
-                            Hit(lo, hi);
-                        }
+                        if (In(0, 0) || In(es, et)) ev.Add(new IntersectionEvent());
                         continue;
                     }
                     double wc;
@@ -68,17 +56,10 @@ namespace Rhino.Geometry.Intersect
                     else if (Math.Sign(l0.n) != Math.Sign(l1.n)) wc = l0.n / (l0.n - l1.n);
                     else continue;
                     double sc = l0.s + (l1.s - l0.s) * wc, tc = l0.t + (l1.t - l0.t) * wc;
-                    if (sc >= -es && sc <= 1 + es && tc >= -et && tc <= 1 + et) Hit(wc, wc);
+                    if (sc >= -es && sc <= 1 + es && tc >= -et && tc <= 1 + et) ev.Add(new IntersectionEvent());
                 }
             }
-            // sort along the curve; drop points repeated at shared quad edges or segment ends, and points on overlaps
-            var res = new List<IntersectionEvent>();
-            foreach (var x in ev.OrderBy(x => x.IsPoint).ThenBy(x => x.ParameterA))
-            {
-                if (x.IsPoint && res.Any(r => r.ParameterA - tol <= x.ParameterA && x.ParameterA <= r.OverlapA.Max + tol && r.PointA.DistanceTo(x.PointA) <= (r.OverlapA.Length + tol))) continue;
-                res.Add(x);
-            }
-            return new CurveIntersections(res.OrderBy(x => x.ParameterA));
+            return new CurveIntersections(ev);
         }
     }
 }
