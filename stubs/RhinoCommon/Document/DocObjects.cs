@@ -35,7 +35,7 @@ namespace Rhino.DocObjects
         public bool SetUserString(string key, string value)
         {
             if (string.IsNullOrEmpty(key)) return false;
-            if (value == null) _user.Remove(key); else _user.Set(key, value);
+            if (string.IsNullOrEmpty(value)) _user.Remove(key); else _user.Set(key, value);
             return true;
         }
         public string GetUserString(string key) => key == null ? null : _user[key];
