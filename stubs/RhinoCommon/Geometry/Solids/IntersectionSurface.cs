@@ -37,7 +37,7 @@ namespace Rhino.Geometry.Intersect
                     if (Math.Abs(l0.n) <= tol && Math.Abs(l1.n) <= tol)
                     {
                         // in the quad's plane: clip the segment to the quad (Liang-Barsky in s,t)
-                        double lo, hi;
+                        double lo = 0, hi = 1;
                         bool Clip(double p0, double p1, double min, double max)
                         {
                             double dp = p1 - p0;
@@ -46,8 +46,7 @@ namespace Rhino.Geometry.Intersect
                             lo = Math.Max(lo, Math.Min(wa, wb)); hi = Math.Min(hi, Math.Max(wa, wb));
                             return lo <= hi;
                         }
-                        bool In(double x, double y) { lo = 0; hi = 1; return Clip(l0.s, l1.s, -x, 1 + x) && Clip(l0.t, l1.t, -y, 1 + y); }
-                        if (In(0, 0) || In(es, et)) ev.Add(new IntersectionEvent());
+                        if (Clip(l0.s, l1.s, -es, 1 + es) && Clip(l0.t, l1.t, -et, 1 + et)) ev.Add(new IntersectionEvent());
                         continue;
                     }
                     double wc;
