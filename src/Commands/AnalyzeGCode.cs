@@ -46,7 +46,7 @@ namespace MIVENIX.Commands
             }
 
             var dictionary = GetGCodeFiles(rootFolder);
-            if (dictionary.Keys.Count == 0)
+            if (dictionary.Values.All(files => files.Count == 0))
             {
                 RhinoApp.WriteLine("No G-code files found.");
                 return Result.Cancel;
@@ -105,8 +105,8 @@ namespace MIVENIX.Commands
 
         private Dictionary<(int layer, int section, string fname), List<(Point3d line, double e, double f)>> ParseGCodeFiles(Dictionary<int, List<string>> fileDictionary)
         {
-            // The key includes the file name, so each file keeps its own entry even when layer and
-            // section repeat.
+            // The key includes the file's path, so each file keeps its own entry even when layer,
+            // section and name repeat.
             var extrusionPointData = new Dictionary<(int layer, int section, string fname), List<(Point3d, double, double)>>();
 
             foreach (var kvp in fileDictionary)
@@ -120,16 +120,17 @@ namespace MIVENIX.Commands
 
                     int section = ExtractSection(fname);
 
-                    if (!extrusionPointData.ContainsKey((layer, section, fname)))
+                    if (!extrusionPointData.ContainsKey((layer, section, fileName)))
                     {
-                        extrusionPointData[(layer, section, fname)] = new List<(Point3d, double, double)>();
+                        extrusionPointData[(layer, section, fileName)] = new List<(Point3d, double, double)>();
                     }
 
-                    // This state is reset for every file: the mode flag, the running E value and
-                    // the last seen feed rate.
+                    // This state is reset for every file: the mode flag, the running E value, the
+                    // last seen feed rate and the last position.
                     bool m83 = true;
                     double currentE = 0;
                     double? defaultF = null;
+                    Point3d lastPt = Point3d.Origin;
 
                     foreach (var line in File.ReadLines(fileName))
                     {
@@ -159,8 +160,8 @@ namespace MIVENIX.Commands
                                 currentE = double.Parse(eMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                         }
 
-                        // The pattern matches G1 and G01 but not G0 or G10.
-                        if (System.Text.RegularExpressions.Regex.IsMatch(code, @"\bG0?1\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                        // The pattern matches G0, G00, G1 and G01 but not G10.
+                        if (System.Text.RegularExpressions.Regex.IsMatch(code, @"\bG0?[01]\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
                             var coordMatches = System.Text.RegularExpressions.Regex.Matches(code,
                                 @"([FGXYZE])\s*([-+]?\d*\.?\d+(?:[eE][-+]?\d+)?)",
@@ -183,24 +184,26 @@ namespace MIVENIX.Commands
                                 }
                             }
 
+                            if (f.HasValue)
+                            {
+                                defaultF = f.Value;
+                            }
                             // Only moves with at least one coordinate are recorded. Missing axes
-                            // become 0 rather than the previous position, so 'G1 X10 E0.5' records
-                            // (10, 0, 0).
+                            // keep the previous position, so 'G1 X10 E0.5' after (0, 5, 2)
+                            // records (10, 5, 2).
                             if (x.HasValue || y.HasValue || z.HasValue)
                             {
-                                if (f.HasValue)
-                                {
-                                    defaultF = f.Value;
-                                }
-                                // F is carried forward: a move without F uses the last F seen in
-                                // this file, or 0 if none has appeared yet.
+                                // F is carried forward, also from a line that sets only F: a move
+                                // without F uses the last F seen in this file, or 0 if none has
+                                // appeared yet.
                                 double thisF = f ?? defaultF ?? 0;
 
                                 var eVal = e.HasValue ? e.Value : 0.0;
 
-                                var pt = new Point3d(x ?? 0.0, y ?? 0.0, z ?? 0.0);
+                                var pt = new Point3d(x ?? lastPt.X, y ?? lastPt.Y, z ?? lastPt.Z);
+                                lastPt = pt;
 
-                                extrusionPointData[(layer, section, fname)].Add((pt, eVal, thisF));
+                                extrusionPointData[(layer, section, fileName)].Add((pt, eVal, thisF));
 
                                 if (e.HasValue)
                                 {

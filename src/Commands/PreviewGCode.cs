@@ -44,7 +44,7 @@ namespace MIVENIX.Commands
             var allFilesByLayer = GetGCodeFiles(selectedFolder);
             // This also fires when the folder has no subdirectories at all, because only
             // subfolders are scanned and files directly in the root are ignored.
-            if (allFilesByLayer.Keys.Count == 0)
+            if (allFilesByLayer.Values.All(files => files.Count == 0))
             {
                 RhinoApp.WriteLine("No G-code files found.");
                 return Result.Cancel;
@@ -133,25 +133,26 @@ namespace MIVENIX.Commands
 
                     var lines = File.ReadLines(filePath);
 
-                    // G0/G1 の X,Y,F は必須。Z/E は任意、X/Y/F の順序は不問。
+                    // G0/G1 の点には X,Y が必須。F/Z/E は任意、順序は不問。
                     var m = new System.Text.RegularExpressions.Regex(
-                        @"(?:^|\s)(?:G0|G1)\s+(?=.*\bX(?<X>[-+]?\d*\.?\d+))(?=.*\bY(?<Y>[-+]?\d*\.?\d+))(?=.*\bF(?<F>[-+]?\d*\.?\d+))(?:.*\bZ(?<Z>[-+]?\d*\.?\d+))?(?:.*\bE(?<E>[-+]?\d*\.?\d+))?",
+                        @"(?:^|\s)(?:G0|G1)\s+(?:(?=.*\bX(?<X>[-+]?\d*\.?\d+)))?(?:(?=.*\bY(?<Y>[-+]?\d*\.?\d+)))?(?:(?=.*\bF(?<F>[-+]?\d*\.?\d+)))?(?:(?=.*\bZ(?<Z>[-+]?\d*\.?\d+)))?(?:(?=.*\bE(?<E>[-+]?\d*\.?\d+)))?",
                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    // F と Z はモーダル：省略された行は直前の値を引き継ぐ（Z だけの行も高さを更新する）。
+                    double f = 0.0, z = 0.0;
 
                     foreach (var raw in lines)
                     {
                         var mt = m.Match(raw);
                         if (!mt.Success) continue;
 
+                        if (mt.Groups["F"].Success)
+                            f = double.Parse(mt.Groups["F"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                        if (mt.Groups["Z"].Success)
+                            z = double.Parse(mt.Groups["Z"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                        if (!mt.Groups["X"].Success || !mt.Groups["Y"].Success) continue;
+
                         var x = double.Parse(mt.Groups["X"].Value, System.Globalization.CultureInfo.InvariantCulture);
                         var y = double.Parse(mt.Groups["Y"].Value, System.Globalization.CultureInfo.InvariantCulture);
-                        var f = double.Parse(mt.Groups["F"].Value, System.Globalization.CultureInfo.InvariantCulture);
-
-                        // A missing Z is recorded as 0, not as the previous height, so such moves
-                        // plot on the base plane.
-                        var z = mt.Groups["Z"].Success
-                            ? double.Parse(mt.Groups["Z"].Value, System.Globalization.CultureInfo.InvariantCulture)
-                            : 0.0;
 
                         // A missing E is read as 0, so the line is drawn as travel (white) in
                         // DrawPointClouds.

@@ -263,6 +263,33 @@ namespace MIVENIX.Tests
         }
 
         [Fact]
+        public void AnalyzeAndPreview_CarryFeedAndAxesOverLines_ReadRapidsAsTravel()
+        {
+            // A line with F only, a rapid move, a line with Z only, and E written before Z.
+            var dir = NewDir();
+            Directory.CreateDirectory(Path.Combine(dir, "A_001_0"));
+            File.WriteAllText(Path.Combine(dir, "A_001_0", "001_A_01.gcode"),
+                "G1 F600\nG1 X0 Y0 Z10 E0\nG0 X100 Y0\nG1 X200 Y0 E5\nG1 Z20\nG1 X200 Y100 E5\nG1 X0 Y100 E2 Z20\n");
+
+            var doc = HostRun.NewDoc();
+            HostRun.Run("mivenixPreviewGCode", "2=" + dir, "4");
+            var cloud = (PointCloud)HostRun.OnLayer(doc, "_PreviewGcode::Layer_1").Single(o => o.Geometry is PointCloud).Geometry;
+            Assert.Equal(new[] { new Point3d(0, 0, 10), new Point3d(100, 0, 10), new Point3d(200, 0, 10), new Point3d(200, 100, 20), new Point3d(0, 100, 20) },
+                cloud.GetPoints());
+            Assert.Equal(2, cloud.GetColors().Count(c => c.ToArgb() == Color.White.ToArgb()));
+
+            // Printed 100 + 100 + 200 mm; 510 mm in all at F600.
+            var book = DataBook(dir);
+            HostRun.Run("mivenixAnalyzeGCode", "2=" + book, "5=" + dir, "enter");
+            using (var wb = new XLWorkbook(Assert.Single(Directory.GetFiles(dir, "book_GCodeSummary_*.xlsx"))))
+            {
+                var ws = wb.Worksheet("GCodeSummary");
+                Assert.Equal(400, ws.Cell(2, 4).GetDouble(), 9);
+                Assert.Equal(510 / 600.0, ws.Cell(2, 5).GetDouble(), 9);
+            }
+        }
+
+        [Fact]
         public void AnalyzeAndPreview_ReportAFolderWithoutGCode()
         {
             var dir = NewDir();
