@@ -518,15 +518,8 @@ namespace MIVENIX.Commands
                 {
                     RhinoApp.WriteLine("Error loading settings from xlsx: " + ex.Message);
 
-                    // On a read error the COM objects are released and Excel is closed before
-                    // returning null. The finally block runs the same steps again afterwards.
-                    Release(sheet);
-                    Release(sheets);
-                    workbook.Close(false);
-                    Release(workbook);
-                    Release(workbooks);
-                    excel.Quit();
-                    Release(excel);
+                    // On a read error null is returned; the finally block releases the COM
+                    // objects and closes Excel.
                     return null;
                 }
                 finally
@@ -577,8 +570,9 @@ namespace MIVENIX.Commands
             double fInitialFeedrate = feedRate * 0.75;
             double accumulatedDistance = 0;
 
-            // Calculate the number of segments
-            int numSegments = (int)(curve.GetLength() / segmentLength);
+            // Calculate the number of segments; a shorter last segment reaches the curve end.
+            double curveLength = curve.GetLength();
+            int numSegments = (int)Math.Ceiling(curveLength / segmentLength);
             List<Point3d> interPoints = new List<Point3d>();
 
             // Self-intersection points that sit on the curve's own start or end are excluded. This
@@ -604,7 +598,7 @@ namespace MIVENIX.Commands
             Parallel.For(0, numSegments + 1, i =>
             {
                 Curve localCurve = curve.DuplicateCurve();
-                double length = i * segmentLength;
+                double length = Math.Min(i * segmentLength, curveLength);
                 double t;
 
                 if (localCurve.LengthParameter(length, out t))

@@ -170,8 +170,11 @@ namespace MIVENIX.Tests
                 "G1 F2250 X-1800 Y-300 Z20 E146.3446", "G1 F3000 X-1700 Y-300 Z20 E146.3446" }, sq.Take(11));
             Assert.Equal(new[] { "G1 F3000 X-2000 Y-300 Z20 E146.3446", ";End process_", "G1 F6000 X-2000 Y-300 Z1050 E0" }, sq.Skip(47));
 
-            // The bow-tie prints with Flow Reduction within Intersection radius of its crossing.
-            Assert.Contains("G1 F3000 X-1505.0253 Y194.9747 Z0 E73.1723", Lines(run, "A_001_0/001_A_02.gcode"));
+            // The bow-tie prints with Flow Reduction within Intersection radius of its crossing; its 4828 mm end with
+            // a 28 mm segment back at its start.
+            var bow = Lines(run, "A_001_0/001_A_02.gcode");
+            Assert.Contains("G1 F3000 X-1505.0253 Y194.9747 Z0 E73.1723", bow);
+            Assert.Equal("G1 F3000 X-2000 Y-300 Z0 E41.6016", bow[Array.IndexOf(bow, ";End process_") - 1]);
 
             // The travel from x 3000 to x 0 crosses the restricted zone: a 5-point arc at radius 1800 round the
             // +Y side, the same on both layers.
