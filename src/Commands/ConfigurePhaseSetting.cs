@@ -75,7 +75,7 @@ namespace MIVENIX.Commands
             }
 
             // 3. `parentLayer` 配下の AllCurves レイヤーを取得
-            var allCurvesLayer = doc.Layers.FindName("AllCurves", parentLayer.Index);
+            var allCurvesLayer = doc.Layers.FirstOrDefault(l => l.Name == "AllCurves" && l.ParentLayerId == parentLayer.Id);
             if (allCurvesLayer == null)
             {
                 RhinoApp.WriteLine("パスカーブが見つかりません。");
@@ -150,8 +150,8 @@ namespace MIVENIX.Commands
                                         if (hatchCurve.Contains(testPoint, Plane.WorldXY, doc.ModelAbsoluteTolerance) ==
                                             PointContainment.Inside)
                                         {
-                                            // 内包判定されたカーブを `Section_XX` に移動
-                                            var newObjId = doc.Objects.AddCurve(curve);
+                                            // 内包判定されたカーブを属性ごと `Section_XX` に移動
+                                            var newObjId = doc.Objects.AddCurve(curve, curveObj.Attributes);
                                             var newCurveObj = doc.Objects.Find(newObjId);
                                             if (newCurveObj != null)
                                             {

@@ -154,6 +154,20 @@ namespace MIVENIX.Tests
         }
 
         [Fact]
+        public void ConfigurePhaseSetting_TakesTheCurvesOfItsOwnSectionsAllCurves()
+        {
+            // 1_B's AllCurves layer was made before 0_A's; both hold a curve inside 0_A's block.
+            var doc = HostRun.OpenDoc(@"{ ""layers"": [ ""_Project::0_A::Phase_1"", ""_Project::1_B::AllCurves"", ""_Project::0_A::AllCurves"" ],
+ ""objects"": [ { ""name"": ""a"", ""layer"": ""_Project::0_A::AllCurves"", ""curve"": { ""points"": [[100,100],[900,100],[900,900]], ""closed"": true } },
+ { ""name"": ""b"", ""layer"": ""_Project::1_B::AllCurves"", ""curve"": { ""points"": [[200,200],[800,200],[800,800]], ""closed"": true } },
+ { ""name"": ""h"", ""layer"": ""_Project::0_A::Block"", ""hatch"": { ""boundary"": [[0,0],[1000,0],[1000,1000],[0,1000]] } } ] }");
+            HostRun.Run("mivenixConfigurePhaseSetting", "1 activate 2", "h", "", "500,500", "500,3000");
+
+            Assert.Equal(100, Assert.Single(HostRun.OnLayer(doc, "_Project::0_A::Phase_1::Section_1")).Geometry.GetBoundingBox(true).Min.X);
+            Assert.Equal(200, Assert.Single(HostRun.OnLayer(doc, "_Project::1_B::AllCurves")).Geometry.GetBoundingBox(true).Min.X);
+        }
+
+        [Fact]
         public void GenerateGCode_WritesOneFilePerCurveWithProfileEAndFAndDetours()
         {
             var run = Generate(out var printed);
