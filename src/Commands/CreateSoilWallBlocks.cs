@@ -276,9 +276,8 @@ namespace MIVENIX.Commands
 
                         var placements = ComputePlacementsOpenPolyline(finalPts, rightEnds.RightIn, rightEnds.RightOut, leftEnds.LeftIn, leftEnds.LeftOut, refs.Corner, refs.MiddleIn, refs.MiddleOut,
                             jRight, jLeft, jctRightPlaneOpt, jctLeftPlaneOpt, skipRightCapDraw2, false);
-                        // With a junction, the outer tag takes the document's stored inner value
-                        // rather than the OuterH option.
-                        var outerTagVal = jct.Enabled ? innerVal : curOuter;
+                        // The outer tag takes the OuterH option, with or without a junction.
+                        var outerTagVal = curOuter;
                         AddPlacementsWithUserText(doc, placements, curInner, outerTagVal);
 
                         // Junction によって追加した右端グロメットをテキストタグ付け

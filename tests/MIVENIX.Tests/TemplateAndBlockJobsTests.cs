@@ -118,11 +118,12 @@ namespace MIVENIX.Tests
             Assert.Equal("x", Instances(doc)[0].Attributes.GetUserString("Note"));
 
             // An exterior Mid becomes the -E- junction; the wall starts at its origin, without a right cap.
-            HostRun.Run($"mivenixCreateSoilWallBlocks Junction {Ids(doc)} 0,2000 _Enter");
+            HostRun.Run($"mivenixCreateSoilWallBlocks Junction {Ids(doc)} 0,2000 OuterH=2800 _Enter");
             Assert.Equal(new[] { "JctLeft-E-N 0 1000", "Mid-E-N 0 1455", "LeftCap-I-N 0 2000" }, Placed(doc));
             var jct = Instances(doc)[0].Attributes;
             Assert.Equal("x", jct.GetUserString("Note"));
             Assert.Equal("2400", jct.GetUserString("InnerWallHeight"));
+            Assert.All(Instances(doc), i => Assert.Equal("2800", i.Attributes.GetUserString("OuterWallHeight")));
         }
 
         [Fact]
