@@ -145,7 +145,11 @@ namespace MIVENIX.Commands
                 }
 
                 // コピー後にそのパスを開く（アセットは開かない）
-                _ = RhinoDoc.Open(dest, out _);
+                if (RhinoDoc.Open(dest, out _) == null)
+                {
+                    Rhino.UI.Dialogs.ShowMessage("コピーしたファイルを開けませんでした。", "MIVENIX", ShowMessageButton.OK, ShowMessageIcon.Error);
+                    return Result.Failure;
+                }
 
                 return Result.Success;
             }
@@ -196,8 +200,8 @@ namespace MIVENIX.Commands
             var all = Directory.EnumerateFiles(root, "*.3dm", SearchOption.AllDirectories);
             foreach (var f in all)
             {
-                // "template" を含む（大文字小文字無視）
-                if (f.IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0)
+                // ファイル名に "template" を含む（大文字小文字無視）
+                if (Path.GetFileName(f).IndexOf("template", StringComparison.OrdinalIgnoreCase) >= 0)
                     yield return f;
             }
         }
