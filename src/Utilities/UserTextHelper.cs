@@ -1,3 +1,4 @@
+using Rhino;
 using Rhino.Geometry;
 using Rhino.DocObjects;
 using System.Collections.Generic;
@@ -65,10 +66,10 @@ namespace MIVENIX.Utilities
         {
             if (attr == null || curve == null) return;
 
-            // The length is in model units; no conversion to metres is done here. Three decimals
-            // are written, for example 2.5 becomes "2.500".
-            double lengthMeters = curve.GetLength(); // Rhinoは単位が任意なので呼び出し側で単位調整しても可
-            attr.SetUserString("Length(m)", lengthMeters.ToString("F3"));
+            // The length is converted from the active document's model units to metres. Three
+            // decimals are written with a decimal point, for example 2.5 becomes "2.500".
+            double lengthMeters = curve.GetLength() * RhinoMath.UnitScale(RhinoDoc.ActiveDoc.ModelUnitSystem, UnitSystem.Meters);
+            attr.SetUserString("Length(m)", lengthMeters.ToString("F3", System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }

@@ -153,7 +153,7 @@ namespace MIVENIX.Tests
                 var c = (Curve)o.Geometry;
                 Assert.Equal(c.PointAtStart.Z < 110 ? 2000 : 1950, c.PointAtStart.X);
                 Assert.Equal((1000.0, 0.0), (c.PointAtStart.Y, c.PointAtEnd.Y));
-                Assert.Equal("1000.000", o.Attributes.GetUserString("Length(m)"));
+                Assert.Equal("1.000", o.Attributes.GetUserString("Length(m)"));
             });
         }
 
