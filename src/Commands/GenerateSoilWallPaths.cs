@@ -184,16 +184,17 @@ namespace MIVENIX.Commands
                         Curve A = ordered[0];
                         // Two or three pieces are joined into one continuous pass, trimming by the
                         // nozzle value in parameter space at the inner ends and bridging the gaps
-                        // with straight lines; groups with more than three pieces produce no path.
-                        Curve B = ordered[1].Trim(ordered[1].Domain.Min, ordered[1].Domain.Max - nozzle);
+                        // with straight lines; a piece too short to trim is kept whole. Groups with
+                        // more than three pieces produce no path.
+                        Curve B = ordered[1].Trim(ordered[1].Domain.Min + nozzle, ordered[1].Domain.Max) ?? ordered[1];
                         var mid = new Line(A.PointAtEnd, B.PointAtStart);
                         curvesUpper.Add(Curve.JoinCurves(new[] { A, new LineCurve(mid), B }, tol)[0]);
                     }
                     else if (ordered.Count == 3)
                     {
                         Curve A = ordered[0];
-                        Curve B = ordered[1].Trim(ordered[1].Domain.Min, ordered[1].Domain.Max - nozzle);
-                        Curve C = ordered[2].Trim(ordered[2].Domain.Min + nozzle, ordered[2].Domain.Max);
+                        Curve B = ordered[1].Trim(ordered[1].Domain.Min, ordered[1].Domain.Max - nozzle) ?? ordered[1];
+                        Curve C = ordered[2].Trim(ordered[2].Domain.Min + nozzle, ordered[2].Domain.Max) ?? ordered[2];
                         var ab = new Line(A.PointAtEnd, B.PointAtStart);
                         var bc = new Line(B.PointAtEnd, C.PointAtStart);
                         curvesUpper.Add(Curve.JoinCurves(new[] { A, new LineCurve(ab), B, new LineCurve(bc), C }, tol)[0]);

@@ -158,6 +158,32 @@ namespace MIVENIX.Tests
         }
 
         [Fact]
+        public void GenerateSoilWallPaths_UpperPiecesBridgedAtTheInnerEnds_AShortPieceKeptWhole()
+        {
+            // Lower path y 0→1000 (after the turn); upper pieces 0-400 and 600-1000: the second loses 40 (the
+            // nozzle) at its inner end, so the pass ends at 1000 and is 400 + 240 + 360 long. Run with a decimal comma.
+            var doc = Doc(PathsDoc.Replace("{LOWER}", Crv("下部::パス", "[[0,0],[1000,0]]"))
+                .Replace("{UPPER}", Crv("上部::パス", "[[0,50],[400,50]]") + ", " + Crv("上部::パス", "[[600,50],[1000,50]]")));
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { HostRun.Run("mivenixGenerateSoilWallPaths w _Enter", ""); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            var upper = HostRun.OnLayer(doc, "図面::土壁::パス").Where(o => ((Curve)o.Geometry).PointAtStart.Z > 100).ToArray();
+            Assert.Equal(3, upper.Length);
+            Assert.All(upper, o =>
+            {
+                Assert.Equal(1000, ((Curve)o.Geometry).PointAtEnd.Y, 6);
+                Assert.Equal("1.000", o.Attributes.GetUserString("Length(m)"));
+            });
+
+            // A middle piece shorter than the nozzle is kept whole: 0-400, 450-470, 640-1000.
+            doc = Doc(PathsDoc.Replace("{LOWER}", Crv("下部::パス", "[[0,0],[1000,0]]")).Replace("{UPPER}",
+                Crv("上部::パス", "[[0,50],[400,50]]") + ", " + Crv("上部::パス", "[[450,50],[470,50]]") + ", " + Crv("上部::パス", "[[600,50],[1000,50]]")));
+            Assert.Contains("上部: 9 本", HostRun.Run("mivenixGenerateSoilWallPaths w _Enter", ""));
+            Assert.Equal(3, HostRun.OnLayer(doc, "図面::土壁::パス").Count(o => ((Curve)o.Geometry).PointAtEnd.Y == 1000 && ((Curve)o.Geometry).PointAtStart.Z > 100));
+        }
+
+        [Fact]
         public void GenerateSoilWallPaths_DirectionStep_OffCurveClickKeepsDirectionAndEscCancels()
         {
             var doc = PathsJobDoc();
