@@ -133,8 +133,9 @@ namespace MIVENIX.Tests
             + " 'blocks': [ { 'name': 'W', 'objects': [ {LOWER}, {UPPER} ] } ],"
             + " 'objects': [ { 'name': 'w', 'block': { 'name': 'W', " + Turned + " }, 'userStrings': { 'OuterWallHeight': '160' } } ] }";
 
-        static RhinoDoc PathsJobDoc() => Doc(PathsDoc
-            .Replace("{LOWER}", Crv("下部::パス", "[[0,0],[1000,0]]")).Replace("{UPPER}", Crv("上部::パス", "[[0,50],[1000,50]]")));
+        // Lower path [[0,0],[1000,0]]; upper pieces as given (default one piece [[0,50],[1000,50]]).
+        static RhinoDoc PathsJobDoc(params string[] upper) => Doc(PathsDoc.Replace("{LOWER}", Crv("下部::パス", "[[0,0],[1000,0]]"))
+            .Replace("{UPPER}", string.Join(", ", (upper.Length > 0 ? upper : new[] { "[[0,50],[1000,50]]" }).Select(p => Crv("上部::パス", p)))));
 
         [Fact]
         public void GenerateSoilWallPaths_StacksReversedLowerAndUpperPathsEveryHalfNozzle()
@@ -162,8 +163,7 @@ namespace MIVENIX.Tests
         {
             // Lower path y 0→1000 (after the turn); upper pieces 0-400 and 600-1000: the second loses 40 (the
             // nozzle) at its inner end, so the pass ends at 1000 and is 400 + 240 + 360 long. Run with a decimal comma.
-            var doc = Doc(PathsDoc.Replace("{LOWER}", Crv("下部::パス", "[[0,0],[1000,0]]"))
-                .Replace("{UPPER}", Crv("上部::パス", "[[0,50],[400,50]]") + ", " + Crv("上部::パス", "[[600,50],[1000,50]]")));
+            var doc = PathsJobDoc("[[0,50],[400,50]]", "[[600,50],[1000,50]]");
             var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             try { HostRun.Run("mivenixGenerateSoilWallPaths w _Enter", ""); }
@@ -177,8 +177,7 @@ namespace MIVENIX.Tests
             });
 
             // A middle piece shorter than the nozzle is kept whole: 0-400, 450-470, 640-1000.
-            doc = Doc(PathsDoc.Replace("{LOWER}", Crv("下部::パス", "[[0,0],[1000,0]]")).Replace("{UPPER}",
-                Crv("上部::パス", "[[0,50],[400,50]]") + ", " + Crv("上部::パス", "[[450,50],[470,50]]") + ", " + Crv("上部::パス", "[[600,50],[1000,50]]")));
+            doc = PathsJobDoc("[[0,50],[400,50]]", "[[450,50],[470,50]]", "[[600,50],[1000,50]]");
             Assert.Contains("上部: 9 本", HostRun.Run("mivenixGenerateSoilWallPaths w _Enter", ""));
             Assert.Equal(3, HostRun.OnLayer(doc, "図面::土壁::パス").Count(o => ((Curve)o.Geometry).PointAtEnd.Y == 1000 && ((Curve)o.Geometry).PointAtStart.Z > 100));
         }
