@@ -27,7 +27,7 @@ namespace MIVENIX.Forms
 
         public InstanceDefinition SelectedDefinition { get { return _selected; } }
 
-        /// <summary>Constructor for proper Eto Dialog&lt;InstanceDefinition&gt;.</summary>
+        /// <summary>Builds the picker over the given block definitions.</summary>
         public BlockPickerDialog(RhinoDoc doc, List<InstanceDefinition> defs)
         {
             _doc = doc;
@@ -67,7 +67,7 @@ namespace MIVENIX.Forms
                 ExpandContentHeight = true,
                 BackgroundColor = Color.FromArgb(245, 245, 245, 255)
             };
-            var leftForm = new Panel
+            var leftPane = new Panel
             {
                 Content = columnsScroll,
                 Size = new Size(800, -1)
@@ -81,7 +81,7 @@ namespace MIVENIX.Forms
             var splitter = new Splitter
             {
                 Orientation = Orientation.Horizontal,
-                Panel1 = leftForm,
+                Panel1 = leftPane,
                 Panel2 = preview,
                 Position = 800
             };
@@ -92,15 +92,15 @@ namespace MIVENIX.Forms
             {
                 if (_selected != null)
                 {
-                    Result = _selected;     // <-- set result
-                    Close();                // <-- closing Dialog<T> returns Result via ShowModal
+                    Result = _selected;
+                    Close();                // closing Dialog<T> returns Result via ShowModal
                 }
             };
 
             btnCancel = new Button { Text = "キャンセル" };
             btnCancel.Click += (s, e) =>
             {
-                Result = null;              // <-- cancel => returns null
+                Result = null;
                 Close();
             };
 
@@ -165,7 +165,7 @@ namespace MIVENIX.Forms
 
             columnsHost.ResumeLayout();
 
-            // ★ 選択状態に応じて OK ボタンの有効/無効を更新
+            // 選択状態に応じて OK ボタンの有効/無効を更新
             btnOk.Enabled = (_selected != null);
         }
 
@@ -180,10 +180,10 @@ namespace MIVENIX.Forms
             lb.ItemTextBinding = Binding.Property<NodeItem, string>(x => x.Text);
             lb.DataStore = items;
 
-            // ★ここがポイント：選択変化で次列を再構築
+            // 選択変化で次列を再構築
             lb.SelectedIndexChanged += OnColumnSelectionChanged;
 
-            // Double-click / Enter でも確定できるようにしておく（任意）
+            // Double-click / Enter でも確定できるようにしておく
             lb.Activated += (s, e) =>
             {
                 // Confirms only when the current pick is a block. Activating a folder does
@@ -200,7 +200,7 @@ namespace MIVENIX.Forms
         }
 
         /// <summary>
-        /// ★選択変更時：右側列を作り直し、BlockNode 選択ならプレビューにぶら下げ
+        /// 選択変更時：右側列を作り直し、BlockNode 選択ならプレビューにぶら下げ
         /// </summary>
         private void OnColumnSelectionChanged(object sender, EventArgs e)
         {
@@ -238,10 +238,10 @@ namespace MIVENIX.Forms
             // adds no column.
             if (node.IsLeaf && node.Definition != null)
             {
-                // ビルドブロック選択
+                // ブロック選択
                 _selected = node.Definition;
                 btnOk.Enabled = true;
-                preview.LoadDefinition(_selected);   // ★LoadDefinition 使用
+                preview.LoadDefinition(_selected);
                 return;
             }
 

@@ -27,10 +27,10 @@ namespace MIVENIX.Forms
 
 		public ExportSettingsDialog(bool includeNewFolderName = true)
 		{
-			var documentsDir = GetInitialFolderPath();
+			var initialDir = GetInitialFolderPath();
 			// The default spreadsheet path sits beside the open document, or in Documents when the
 			// document is unsaved; it is left blank if neither yields a folder.
-			var defaultExcel = string.IsNullOrWhiteSpace(documentsDir) ? "" : Path.Combine(documentsDir, "Gcode_Analysis.xlsx");
+			var defaultExcel = string.IsNullOrWhiteSpace(initialDir) ? "" : Path.Combine(initialDir, "Gcode_Analysis.xlsx");
 			_includeNewFolderName = includeNewFolderName;
 
 			Title = "Settings";
@@ -42,7 +42,7 @@ namespace MIVENIX.Forms
 			_txtProfileFile = new TextBox { Text = defaultExcel };
 			if (includeNewFolderName)
 			{
-				_txtGcodeFolder = new TextBox { Text = documentsDir ?? "" };
+				_txtGcodeFolder = new TextBox { Text = initialDir ?? "" };
 				_txtNewFolderName = new TextBox { Text = defaultNewFolder ?? "" };
 			}
 			else

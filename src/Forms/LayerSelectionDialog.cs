@@ -106,7 +106,7 @@ namespace MIVENIX.Forms
 		}
 
 		// -------------------------
-		// 内部：ツリー構築（子の TextBoxCell.Binding は触らない）
+		// 内部：ツリー構築
 		// -------------------------
 		private void BuildTree()
 		{
@@ -137,7 +137,7 @@ namespace MIVENIX.Forms
 
 					parentGroup.Children.Add(new TreeGridItem
 					{
-						Values = new object[] { childLastName },      // ← ここでは Binding を触らない
+						Values = new object[] { childLastName },
 						Tag = child.FullPath  // SelectedLayer 用
 					});
 				}

@@ -20,7 +20,7 @@ namespace MIVENIX.Forms
 		public string ProjectName { get; private set; } = string.Empty;
 		public int PhaseCount { get; private set; }
 
-		public PhaseInputDialog(string initialProjectName = "", int initialPhase = 1)
+		public PhaseInputDialog(string initialProjectName = "", int initialPhaseCount = 1)
 		{
 			Title = "ProjectSettings";
 			ClientSize = new Size(400, 100);
@@ -30,7 +30,7 @@ namespace MIVENIX.Forms
 			_txtProjectName = new TextBox { Text = initialProjectName ?? "" };
 			// The stepper is held to whole numbers from 1 to 999, and a starting value below 1 is
 			// raised to 1; a starting value above 999 is left to the stepper's own limit.
-			_numPhaseCount = new NumericStepper { MinValue = 1, MaxValue = 999, DecimalPlaces = 0, Value = initialPhase < 1 ? 1 : initialPhase, Width = 120 };
+			_numPhaseCount = new NumericStepper { MinValue = 1, MaxValue = 999, DecimalPlaces = 0, Value = initialPhaseCount < 1 ? 1 : initialPhaseCount, Width = 120 };
 			_btnOk = new Button { Text = "OK" };
 			_btnCancel = new Button { Text = "Cancel" };
 
@@ -38,16 +38,16 @@ namespace MIVENIX.Forms
 			{
 				var name = (_txtProjectName.Text ?? "").Trim();
 				// The cast drops any fraction, though with zero decimal places none is expected.
-				var phase = (int)_numPhaseCount.Value;
+				var phaseCount = (int)_numPhaseCount.Value;
 				// The stepper minimum already rules out values of zero or less, so in practice the
 				// name is what this check catches.
-				if (string.IsNullOrWhiteSpace(name) || phase <= 0)
+				if (string.IsNullOrWhiteSpace(name) || phaseCount <= 0)
 				{
 					MessageBox.Show(this, "無効な入力です。プロジェクト名とフェーズ数を正しく入力してください。", MessageBoxType.Error);
 					return;
 				}
 				ProjectName = name;
-				PhaseCount = phase;
+				PhaseCount = phaseCount;
 				Result = true;
 				Close();
 			};

@@ -9,7 +9,7 @@ using Point = Eto.Drawing.Point;
 
 namespace MIVENIX.Forms
 {
-    /// <summary>block devised preview
+    /// <summary>Block definition preview.
     /// </summary>
     public class PreviewPanel : Panel
     {
@@ -49,10 +49,10 @@ namespace MIVENIX.Forms
 
             _canvas = new Drawable();
             _canvas.Paint += OnCanvasPaint;
-            _canvas.MouseDown += PreviewPanel_MouseDown;
-            _canvas.MouseUp += PreviewPanel_MouseUp;
-            _canvas.MouseMove += PreviewPanel_MouseMove;
-            _canvas.MouseWheel += PreviewPanel_MouseWheel;
+            _canvas.MouseDown += OnCanvasMouseDown;
+            _canvas.MouseUp += OnCanvasMouseUp;
+            _canvas.MouseMove += OnCanvasMouseMove;
+            _canvas.MouseWheel += OnCanvasMouseWheel;
 
             Content = _canvas;
         }
@@ -85,7 +85,7 @@ namespace MIVENIX.Forms
                 for (int i = 0; i < objects.Length; i++)
                 {
                     RhinoObject? ro = objects[i];
-                    var geom = (ro != null) ? ro.Geometry : null;
+                    var geom = ro?.Geometry;
                     if (geom == null) continue;
 
                     // Order matters: PolylineCurve derives from Curve, so this branch takes it
@@ -249,8 +249,8 @@ namespace MIVENIX.Forms
             Graphics g = e.Graphics;
             Rectangle bounds = _canvas.Bounds;
             // Kept at least 1 pixel so the fit scale stays positive for a collapsed canvas.
-            int W = (int)Math.Max(1, Math.Round((double)bounds.Width));
-            int H = (int)Math.Max(1, Math.Round((double)bounds.Height));
+            int W = Math.Max(1, bounds.Width);
+            int H = Math.Max(1, bounds.Height);
 
             g.FillRectangle(Colors.White, 0, 0, W, H);
             g.DrawRectangle(Color.FromArgb(220, 220, 220, 255), 0, 0, W, H);
@@ -281,7 +281,7 @@ namespace MIVENIX.Forms
                 {
                     if (pl == null || pl.Count < 2) continue;
 
-                    bool has = false;
+                    bool hasPrev = false;
                     float lastX = 0, lastY = 0;
 
                     for (int i = 0; i < pl.Count; i++)
@@ -294,20 +294,20 @@ namespace MIVENIX.Forms
 
                         // The first point only starts the stroke; segments are drawn from the
                         // second point on.
-                        if (has)
+                        if (hasPrev)
                         {
                             g.DrawLine(pen, lastX, lastY, sx, sy);
                         }
 
                         lastX = sx;
                         lastY = sy;
-                        has = true;
+                        hasPrev = true;
                     }
                 }
             }
         }
 
-        private void PreviewPanel_MouseWheel(object? sender, MouseEventArgs e)
+        private void OnCanvasMouseWheel(object? sender, MouseEventArgs e)
         {
             float dy = e.Delta.Height;
             // Each wheel notch scales by 10%, limited below to the range 0.05..20.
@@ -320,7 +320,7 @@ namespace MIVENIX.Forms
             _canvas.Invalidate();
         }
 
-        private void PreviewPanel_MouseMove(object? sender, MouseEventArgs e)
+        private void OnCanvasMouseMove(object? sender, MouseEventArgs e)
         {
             // Location is fractional; truncating keeps drag deltas in whole pixels.
             var pos = new Point((int)e.Location.X, (int)e.Location.Y);
@@ -354,7 +354,7 @@ namespace MIVENIX.Forms
             }
         }
 
-        private void PreviewPanel_MouseUp(object? sender, MouseEventArgs e)
+        private void OnCanvasMouseUp(object? sender, MouseEventArgs e)
         {
             // Exact equality means a release while another button is still held may not clear the
             // flag.
@@ -362,7 +362,7 @@ namespace MIVENIX.Forms
             if (e.Buttons == MouseButtons.Alternate) _draggingRight = false;
         }
 
-        private void PreviewPanel_MouseDown(object? sender, MouseEventArgs e)
+        private void OnCanvasMouseDown(object? sender, MouseEventArgs e)
         {
             _lastPos = new Point((int)e.Location.X, (int)e.Location.Y);
             if (e.Buttons == MouseButtons.Primary) _draggingLeft = true;

@@ -52,9 +52,8 @@ namespace MIVENIX.Forms
         public RoomAreaOptionsDialog(RhinoDoc doc)
         {
             Title = "面積表記の設定";
-            // ダイアログ表示のたびにサイズを再計算するのでここでは固定値
             Padding = 10;
-            Resizable = false; // 中身に合わせて自動調整するので不要ならFalse推奨
+            Resizable = false; // サイズは中身に合わせて自動調整
 
             // 部屋名表記
             _chkRoom = new CheckBox { Text = "部屋名表記" };
@@ -247,7 +246,7 @@ namespace MIVENIX.Forms
         }
 
         /// <summary>
-        /// ユーザーの今回の選択を次回用のデフォルトに反映する任意メソッド（必要なら使う）
+        /// 前回の選択値でコントロールと確定値を初期化する
         /// </summary>
         public void InitializeFrom(RhinoDoc doc, bool showRoomName, string roomName, string mainUnit, IList<string> subUnits, bool vertical, Guid dimStyleId)
         {

@@ -18,10 +18,10 @@ namespace MIVENIX.Panels
     [Guid("D7E4A1E3-1B3D-4B52-A0A8-2E9B3A0F0A11")]
     public class CommandLauncherPanel : Panel
     {
-        private const int DEFAULT_PANEL_WIDTH = 470;   // 既定の推奨幅（テストヘッダ折返し対策で拡大）
+        private const int DEFAULT_PANEL_WIDTH = 470;   // 既定の推奨幅（ヘッダ折返し防止）
         private const int OUTER_MARGIN       = 12;     // ページ内外周の余白
         private const int BORDER_THICK       = 1;      // 枠線
-        private const int CARD_H_PADDING     = 10;     // 見出し左パディング（概ね一致の見た目）
+        private const int CARD_H_PADDING     = 10;     // カード内側の余白
 
         private TabControl _tabs;
         private readonly Color PAGE_GRAY   = Color.FromArgb(245, 245, 245, 255);
@@ -30,13 +30,13 @@ namespace MIVENIX.Panels
         public CommandLauncherPanel()
         {
             this.Content = BuildContent();
-                // ① パネルの既定幅（ドック時のヘッダ折返し抑止）
-                this.Size = new Size(DEFAULT_PANEL_WIDTH, -1);
+            // パネルの既定幅（ドック時のヘッダ折返し抑止）
+            this.Size = new Size(DEFAULT_PANEL_WIDTH, -1);
 
-            // ② JSONからページ構成（1ページ1ヘッダー1スクロール）
+            // カタログからページ構成（1ページ1ヘッダー1スクロール）
             LoadCatalogToTabs();
 
-            // ③ ページ切替の直後にカード幅を再適用
+            // ページ切替の直後にカード幅を再適用
             _tabs.SelectedIndexChanged += (_, __) =>
             {
                 // These lookups return null when no page is selected or the page is not built as
@@ -51,7 +51,7 @@ namespace MIVENIX.Panels
         // ---- UI構築 ----
         private Control BuildContent()
         {
-                _tabs = new TabControl
+            _tabs = new TabControl
             {
                 BackgroundColor = PAGE_GRAY
             };
@@ -63,12 +63,12 @@ namespace MIVENIX.Panels
                 Spacing = Size.Empty
             };
 
-                // Yscale:true で縦の余白をタブ側に渡す
-                root.Add(_tabs, yscale: true);
-return root;
+            // Yscale:true で縦の余白をタブ側に渡す
+            root.Add(_tabs, yscale: true);
+            return root;
         }
 
-        // ---- JSON → ページ生成 ----
+        // ---- カタログ → ページ生成 ----
         private void LoadCatalogToTabs()
         {
             // Clearing first means a second call rebuilds the tabs instead of adding duplicate
@@ -123,7 +123,7 @@ return root;
                     }
                 };
 
-                // 右端見切れ防止：Panel の SizeChanged でカード幅を再計算
+                // 右端見切れ防止：Scrollable の SizeChanged でカード幅を再計算
                 scroll.SizeChanged += (_, __) => UpdateCardWidths(stack, scroll);
 
                 // ページの内容はスクロール
@@ -133,7 +133,7 @@ return root;
                 _tabs.Pages.Add(page);
 
                 // 初回幅合わせ（描画後に一度）
-                    Application.Instance.AsyncInvoke(() => UpdateCardWidths(stack, scroll));
+                Application.Instance.AsyncInvoke(() => UpdateCardWidths(stack, scroll));
             }
 
             // With an empty catalog no page is selected and the panel stays blank.
@@ -152,7 +152,7 @@ return root;
             var titleLabel = new Label
             {
                 Text = entry.DisplayNameJa,
-                Font = new Font(SystemFont.Bold, CARD_H_PADDING),
+                Font = new Font(SystemFont.Bold, 10),
                 TextColor = Colors.Black
             };
 
@@ -215,15 +215,14 @@ return root;
             var clientWidth = Math.Max(0, scroll.ClientSize.Width);
             // For example, a client width of 470 gives a card of 470 - 24 = 446 and an inner panel
             // of 444. Widths narrower than the margins clamp to 0.
-            var maxWidth    = Math.Max(0, clientWidth - OUTER_MARGIN * 2); // 白カードを「左右外周12px」に収める
+            var cardWidth   = Math.Max(0, clientWidth - OUTER_MARGIN * 2); // 白カードを「左右外周12px」に収める
 
             foreach (var item in stack.Items.OfType<StackLayoutItem>())
             {
                 if (item.Control is Panel card && card.Content is Panel inner)
                 {
-                    card.Width  = maxWidth;              // 枠Panelの幅
-                    // The 2 is BORDER_THICK on both sides and must change with it.
-                    inner.Width = Math.Max(0, maxWidth - 2); // 枠のぶん -2
+                    card.Width  = cardWidth;             // 枠Panelの幅
+                    inner.Width = Math.Max(0, cardWidth - BORDER_THICK * 2); // 枠のぶん
                 }
             }
         }
@@ -247,7 +246,8 @@ return root;
         {
             return (_tabs.SelectedPage as TabPage)?.Content as Scrollable;
         }
-private void RunCommand(MIVENIX.Utilities.CommandEntry entry)
+
+        private void RunCommand(MIVENIX.Utilities.CommandEntry entry)
         {
             // The English name is the text sent as the script, so entries without one are skipped
             // silently.

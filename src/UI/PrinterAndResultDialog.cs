@@ -14,12 +14,10 @@ namespace MIVENIX.UI
     {
         private readonly List<MIVENIX.Commands.ComputeWallPathAndVolume.BlockCalcInput> blocks;
 
-        private readonly NumericStepper nozBox;
-        private readonly NumericStepper layBox;
-        private readonly NumericStepper unitBox;
+        private readonly NumericStepper nozzleBox;
+        private readonly NumericStepper layerHeightBox;
+        private readonly NumericStepper unitPriceBox;
 
-        private readonly Label innerLenLabel;
-        private readonly Label outerLenLabel;
         private readonly Label totalLenLabel;
         private readonly Label volLabel;
         private readonly Label costLabel;
@@ -47,12 +45,10 @@ namespace MIVENIX.UI
 
             // Zero is allowed for the nozzle and layer values, and Recalc guards the division by
             // layer height.
-            nozBox = new NumericStepper { MinValue = 0, MaxValue = 1000, DecimalPlaces = 3, Increment = 0.1, Value = defaultNozzleDiaMM, Width = 180 };
-            layBox = new NumericStepper { MinValue = 0, MaxValue = 1000, DecimalPlaces = 3, Increment = 0.1, Value = defaultLayerHeightMM, Width = 180 };
-            unitBox = new NumericStepper { MinValue = 0, MaxValue = 1000000000, DecimalPlaces = 0, Increment = 100, Value = defaultUnitPriceYen, Width = 180 };
+            nozzleBox = new NumericStepper { MinValue = 0, MaxValue = 1000, DecimalPlaces = 3, Increment = 0.1, Value = defaultNozzleDiaMM, Width = 180 };
+            layerHeightBox = new NumericStepper { MinValue = 0, MaxValue = 1000, DecimalPlaces = 3, Increment = 0.1, Value = defaultLayerHeightMM, Width = 180 };
+            unitPriceBox = new NumericStepper { MinValue = 0, MaxValue = 1000000000, DecimalPlaces = 0, Increment = 100, Value = defaultUnitPriceYen, Width = 180 };
 
-            innerLenLabel = new Label { Text = "-", Font = Fonts.Sans(12f, FontStyle.Bold) };
-            outerLenLabel = new Label { Text = "-", Font = Fonts.Sans(12f, FontStyle.Bold) };
             totalLenLabel = new Label { Text = "-", Font = Fonts.Sans(12f, FontStyle.Bold) };
             volLabel = new Label { Text = "-", Font = Fonts.Sans(12f, FontStyle.Bold) };
             costLabel = new Label { Text = "-", Font = Fonts.Sans(12f, FontStyle.Bold), TextColor = Colors.DarkRed };
@@ -66,9 +62,9 @@ namespace MIVENIX.UI
             {
                 // Only OK copies the stepper values. After Cancel these properties keep their
                 // default of 0.
-                NozzleDiaMM = nozBox.Value;
-                LayerHeightMM = layBox.Value;
-                UnitPriceYenPerM3 = unitBox.Value;
+                NozzleDiaMM = nozzleBox.Value;
+                LayerHeightMM = layerHeightBox.Value;
+                UnitPriceYenPerM3 = unitPriceBox.Value;
 
                 Result = DialogResult.Ok;
                 Close();
@@ -89,9 +85,9 @@ namespace MIVENIX.UI
                     Spacing = new Size(8, 6),
                     Rows =
                     {
-                        new TableRow(new Label { Text = "ノズル径 (mm)" }, nozBox),
-                        new TableRow(new Label { Text = "レイヤー高さ (mm)" }, layBox),
-                        new TableRow(new Label { Text = "立米単価 (円/㎥)" }, unitBox)
+                        new TableRow(new Label { Text = "ノズル径 (mm)" }, nozzleBox),
+                        new TableRow(new Label { Text = "レイヤー高さ (mm)" }, layerHeightBox),
+                        new TableRow(new Label { Text = "立米単価 (円/㎥)" }, unitPriceBox)
                     }
                 }
             };
@@ -144,26 +140,25 @@ namespace MIVENIX.UI
             // attached.
             Recalc();
 
-            nozBox.ValueChanged += (s, e) => Recalc();
-            layBox.ValueChanged += (s, e) => Recalc();
-            unitBox.ValueChanged += (s, e) => Recalc();
+            nozzleBox.ValueChanged += (s, e) => Recalc();
+            layerHeightBox.ValueChanged += (s, e) => Recalc();
+            unitPriceBox.ValueChanged += (s, e) => Recalc();
         }
 
         private void Recalc()
         {
-            var nozzle_mm = nozBox.Value;
-            var layer_mm = layBox.Value;
-            var unitPriceYen = unitBox.Value;
+            var nozzle_mm = nozzleBox.Value;
+            var layer_mm = layerHeightBox.Value;
+            var unitPriceYen = unitPriceBox.Value;
 
             // The bead section is a rectangle of nozzle by layer plus a circle whose diameter is
             // the layer height. For example, 30 mm by 10 mm gives 300 + π·25 ≈ 378.54 mm², which
             // is 0.00037854 m².
             var crossSectionArea_mm2 = (nozzle_mm * layer_mm + System.Math.PI * System.Math.Pow(layer_mm / 2.0, 2.0));
-            var cross_sectin_area_m2 = crossSectionArea_mm2 / 1000000.0;
+            var crossSectionArea_m2 = crossSectionArea_mm2 / 1000000.0;
 
             double totalInnerLenM = 0.0;
             double totalOuterLenM = 0.0;
-            double totalVol = 0.0;
             double totalInsulVol = 0.0;
 
             foreach (var b in blocks)
@@ -179,17 +174,17 @@ namespace MIVENIX.UI
 
                 // Base lengths at or below this tiny threshold add nothing, even when layers
                 // exist.
-                if (innerLayers > 0 && b.InnerBaseLenM > 2.3283064365386963e-10)
+                if (innerLayers > 0 && b.InnerBaseLenM > Rhino.RhinoMath.ZeroTolerance)
                 {
                     totalInnerLenM += b.InnerBaseLenM * innerLayers;
                 }
 
-                if (outerLayers > 0 && b.OuterBaseLenM > 2.3283064365386963e-10)
+                if (outerLayers > 0 && b.OuterBaseLenM > Rhino.RhinoMath.ZeroTolerance)
                 {
                     totalOuterLenM += b.OuterBaseLenM * outerLayers;
                 }
 
-                if (b.InsulAreaM2 > 2.3283064365386963e-10 && b.InnerH_mm > 0)
+                if (b.InsulAreaM2 > Rhino.RhinoMath.ZeroTolerance && b.InnerH_mm > 0)
                 {
                     // Insulation volume is area times inner height in metres and does not depend
                     // on the layer count.
@@ -200,7 +195,7 @@ namespace MIVENIX.UI
             var totalLenM = totalInnerLenM + totalOuterLenM;
             // Volume in m³ is length in m times area in m². For example, 100 m × 0.00037854 m² =
             // 0.037854 m³.
-            var volumeM3 = totalLenM * cross_sectin_area_m2;
+            var volumeM3 = totalLenM * crossSectionArea_m2;
             var cost = volumeM3 * unitPriceYen;
             TotalInnerLenM = totalInnerLenM; TotalOuterLenM = totalOuterLenM; TotalLenM = totalLenM;
             VolumeM3 = volumeM3; CostYen = cost; InsulationVolumeM3 = totalInsulVol;
@@ -216,8 +211,8 @@ namespace MIVENIX.UI
         {
             // NaN or infinite ratios count as zero layers.
             if (double.IsNaN(v) || double.IsInfinity(v)) return 0;
-            // The 1e-9 nudge keeps a ratio like 2.9999999999 from float division counting as 3
-            // rather than 2.
+            // The 1e-9 nudge lets a ratio like 2.9999999999 from float division count as 3 rather
+            // than 2.
             return (int)System.Math.Floor(v + 1e-9);
         }
     }
