@@ -31,8 +31,8 @@ namespace MIVENIX.Commands
             if (grMode == GetResult.Cancel) return Result.Cancel;
             if (grMode != GetResult.Option) return Result.Failure;
 
-            var mode2 = go.OptionIndex() == iReplace ? Mode.ReplaceExisting : Mode.NewPlacement;
-            return mode2 switch
+            var selectedMode = go.OptionIndex() == iReplace ? Mode.ReplaceExisting : Mode.NewPlacement;
+            return selectedMode switch
             {
                 Mode.NewPlacement => RunNewPlacement(doc),
                 Mode.ReplaceExisting => RunReplaceExisting(doc),
@@ -44,7 +44,7 @@ namespace MIVENIX.Commands
         private Result RunNewPlacement(RhinoDoc doc)
         {
             // 1) ブロック選択（選択するまでUIは出さない）
-            InstanceDefinition idef = ShowBlockPickerForm(doc);
+            InstanceDefinition idef = ShowBlockPickerDialog(doc);
             if (idef == null) return Result.Cancel;
 
             // Undo用スタック
@@ -73,7 +73,7 @@ namespace MIVENIX.Commands
                     {
                         if (gp.OptionIndex() == BlockChangeIndex)
                         {
-                            var newDef = ShowBlockPickerForm(doc);
+                            var newDef = ShowBlockPickerDialog(doc);
                             if (newDef != null)
                             {
                                 idef = newDef;
@@ -105,7 +105,7 @@ namespace MIVENIX.Commands
                 var basePt = gp.Point();
 
                 // ---- 方向指定：15°スナップ付き（マウス/トグル） ----
-                var previewXform = Transform.Identity;
+                var placeXform = Transform.Identity;
                 var finalPlane = Plane.WorldXY;
                 var lastY = Vector3d.YAxis;
 
@@ -146,11 +146,11 @@ namespace MIVENIX.Commands
                     if (xax.IsZero || !xax.IsValid) xax = Vector3d.XAxis;
                     xax.Unitize();
                     var plane = new Plane(basePt, xax, unit);
-                    previewXform = Transform.PlaneToPlane(Plane.WorldXY, plane);
+                    placeXform = Transform.PlaneToPlane(Plane.WorldXY, plane);
                     finalPlane = plane;
                     lastY = unit;
                     // ブロック複数アイテムをそのまま描く
-                    DrawIdefPreview(e, idef, previewXform);
+                    DrawIdefPreview(e, idef, placeXform);
                     // 図形の描画も行う
                     e.Display.DrawLine(basePt, basePt + unit * 1000.0, System.Drawing.Color.FromArgb(120, 0, 150, 255), 2);
                 };
@@ -187,7 +187,7 @@ namespace MIVENIX.Commands
                     if (xax.IsZero || !xax.IsValid) xax = Vector3d.XAxis;
                     xax.Unitize();
                     finalPlane = new Plane(basePt, xax, lastY);
-                    previewXform = Transform.PlaneToPlane(Plane.WorldXY, finalPlane);
+                    placeXform = Transform.PlaneToPlane(Plane.WorldXY, finalPlane);
                 }
                 else
                 {
@@ -207,12 +207,12 @@ namespace MIVENIX.Commands
                     if (xax.IsZero || !xax.IsValid) xax = Vector3d.XAxis;
                     xax.Unitize();
                     finalPlane = new Plane(basePt, xax, unit);
-                    previewXform = Transform.PlaneToPlane(Plane.WorldXY, finalPlane);
+                    placeXform = Transform.PlaneToPlane(Plane.WorldXY, finalPlane);
                     lastY = unit;
                 }
 
                 // ---- 挿入を確定（直接インスタンス配置：既存サービスを使用）----
-                Guid instanceId = inserter.InsertInstance(idef, previewXform);
+                Guid instanceId = inserter.InsertInstance(idef, placeXform);
                 if (instanceId == Guid.Empty)
                 {
                     RhinoApp.WriteLine("ブロック挿入に失敗しました。定義や参照状態を確認してください。");
@@ -270,7 +270,7 @@ namespace MIVENIX.Commands
         }
 
         /// <summary>MIVENIX.Forms.BlockPickerDialog を開いて、ユーザーが選んだInstanceDefinitionを返す。戻り値がnullならキャンセル。</summary>
-        private static InstanceDefinition ShowBlockPickerForm(RhinoDoc doc)
+        private static InstanceDefinition ShowBlockPickerDialog(RhinoDoc doc)
         {
             // 一覧を作る
             var all = doc.InstanceDefinitions
@@ -284,13 +284,7 @@ namespace MIVENIX.Commands
 
             // ダイアログを開く
             var dlg = new MIVENIX.Forms.BlockPickerDialog(doc, all);
-            var selected = dlg.ShowModal(RhinoEtoApp.MainWindow);
-            if (selected == null)
-            {
-                return null; // Cancel
-            }
-
-            return selected;
+            return dlg.ShowModal(RhinoEtoApp.MainWindow); // null = Cancel
         }
 
         /// <summary>既存配置の一括差し替え（選択→同位置．向きで再配置→旧削除）</summary>
@@ -318,7 +312,7 @@ namespace MIVENIX.Commands
             var targets = new List<(ObjRef oref, InstanceObject inst, Transform xform, int layerIndex)>();
             foreach (var r in objRefs)
             {
-                if (r.Object() is InstanceObject io && io != null)
+                if (r.Object() is InstanceObject io)
                 {
                     targets.Add((r, io, io.InstanceXform, io.Attributes.LayerIndex));
                 }
@@ -330,10 +324,10 @@ namespace MIVENIX.Commands
             }
 
             // ダイアログで差し替え先ブロックを選択
-            var chosenDef = ShowBlockPickerForm(doc);
+            var chosenDef = ShowBlockPickerDialog(doc);
             if (chosenDef == null) return Result.Cancel;
 
-            var insert = new InsertService(doc);
+            var inserter = new InsertService(doc);
 
             // トランザクション（差し替え中は再描画を停止、ここでまとめて挿入→削除）
             var newIds = new List<Guid>();
@@ -345,7 +339,7 @@ namespace MIVENIX.Commands
 
                 foreach (var t in targets)
                 {
-                    var newId = insert.InsertInstance(chosenDef, t.xform);
+                    var newId = inserter.InsertInstance(chosenDef, t.xform);
                     if (newId == Guid.Empty) throw new Exception("挿入に失敗しました。");
 
                     if (t.layerIndex >= 0)

@@ -31,7 +31,7 @@ namespace MIVENIX.Commands
         /// </summary>
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            // 1. WPFダイアログで _Project::SectionName::PhaseName を選択
+            // 1. レイヤー選択ダイアログで _Project::SectionName::PhaseName を選択
             var selectorDialog = new LayerSelectionDialog(doc);
             selectorDialog.ShowSemiModal(doc, Rhino.UI.RhinoEtoApp.MainWindow);
 
@@ -89,20 +89,20 @@ namespace MIVENIX.Commands
                 .ToList();
 
             // 5. レイヤーと突き合わせて、順番を整理する
-            var gloc = new GetObject();
-            gloc.SetCommandPrompt("当該フェーズでプリントするブロックをプリントする順番に一つずつ選択してください。");
-            gloc.GeometryFilter = ObjectType.Hatch;
+            var goHatches = new GetObject();
+            goHatches.SetCommandPrompt("当該フェーズでプリントするブロックをプリントする順番に一つずつ選択してください。");
+            goHatches.GeometryFilter = ObjectType.Hatch;
             // GetMultiple(1, 0) allows any count of one or more. The pick order becomes the
             // section number, so the first block picked is Section_1.
-            gloc.GetMultiple(1, 0);
+            goHatches.GetMultiple(1, 0);
 
-            if (gloc.CommandResult() != Result.Success || gloc.ObjectCount == 0)
+            if (goHatches.CommandResult() != Result.Success || goHatches.ObjectCount == 0)
             {
-                return gloc.CommandResult();
+                return goHatches.CommandResult();
             }
 
-            // ハッチパターンから境界線を作り、`AllCurves`の線との「内包チェック」をする
-            foreach (var objRef in gloc.Objects())
+            // 選んだハッチを選択状態にする
+            foreach (var objRef in goHatches.Objects())
             {
                 var obj = doc.Objects.Find(objRef.ObjectId);
                 if (obj != null)
@@ -111,9 +111,9 @@ namespace MIVENIX.Commands
 
             // A curve is assigned to the first picked block that contains it. It is deleted from
             // AllCurves right away, so later blocks find it gone and skip it.
-            for (int i = 0; i < gloc.ObjectCount; i++)
+            for (int i = 0; i < goHatches.ObjectCount; i++)
             {
-                var hatch = gloc.Objects()[i].Hatch();
+                var hatch = goHatches.Objects()[i].Hatch();
                 if (hatch != null)
                 {
                     // フェーズレイヤー配下の `Section_XX` レイヤーを作成
@@ -159,7 +159,7 @@ namespace MIVENIX.Commands
                                                 newCurveObj.CommitChanges();
                                             }
 
-                                            // **元のカーブを削除**
+                                            // 元のカーブを削除
                                             doc.Objects.Delete(curveObj, true, true);
                                         }
                                     }
@@ -170,7 +170,7 @@ namespace MIVENIX.Commands
                 }
             }
 
-            // **`Printer` レイヤーを作成し、中心点・プリントゾーンを定義**
+            // `Printer` レイヤーを作成し、中心点・プリントゾーンを定義
             var printerLayer = new Layer
             {
                 Name = "Printer",
@@ -222,9 +222,9 @@ namespace MIVENIX.Commands
                 var pt1 = centerPoint + v1;
 
                 var v2 = v1 * 4.1;
-                v2.Transform(Transform.Rotation(4.5378560551852570, Vector3d.ZAxis, centerPoint));
+                v2.Transform(Transform.Rotation(RhinoMath.ToRadians(260), Vector3d.ZAxis, centerPoint));
                 var pt2 = centerPoint + v2;
-                v2.Transform(Transform.Rotation(0.3490658503988659, Vector3d.ZAxis, centerPoint));
+                v2.Transform(Transform.Rotation(RhinoMath.ToRadians(20), Vector3d.ZAxis, centerPoint));
                 var pt3 = centerPoint + v2;
 
                 e.Display.DrawLine(centerPoint, pt1, System.Drawing.Color.Red, 2);
@@ -249,15 +249,14 @@ namespace MIVENIX.Commands
             // lies to the right of its Y axis and the plane normal stays +Z.
             baseVectorForPrinter.Transform(Transform.Rotation(-Math.PI / 2, Vector3d.ZAxis, centerPoint));
             var xAxisPoint = centerPoint + baseVectorForPrinter;
-            var yAxisPlane = new Plane(centerPoint, xAxisPoint, yAxisPointZ0);
+            var printerPlane = new Plane(centerPoint, xAxisPoint, yAxisPointZ0);
 
-            // Both full reach circles go on the Printer layer in gray. The variable names innerArc
-            // and outerArc do not match the radii.
-            var innerArc = new Circle(yAxisPlane, 4100).ToNurbsCurve();
-            var innerArcId = doc.Objects.AddCurve(innerArc);
-            if (innerArcId != Guid.Empty)
+            // Both full reach circles go on the Printer layer in gray.
+            var outerCircle = new Circle(printerPlane, 4100).ToNurbsCurve();
+            var outerCircleId = doc.Objects.AddCurve(outerCircle);
+            if (outerCircleId != Guid.Empty)
             {
-                var obj = doc.Objects.Find(innerArcId);
+                var obj = doc.Objects.Find(outerCircleId);
                 if (obj != null)
                 {
                     obj.Attributes.LayerIndex = addedPrinterLayer.Index;
@@ -267,11 +266,11 @@ namespace MIVENIX.Commands
                 }
             }
 
-            var outerArc = new Circle(yAxisPlane, 1100).ToNurbsCurve();
-            var outerArcId = doc.Objects.AddCurve(outerArc);
-            if (outerArcId != Guid.Empty)
+            var innerCircle = new Circle(printerPlane, 1100).ToNurbsCurve();
+            var innerCircleId = doc.Objects.AddCurve(innerCircle);
+            if (innerCircleId != Guid.Empty)
             {
-                var obj = doc.Objects.Find(outerArcId);
+                var obj = doc.Objects.Find(innerCircleId);
                 if (obj != null)
                 {
                     obj.Attributes.LayerIndex = addedPrinterLayer.Index;
@@ -281,35 +280,35 @@ namespace MIVENIX.Commands
                 }
             }
 
-            var rotatePlane260Deg = Transform.Rotation(4.5378560551852570, centerPoint);
-            var rotatePlane20Deg = Transform.Rotation(0.3490658503988659, centerPoint);
+            var rotatePlane260Deg = Transform.Rotation(RhinoMath.ToRadians(260), centerPoint);
+            var rotatePlane20Deg = Transform.Rotation(RhinoMath.ToRadians(20), centerPoint);
 
             // The limit zone is built from a 20° arc at radius 4100 that starts 260° from the
             // plane's X axis. The plane is then turned a further 20° and a 340° arc at radius 1100
             // is laid from there. Together the two sweeps cover the full 360°.
-            yAxisPlane.Transform(rotatePlane260Deg);
-            var rotatedInnerArc = new Arc(yAxisPlane, centerPoint, 4100, 0.3490658503988659).ToNurbsCurve();
-            yAxisPlane.Transform(rotatePlane20Deg);
-            var rotatedOuterArc = new Arc(yAxisPlane, centerPoint, 1100, 5.934119456780721).ToNurbsCurve();
+            printerPlane.Transform(rotatePlane260Deg);
+            var outerZoneArc = new Arc(printerPlane, centerPoint, 4100, RhinoMath.ToRadians(20)).ToNurbsCurve();
+            printerPlane.Transform(rotatePlane20Deg);
+            var innerZoneArc = new Arc(printerPlane, centerPoint, 1100, RhinoMath.ToRadians(340)).ToNurbsCurve();
 
             // 接続用の直線を作成（線分としてジョイン）
-            var gapFiller = new LineCurve(rotatedOuterArc.PointAtEnd, rotatedInnerArc.PointAtStart).ToNurbsCurve();
-            var lastLine = new LineCurve(rotatedInnerArc.PointAtEnd, rotatedOuterArc.PointAtStart).ToNurbsCurve();
+            var gapFiller = new LineCurve(innerZoneArc.PointAtEnd, outerZoneArc.PointAtStart).ToNurbsCurve();
+            var lastLine = new LineCurve(outerZoneArc.PointAtEnd, innerZoneArc.PointAtStart).ToNurbsCurve();
             
             // 接続線と円弧のリストを作る
             List<Curve> joinCrvs = new List<Curve>();
             joinCrvs.Add(gapFiller);
-            joinCrvs.Add(rotatedInnerArc);
+            joinCrvs.Add(outerZoneArc);
             joinCrvs.Add(lastLine);
-            joinCrvs.Add(rotatedOuterArc);
+            joinCrvs.Add(innerZoneArc);
 
             // リストから `Curve` をジョイン
             double joinTol = doc.ModelAbsoluteTolerance;
-            var joinedCurve = Curve.JoinCurves(joinCrvs, joinTol).ToList();
+            var joinedCurves = Curve.JoinCurves(joinCrvs, joinTol).ToList();
 
             // `null` を除去した新しいリストを作る
             List<Curve> notNullCurves = new List<Curve>();
-            foreach (var crv in joinedCurve)
+            foreach (var crv in joinedCurves)
             {
                 if (crv != null)
                 {
@@ -317,16 +316,13 @@ namespace MIVENIX.Commands
                 }
             }
 
-            // 修正後の `Curve` リスト
-            Curve[] curves = notNullCurves.ToArray();
-
-            if (curves.Length == 0)
+            if (notNullCurves.Count == 0)
             {
                 RhinoApp.WriteLine("境界を生成できませんでした。");
                 return Result.Failure;
             }
 
-            Curve boundaryCurve = curves[0];
+            Curve boundaryCurve = notNullCurves[0];
 
             // ジョインされた境界を `Printer` レイヤーに移動
             var boundaryId = doc.Objects.AddCurve(boundaryCurve);

@@ -47,13 +47,10 @@ namespace MIVENIX.Commands
             if (refs == null) return Result.Cancel;
 
             // ==== 既定値（DocUserStrings 優先、無ければ 0/0）====
-            bool ok;
-            // A missing or unparsable value yields 0. The ok flag is not used afterwards.
-            double innerVal = GetDocUserNumber(doc, KeyInner, out ok);
-            double outerVal = GetDocUserNumber(doc, KeyOuter, out ok);
+            // A missing or unparsable value yields 0.
             // オプション（デフォルトはドキュメント値）
-            double curInner = innerVal;
-            double curOuter = outerVal;
+            double curInner = GetDocUserNumber(doc, KeyInner, out _);
+            double curOuter = GetDocUserNumber(doc, KeyOuter, out _);
 
             // ==== オプション状態（点取得前に既定値を設定）====
             // 既定は両端窓
@@ -71,9 +68,9 @@ namespace MIVENIX.Commands
                 startGp.SetCommandPrompt("始点を指定（または Junction で既存Midから開始）");
                 startGp.AcceptNothing(false);
                 var mJunction = startGp.AddOption("Junction");
-                var sg = startGp.Get();
-                if (sg == GetResult.Point) { startPt = startGp.Point(); break; }
-                if (sg == GetResult.Option)
+                var startRes = startGp.Get();
+                if (startRes == GetResult.Point) { startPt = startGp.Point(); break; }
+                if (startRes == GetResult.Option)
                 {
                     var opt = startGp.Option();
                     if (opt != null && opt.Index == mJunction)
@@ -250,14 +247,14 @@ namespace MIVENIX.Commands
                         InstanceDefinition jLeft = null;
                         Plane? jctRightPlaneOpt = null;
                         Plane? jctLeftPlaneOpt = null;
-                        bool skipRightCapDraw2 = false;
+                        bool skipRightCap = false;
                         if (jct.Enabled)
                         {
                             if (!flipOrder)
                             {
                                 jRight = jct.JctDef;
                                 jctRightPlaneOpt = jct.JctPlane;
-                                skipRightCapDraw2 = true;
+                                skipRightCap = true;
                             }
                             else
                             {
@@ -275,15 +272,13 @@ namespace MIVENIX.Commands
                         }
 
                         var placements = ComputePlacementsOpenPolyline(finalPts, rightEnds.RightIn, rightEnds.RightOut, leftEnds.LeftIn, leftEnds.LeftOut, refs.Corner, refs.MiddleIn, refs.MiddleOut,
-                            jRight, jLeft, jctRightPlaneOpt, jctLeftPlaneOpt, skipRightCapDraw2, false);
-                        // The outer tag takes the OuterH option, with or without a junction.
-                        var outerTagVal = curOuter;
-                        AddPlacementsWithUserText(doc, placements, curInner, outerTagVal);
+                            jRight, jLeft, jctRightPlaneOpt, jctLeftPlaneOpt, skipRightCap, false);
+                        AddPlacementsWithUserText(doc, placements, curInner, curOuter);
 
-                        // Junction によって追加した右端グロメットをテキストタグ付け
+                        // Junction によって追加した右端の Junction ブロックにもユーザーテキストを付ける
                         if (jct.Enabled && !flipOrder && jct.PlacedJctId != Guid.Empty)
                         {
-                            UpdateUserText(doc, jct.PlacedJctId, curInner, outerTagVal);
+                            UpdateUserText(doc, jct.PlacedJctId, curInner, curOuter);
                         }
 
                         doc.Views.Redraw();
@@ -330,8 +325,7 @@ namespace MIVENIX.Commands
             ok = false;
             var v = doc.Strings.GetValue(key);
             if (string.IsNullOrWhiteSpace(v)) return 0.0;
-            // Invariant culture matches the format UpdateUserText writes, so values round-trip
-            // regardless of locale.
+            // Invariant culture, so a stored value such as "2540" parses the same in any locale.
             if (double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) { ok = true; return d; }
             return 0.0;
         }
@@ -365,7 +359,7 @@ namespace MIVENIX.Commands
             return refs;
         }
 
-        private static (InstanceDefinition RightIn, InstanceDefinition RightOut)  ResolveEnds(EndKind kind, InstanceDefinition capIn, InstanceDefinition capOut, InstanceDefinition winIn, InstanceDefinition winOut)
+        private static (InstanceDefinition In, InstanceDefinition Out) ResolveEnds(EndKind kind, InstanceDefinition capIn, InstanceDefinition capOut, InstanceDefinition winIn, InstanceDefinition winOut)
         {
             // A window end falls back to the cap when either window variant is not loaded.
             if (kind == EndKind.Window && winIn != null && winOut != null)
@@ -397,17 +391,16 @@ namespace MIVENIX.Commands
             var list = new List<Placement>();
             if (pts == null || pts.Count < 2) return list;
 
-            // segCount is the index of the last segment; for n points there are n-1 segments,
-            // indexed 0..segCount.
-            int segCount = pts.Count - 2;
-            for (int i = 0; i <= segCount; i++)
+            // For n points there are n-1 segments, indexed 0..lastSegIndex.
+            int lastSegIndex = pts.Count - 2;
+            for (int i = 0; i <= lastSegIndex; i++)
             {
                 var p0 = pts[i];
                 var p1 = pts[i + 1];
                 // Direction runs from the later pick toward the earlier one, so every module on
                 // the segment faces back along the path; placing the first point at the right end
                 // follows from this.
-                var dir = p0 - p1; // R→L
+                var dir = p0 - p1;
                 // Duplicate consecutive points give a zero vector and the segment is skipped
                 // entirely, including its corner and end modules.
                 if (!dir.IsValid || dir.IsZero) continue;
@@ -419,7 +412,7 @@ namespace MIVENIX.Commands
                 if (L < Tol) continue;
 
                 bool hasPrevSeg = (i >= 1);
-                bool hasNextSeg = (i < segCount);
+                bool hasNextSeg = (i < lastSegIndex);
 
                 // Example: L = 1000 gives k = 2, so one interior module sits 455 from p0; a
                 // segment shorter than 910 gets no interior module, only its ends.
@@ -435,14 +428,14 @@ namespace MIVENIX.Commands
                     {
                         double distFromP0 = j * BlockPitch;
                         double distFromP1 = L - distFromP0;
-                        // leftIdx counts interior modules from p0 (0 nearest) and rightIdx counts
+                        // idxFromP0 counts interior modules from p0 (0 nearest) and idxFromP1 counts
                         // them from p1, so each end can ask for an alternating pattern anchored at
                         // itself.
-                        int leftIdx = j - 1;
-                        int rightIdx = (k - j) - 1;
+                        int idxFromP0 = j - 1;
+                        int idxFromP1 = (k - j) - 1;
 
-                        bool leftPrefersInner = (leftIdx % 2 == 0);
-                        bool rightPrefersInner = (rightIdx % 2 == 0);
+                        bool p0SidePrefersInner = (idxFromP0 % 2 == 0);
+                        bool p1SidePrefersInner = (idxFromP1 % 2 == 0);
 
                         bool useInner;
                         // On a segment with corners at both ends, each module takes the pattern of
@@ -451,10 +444,10 @@ namespace MIVENIX.Commands
                         // modules side by side.
                         if (hasPrevSeg && hasNextSeg)
                         {
-                            useInner = (Math.Abs(distFromP0 - distFromP1) <= Tol) ? (leftPrefersInner || rightPrefersInner) : (distFromP0 < distFromP1 ? leftPrefersInner : rightPrefersInner);
+                            useInner = (Math.Abs(distFromP0 - distFromP1) <= Tol) ? (p0SidePrefersInner || p1SidePrefersInner) : (distFromP0 < distFromP1 ? p0SidePrefersInner : p1SidePrefersInner);
                         }
-                        else if (hasPrevSeg) useInner = leftPrefersInner;
-                        else if (hasNextSeg) useInner = rightPrefersInner;
+                        else if (hasPrevSeg) useInner = p0SidePrefersInner;
+                        else if (hasNextSeg) useInner = p1SidePrefersInner;
                         else useInner = (j % 2 == 0);
 
                         interiorPts.Add(p0 + toL * distFromP0);
@@ -493,7 +486,7 @@ namespace MIVENIX.Commands
 
                 // Every segment but the last ends in a corner at p1, oriented along this segment's
                 // direction.
-                if (i < segCount)
+                if (i < lastSegIndex)
                 {
                     // Without a corner block, the right end block is placed at corners instead.
                     var def = corner ?? rightEndIn; // フォールバック
@@ -529,7 +522,7 @@ namespace MIVENIX.Commands
         {
             foreach (var item in placements)
             {
-                Transform Xp = Transform.PlaneToPlane(Plane.WorldXY, item.Plane);
+                Transform xf = Transform.PlaneToPlane(Plane.WorldXY, item.Plane);
                 var objs = item.Def.GetObjects();
                 foreach (var ro in objs)
                 {
@@ -538,7 +531,7 @@ namespace MIVENIX.Commands
                     // are not drawn.
                     if (!(ro.Geometry is Curve crv)) continue;
                     var dup = crv.DuplicateCurve();
-                    dup.Transform(Xp);
+                    dup.Transform(xf);
                     e.Display.DrawCurve(dup, Color.FromArgb(160, 0, 255, 0));
                 }
             }
@@ -549,10 +542,10 @@ namespace MIVENIX.Commands
             var ids = new List<Guid>(placements.Count);
             foreach (var item in placements)
             {
-                Transform Xp = Transform.PlaneToPlane(Plane.WorldXY, item.Plane);
+                Transform xf = Transform.PlaneToPlane(Plane.WorldXY, item.Plane);
                 // Block geometry is defined on WorldXY, so mapping WorldXY to the placement plane
                 // both positions and orients it.
-                var guid = doc.Objects.AddInstanceObject(item.Def.Index, Xp);
+                var guid = doc.Objects.AddInstanceObject(item.Def.Index, xf);
                 if (guid != Guid.Empty)
                 {
                     ids.Add(guid);
@@ -655,7 +648,7 @@ namespace MIVENIX.Commands
                 // only after this check.
                 if (targetDef == null)
                 {
-                    RhinoApp.WriteLine("Junction ブロックが見つかりません（" + (isOutward ? "3DPwall_JctLeft-E-N" : "3DPwall_JctLeft-N-N") + "）。");
+                    RhinoApp.WriteLine("Junction ブロックが見つかりません（" + (isOutward ? BlockNames.JctLeftOut : BlockNames.JctLeftN) + "）。");
                     return JunctionResult.Cancel;
                 }
 
@@ -663,7 +656,7 @@ namespace MIVENIX.Commands
                 var xf = inst.InstanceXform;
                 // Transforming WorldXY by the instance transform gives the module's placed frame,
                 // which is used as the junction plane.
-                var baseToWorld = Plane.WorldXY; baseToWorld.Transform(xf);
+                var modulePlane = Plane.WorldXY; modulePlane.Transform(xf);
                 jct.OriginalDefIndex = idef.Index;
                 jct.OriginalXform = xf;
                 // Attributes are saved before deletion so that both the replacement and any revert
@@ -690,7 +683,7 @@ namespace MIVENIX.Commands
 
                 jct.Enabled = true;
                 jct.JctDef = targetDef;
-                jct.JctPlane = baseToWorld;
+                jct.JctPlane = modulePlane;
                 jct.PlacedJctId = newId;
                 return JunctionResult.Success;
             }

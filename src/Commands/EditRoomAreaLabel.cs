@@ -56,7 +56,7 @@ namespace MIVENIX.Commands
 
             // 3) 曲線選択 / 新規作成は GetOption に任せる。
             // 生成図に使うリンク基のポリラインの GUID を取得
-            var archiveCurve = new List<RhinoObject>();
+            var oldCurvesToDelete = new List<RhinoObject>();
             // Only the first Area reference identifies the boundary that is linked to and later
             // deleted. If there is no reference, the lookup uses an empty GUID and no curve is
             // archived.
@@ -68,7 +68,7 @@ namespace MIVENIX.Commands
                 // The current boundary is selected so the user can see which curve the label uses
                 // before choosing what to edit.
                 doc.Objects.Select(oldCurveObj.Id);
-                archiveCurve.Add(oldCurveObj);
+                oldCurvesToDelete.Add(oldCurveObj);
             }
             doc.Views.Redraw();
 
@@ -105,19 +105,19 @@ namespace MIVENIX.Commands
 
                 // 面積基準線レイヤに新規曲線を追加
                 LayerHelper.EnsureLayer(doc, CurveLayerPath);
-                int rcvLayerIndex = -1;
+                int curveLayerIndex = -1;
                 // A replacement boundary stays on the layer of the curve it replaces. It only
                 // falls back to the boundary layer when the old curve is gone.
                 if (oldCurveObj != null)
                 {
                     // 元の基準線と同じレイヤに入れる
-                    rcvLayerIndex = oldCurveObj.Attributes.LayerIndex;
+                    curveLayerIndex = oldCurveObj.Attributes.LayerIndex;
                 }
                 else
                 {
-                    rcvLayerIndex = LayerHelper.EnsureLayer(doc, CurveLayerPath);
+                    curveLayerIndex = LayerHelper.EnsureLayer(doc, CurveLayerPath);
                 }
-                var curveAttr = new ObjectAttributes { LayerIndex = rcvLayerIndex };
+                var curveAttr = new ObjectAttributes { LayerIndex = curveLayerIndex };
                 Guid newCurveGuid = doc.Objects.AddCurve(curve, curveAttr);
                 if (newCurveGuid == Guid.Empty)
                 {
@@ -138,7 +138,7 @@ namespace MIVENIX.Commands
 
                 // The old boundary is deleted only after the new curve and the updated label have
                 // been committed. A failure earlier therefore leaves the old link usable.
-                foreach (var obj in archiveCurve)
+                foreach (var obj in oldCurvesToDelete)
                 {
                     doc.Objects.Delete(obj.Id, true);
                 }
@@ -163,7 +163,7 @@ namespace MIVENIX.Commands
                 var dlg = new RoomAreaOptionsDialog(doc);
                 dlg.InitializeFrom(doc, currentShowRoomName, currentRoomName, currentMainUnit, currentSubUnits, currentVertical, currentDimStyleId);
 
-                Rhino.UI.EtoExtensions.ShowSemiModal(dlg, doc, RhinoEtoApp.MainWindow);
+                dlg.ShowSemiModal(doc, RhinoEtoApp.MainWindow);
 
                 if (!dlg.Result)
                 {
@@ -182,8 +182,8 @@ namespace MIVENIX.Commands
                 // --- 差替え ---
                 doc.Objects.Delete(txtObj.Id, true);
 
-                // 3-C) 新しい TextEntity を組み立てて Add
-                // C-1) 行を組み立て
+                // 新しい TextEntity を組み立てて Add
+                // 行を組み立て
                 var lines = new List<string>();
                 if (dlg.ShowRoomName && !string.IsNullOrEmpty(dlg.RoomName))
                 {
@@ -206,7 +206,7 @@ namespace MIVENIX.Commands
                     }
                 }
 
-                // C-2) プレーンテキストを作成
+                // プレーンテキストを作成
                 string plain;
                 // Vertical layout puts each item on its own line. Horizontal layout joins them
                 // with two spaces.
@@ -253,7 +253,7 @@ namespace MIVENIX.Commands
         }
 
         /// <summary>
-        /// 正規表現: %<Area("GUID","Meters")...>% を検出（修飾文字があっても maintain）
+        /// 正規表現: %<Area("GUID","Meters")...>% を検出（末尾の倍率・書式は tail として保持）
         /// </summary>
         private static readonly Regex AreaFuncRegex = new Regex(
             @"%<\s*Area\(""(?<guid>[^""]+)""\s*,\s*""Meters""\)(?<tail>[^>]*)>%",
@@ -262,12 +262,12 @@ namespace MIVENIX.Commands
         /// <summary>
         /// テキスト内の全 Area(...) の GUID を順に返す。
         /// </summary>
-        private static List<Guid> ExtractGuidsFromText(string plainText)
+        private static List<Guid> ExtractGuidsFromText(string text)
         {
             var result = new List<Guid>();
-            if (string.IsNullOrEmpty(plainText)) return result;
+            if (string.IsNullOrEmpty(text)) return result;
 
-            foreach (Match m in AreaFuncRegex.Matches(plainText))
+            foreach (Match m in AreaFuncRegex.Matches(text))
             {
                 var g = m.Groups["guid"];
                 if (g != null && Guid.TryParse(g.Value, out var id))
@@ -281,27 +281,27 @@ namespace MIVENIX.Commands
         /// 複数の Area(...) が同時に含まれている場合は、
         /// 双方に Area(基準線,...) という感じで、基準線 GUID に置き換わる。
         /// </summary>
-        private static string ReplaceAllAreaGuid(string plainText, Guid newGuid)
+        private static string ReplaceAllAreaGuid(string text, Guid newGuid)
         {
-            if (string.IsNullOrEmpty(plainText)) return plainText;
+            if (string.IsNullOrEmpty(text)) return text;
             string gstr = newGuid.ToString();
 
             // Every Area field is rewritten to the same new GUID, so main and secondary units keep
             // pointing at one boundary. Fields whose unit argument is not "Meters" do not match
             // and are left as they are.
-            return AreaFuncRegex.Replace(plainText, mm =>
+            return AreaFuncRegex.Replace(text, match =>
             {
-                var full = mm.Value; // e.g. %<Area("GUID","Meters")*0.603792>%
-                var g = mm.Groups["guid"];
+                var full = match.Value; // e.g. %<Area("GUID","Meters")*0.603792>%
+                var g = match.Groups["guid"];
                 if (g == null) return full;
 
                 // guid 部分だけ差し替え（guid の相対範囲を使って丁寧に再構築）
-                string prefix = full.Substring(0, g.Index - mm.Index);
+                string prefix = full.Substring(0, g.Index - match.Index);
                 // The suffix starts right after the captured GUID, so any multiplier or format
                 // tail after the closing quote and parenthesis is kept as it was. The text is
                 // rebuilt from match-relative offsets rather than by string replacement, so an
                 // identical GUID elsewhere in the text is never touched.
-                string suffix = full.Substring(g.Index - mm.Index + g.Length);
+                string suffix = full.Substring(g.Index - match.Index + g.Length);
                 return prefix + gstr + suffix;
             });
         }
@@ -369,7 +369,7 @@ namespace MIVENIX.Commands
                 ? plainText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 : plainText.Split(new[] { "  " }, StringSplitOptions.RemoveEmptyEntries);
 
-            var unitRe = new string[] { "㎡", "畳", "坪" };
+            var unitSymbols = new string[] { "㎡", "畳", "坪" };
             foreach (var line in lines)
             {
                 // 主/副の判定：括弧付きなら副単位
@@ -381,7 +381,7 @@ namespace MIVENIX.Commands
                     if (line.Contains(@"(%<"))
                     {
                         // 副単位
-                        foreach (var u in unitRe)
+                        foreach (var u in unitSymbols)
                         {
                             if (line.Contains(u)) subUnits.Add(u);
                         }
@@ -389,7 +389,7 @@ namespace MIVENIX.Commands
                     else
                     {
                         // 主単位
-                        foreach (var u in unitRe)
+                        foreach (var u in unitSymbols)
                         {
                             // When more than one unit symbol appears, the last symbol in the unit
                             // list wins.
@@ -528,64 +528,64 @@ namespace MIVENIX.Commands
 
                 // 辺1 の方向に対して 3点目をスナップ補正
                 // 直線 p1→p2 と 直線 p2→p3 が直角になるようにする
-                var axis01 = p2 - p1;
-                var seg03 = p3 - p2;
+                var axis = p2 - p1;
+                var offset = p3 - p2;
 
                 Vector3d d;
                 // If the first two points coincide there is no edge direction to project onto, and
                 // dividing by its length would not be defined.
-                if (axis01.SquareLength > RhinoMath.ZeroTolerance)
+                if (axis.SquareLength > RhinoMath.ZeroTolerance)
                 {
                     // This removes the part of the second edge that runs along the first edge,
                     // leaving only the perpendicular part, so the result is a rectangle. For
                     // example, with axis (10,0,0) and pick offset (3,4,0), proj is 30 and d is
                     // (0,4,0).
-                    double proj = seg03 * axis01;
-                    d = seg03 - (proj / axis01.SquareLength) * axis01;
+                    double proj = offset * axis;
+                    d = offset - (proj / axis.SquareLength) * axis;
                     // A pick that lies on the line of the first edge leaves no perpendicular part.
                     // The raw offset is then used instead, so the preview does not collapse to a
                     // zero-width shape.
                     if (d.IsTiny())
-                        d = seg03;
+                        d = offset;
                 }
                 else
                 {
-                    d = seg03;
+                    d = offset;
                 }
 
-                var _p1 = p1 + d;
-                var _p2 = p2 + d;
-                var poly = new Polyline(new[] { p1, p2, _p2, _p1, p1 });
+                var corner4 = p1 + d;
+                var corner3 = p2 + d;
+                var poly = new Polyline(new[] { p1, p2, corner3, corner4, p1 });
                 e.Display.DrawPatternedPolyline(poly, Color.Red, 255, 1, true);
             };
 
             if (gp2.Get() != GetResult.Point) return null;
-            var p3_n = gp2.Point();
+            var p3Picked = gp2.Point();
 
-            // 最終補正（DrawPatternを踏襲）
-            var _axis01 = p2 - p1;
-            var _seg03 = p3_n - p2;
+            // 最終補正（DynamicDraw のプレビューと同じ計算）
+            var edge = p2 - p1;
+            var pickOffset = p3Picked - p2;
 
-            Vector3d _d;
-            if (_axis01.SquareLength > RhinoMath.ZeroTolerance)
+            Vector3d perp;
+            if (edge.SquareLength > RhinoMath.ZeroTolerance)
             {
-                double _proj = _seg03 * _axis01;
-                _d = _seg03 - (_proj / _axis01.SquareLength) * _axis01;
-                if (_d.IsTiny())
-                    _d = _seg03;
+                double along = pickOffset * edge;
+                perp = pickOffset - (along / edge.SquareLength) * edge;
+                if (perp.IsTiny())
+                    perp = pickOffset;
             }
             else
             {
-                _d = _seg03;
+                perp = pickOffset;
             }
 
             // 補正で最終的な P3, P4 を求める
-            var final_p3 = p2 + _d;
-            var final_p4 = p1 + _d;
+            var finalP3 = p2 + perp;
+            var finalP4 = p1 + perp;
 
             return new PolylineCurve(new Polyline(new[]
             {
-            p1, p2, final_p3, final_p4, p1
+            p1, p2, finalP3, finalP4, p1
             }));
         }
 

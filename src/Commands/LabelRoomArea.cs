@@ -43,24 +43,24 @@ namespace MIVENIX.Commands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            // 0) 作成方法
+            // 作成方法
             var goOpt = new GetOption();
             goOpt.SetCommandPrompt("閉じた曲線の作成/選択方法を選んでください");
-            int i2 = goOpt.AddOption("2点");
-            int i3 = goOpt.AddOption("3点");
-            int ip = goOpt.AddOption("ポリライン");
-            int ichoice = goOpt.AddOption("選択");
+            int idxTwo = goOpt.AddOption("2点");
+            int idxThree = goOpt.AddOption("3点");
+            int idxPoly = goOpt.AddOption("ポリライン");
+            int idxPick = goOpt.AddOption("選択");
 
             if (goOpt.Get() != GetResult.Option) return Result.Cancel;
-            var optResult = goOpt.Option();
+            var opt = goOpt.Option();
 
             Curve workCurve = null;
 
             // 作成/選択
-            if (optResult.Index == i2) workCurve = CreateRectByDiagonal(doc);
-            else if (optResult.Index == i3) workCurve = CreateRectBy3Points(doc);
-            else if (optResult.Index == ip) workCurve = CreateClosedPolyline(doc);
-            else if (optResult.Index == ichoice) workCurve = PickExistingClosedCurve(doc);
+            if (opt.Index == idxTwo) workCurve = CreateRectByDiagonal(doc);
+            else if (opt.Index == idxThree) workCurve = CreateRectBy3Points(doc);
+            else if (opt.Index == idxPoly) workCurve = CreateClosedPolyline(doc);
+            else if (opt.Index == idxPick) workCurve = PickExistingClosedCurve(doc);
 
             // Each creation path returns null when the user cancels, and a picked curve may be
             // open, so both cases are rejected here.
@@ -70,7 +70,7 @@ namespace MIVENIX.Commands
                 return Result.Failure;
             }
 
-            // 1) 面積（m²）
+            // 面積（m²）
             if (!workCurve.TryGetPlane(out Plane plane))
             {
                 var tmp = AreaMassProperties.Compute(workCurve);
@@ -84,22 +84,21 @@ namespace MIVENIX.Commands
                 plane = new Plane(tmp.Centroid, Vector3d.ZAxis);
             }
 
-            var mm = AreaMassProperties.Compute(workCurve);
+            var amp = AreaMassProperties.Compute(workCurve);
             // Near-zero areas are rejected, covering degenerate shapes such as collinear points or
             // a diagonal of zero width.
-            if ((mm != null ? mm.Area : 0.0) <= doc.ModelAbsoluteTolerance)
+            if ((amp != null ? amp.Area : 0.0) <= doc.ModelAbsoluteTolerance)
             {
                 RhinoApp.WriteLine("面積が0に近いため処理を中断しました。");
                 return Result.Failure;
             }
 
-            Point3d textPoint = mm != null ? mm.Centroid : Point3d.Origin;
+            Point3d textPoint = amp != null ? amp.Centroid : Point3d.Origin;
 
             // ダイアログ表示
             StartPreview(workCurve);
             var dlg = new RoomAreaOptionsDialog(doc);
-            var parent = RhinoEtoApp.MainWindow;
-            dlg.ShowSemiModal(doc, parent);
+            dlg.ShowSemiModal(doc, RhinoEtoApp.MainWindow);
             StopPreview();
 
             if (!dlg.Result)
@@ -127,22 +126,19 @@ namespace MIVENIX.Commands
                 return Result.Cancel;
             }
 
-            // 3) レイヤー確保
+            // レイヤー確保
             int layerText = LayerHelper.EnsureLayer(doc, TextLayerPath);
             int layerCurve = LayerHelper.EnsureLayer(doc, CurveLayerPath);
 
-            // 4) 曲線を出力（面積基準線）
-            Guid curveId = Guid.Empty;
-            {
-                var attCurve = new ObjectAttributes { LayerIndex = layerCurve };
-                // The label fields reference this id, so the area stays live as long as this curve
-                // exists and is edited.
-                curveId = doc.Objects.AddCurve(workCurve, attCurve);
-                if (curveId == Guid.Empty)
-                    RhinoApp.WriteLine("曲線の出力に失敗しました。");
-            }
+            // 曲線を出力（面積基準線）
+            var attCurve = new ObjectAttributes { LayerIndex = layerCurve };
+            // The label fields reference this id, so the area stays live as long as this curve
+            // exists and is edited.
+            Guid curveId = doc.Objects.AddCurve(workCurve, attCurve);
+            if (curveId == Guid.Empty)
+                RhinoApp.WriteLine("曲線の出力に失敗しました。");
 
-            // 5) %< Area("curveId","Meters") >% を unit で分岐（主 + 副）
+            // %< Area("curveId","Meters") >% を unit で分岐（主 + 副）
             string mainExprRaw = BuildAreaExpressionRaw(curveId, mainUnit);
             var extras = new List<string>();
             // Duplicates and the main unit are filtered out so each unit appears once; sub units
@@ -153,7 +149,7 @@ namespace MIVENIX.Commands
                 extras.Add($"({BuildAreaExpressionRaw(curveId, u)})");
             }
 
-            // 6) 要素の並びを決める
+            // 要素の並びを決める
             var parts = new List<string>();
             if (showRoomName) parts.Add(roomName);
             parts.Add(mainExprRaw);
@@ -168,20 +164,18 @@ namespace MIVENIX.Commands
             // 文字スタイル（選択があればそれ、なければカレント）
             var dimStyle = doc.DimStyles.FindId(selectedDimStyleId) ?? doc.DimStyles.Current;
 
-            var justification = TextJustification.MiddleCenter;
-
             // テキスト作成
-            var plane00 =new Plane(textPoint, Plane.WorldXY.XAxis, Plane.WorldXY.YAxis);
+            var textPlane = new Plane(textPoint, Plane.WorldXY.XAxis, Plane.WorldXY.YAxis);
 
             var te = new TextEntity()
             {
                 PlainText = displayText,
-                Plane = plane00,
+                Plane = textPlane,
                 DimensionStyleId = dimStyle.Id
             };
 
 
-            te.Justification = justification;
+            te.Justification = TextJustification.MiddleCenter;
 
             var attText = new ObjectAttributes { LayerIndex = layerText, Name = "RoomAreaLabel" };
 
@@ -232,7 +226,7 @@ namespace MIVENIX.Commands
                 {
                     p1, new Point3d(p2.X, p1.Y, p1.Z), p2, new Point3d(p1.X, p2.Y, p2.Z), p1
                 });
-                e.Display.DrawPatternedPolyline(poly, Color.FromArgb(255, 0, 0), 255, 1, true);
+                e.Display.DrawPatternedPolyline(poly, Color.Red, 255, 1, true);
             };
             if (gp2.Get() != GetResult.Point) return null;
 
@@ -241,8 +235,7 @@ namespace MIVENIX.Commands
             {
                 p1, new Point3d(p.X, p1.Y, p1.Z), p, new Point3d(p1.X, p.Y, p.Z), p1
             });
-            var rect = new PolylineCurve(poly2);
-            return rect;
+            return new PolylineCurve(poly2);
         }
 
 
@@ -259,7 +252,7 @@ namespace MIVENIX.Commands
             {
                 var p2 = e.CurrentPoint;
                 var poly = new Polyline(new[] { p1, p2 });
-                e.Display.DrawPatternedPolyline(poly, Color.FromArgb(255, 0, 0), 255, 1, true);
+                e.Display.DrawPatternedPolyline(poly, Color.Red, 255, 1, true);
             };
             if (gp2.Get() != GetResult.Point) return null;
             var p2 = gp2.Point();
@@ -280,9 +273,9 @@ namespace MIVENIX.Commands
                 if (axis.SquareLength > RhinoMath.ZeroTolerance)
                 {
                     double t = v * axis;
-                    vPerp = v - (t / axis.SquareLength) * axis;  // ★必ず axis に直交
+                    vPerp = v - (t / axis.SquareLength) * axis;  // 必ず axis に直交
 
-                    // 念のためのフォールバック（p2 が p1 に極端に近い等）
+                    // p3 が p1→p2 の直線上にあると直交成分が 0 になるためのフォールバック
                     if (vPerp.IsTiny()) vPerp = v;
                 }
                 else
@@ -293,32 +286,31 @@ namespace MIVENIX.Commands
                 var p4 = p1 + vPerp;
                 var p5 = p2 + vPerp;
                 var poly = new Polyline(new[] { p1, p2, p5, p4, p1 });
-                e.Display.DrawPatternedPolyline(poly, Color.FromArgb(255, 0, 0), 255, 1, true);
+                e.Display.DrawPatternedPolyline(poly, Color.Red, 255, 1, true);
             };
             if (gp3.Get() != GetResult.Point) return null;
             var p3 = gp3.Point();
 
             // 直交化して4点目
             var axis2 = p2 - p1;
-            var impure = p3 - p2;
-            Vector3d incpure;           // 明示宣言
+            var rawOffset = p3 - p2;
+            Vector3d perpOffset;
 
             if (axis2.SquareLength > RhinoMath.ZeroTolerance)
             {
-                double t2 = impure * axis2;
-                incpure = impure - (t2 / axis2.SquareLength) * axis2; // Gram-Schmidt
-                if (incpure.IsTiny()) incpure = impure;               // フォールバック
+                double t2 = rawOffset * axis2;
+                perpOffset = rawOffset - (t2 / axis2.SquareLength) * axis2; // Gram-Schmidt
+                if (perpOffset.IsTiny()) perpOffset = rawOffset;               // フォールバック
             }
             else
             {
-                incpure = impure;
+                perpOffset = rawOffset;
             }
 
-            var p4b = p1 + incpure;
-            var p5b = p2 + incpure;
+            var p4b = p1 + perpOffset;
+            var p5b = p2 + perpOffset;
             var polyg = new Polyline(new[] { p1, p2, p5b, p4b, p1 });
-            var rect = new PolylineCurve(polyg);
-            return rect;
+            return new PolylineCurve(polyg);
         }
 
 
@@ -343,7 +335,7 @@ namespace MIVENIX.Commands
                         // are at least two placed points.
                         if (pts.Count >= 2) tmp.Add(pts[0]);
                         var poly = new Polyline(tmp);
-                        e.Display.DrawPatternedPolyline(poly, Color.FromArgb(255, 0, 0), 255, 1, true);
+                        e.Display.DrawPatternedPolyline(poly, Color.Red, 255, 1, true);
                     }
                 };
 
@@ -359,8 +351,7 @@ namespace MIVENIX.Commands
             // 始点に戻して閉曲線化
             pts.Add(pts[0]);
             var pl2 = new Polyline(pts);
-            var pc = new PolylineCurve(pl2);
-            return pc;
+            return new PolylineCurve(pl2);
         }
 
         private Curve PickExistingClosedCurve(RhinoDoc doc)
