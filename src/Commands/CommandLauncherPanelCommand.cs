@@ -7,7 +7,6 @@ namespace MIVENIX.Commands
 {
     /// <summary>
     /// Opens MIVENIX Command Launcher Panel.
-    /// Open MIVENIX Command Launcher Panel.
     /// </summary>
     public class CommandLauncherPanelCommand : Command
     {

@@ -53,7 +53,7 @@ namespace MIVENIX.Commands
                 return Result.Nothing;
             }
 
-            // 高さ属性の集計（当初設計踏襲）
+            // 高さ属性の集計
             var inputs = new List<BlockCalcInput>();
 
             var toMeter = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
@@ -70,14 +70,14 @@ namespace MIVENIX.Commands
                 double innerLenM = innerCurves.Sum(c => SafeCurveLength(c) * toMeter);
                 double outerLenM = outerCurves.Sum(c => SafeCurveLength(c) * toMeter);
 
-                // 高さ属性（従来どおり）
+                // 高さ属性
                 var attr = inst.Attributes;
                 double innerH = ReadFirstAvailableUserNumber(attr, KEY_INNER_H);
                 double outerH = ReadFirstAvailableUserNumber(attr, KEY_OUTER_H);
 
                 // 断熱充填範囲：深さ0のみ（ブロック直下）かつ(「断熱充填範囲」)を含む
                 var capCurves = CollectDepth0CurvesByLayerContains(doc, inst, "断熱充填範囲");
-                double insulAreaM2 = ComputeClosedPlanarAreaM2(capCurves, tol, toMeter); // ←現状のまま維持（総和）
+                double insulAreaM2 = ComputeClosedPlanarAreaM2(capCurves, tol, toMeter);
 
                 inputs.Add(new BlockCalcInput
                 {
@@ -90,7 +90,7 @@ namespace MIVENIX.Commands
             }
 
             // 何も長さが拾えなかったら注意
-            if (!inputs.Any(b => b.InnerBaseLenM > 2.3283064365386963e-10 || b.OuterBaseLenM > 2.3283064365386963e-10))
+            if (!inputs.Any(b => b.InnerBaseLenM > RhinoMath.ZeroTolerance || b.OuterBaseLenM > RhinoMath.ZeroTolerance))
             {
                 RhinoApp.WriteLine("⚠️ レイヤー名に『パス』を含むカーブが見つかりませんでした。");
                 return Result.Nothing;

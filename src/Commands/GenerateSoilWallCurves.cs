@@ -74,8 +74,8 @@ namespace MIVENIX.Commands
             int outIdx = LayerHelper.EnsureLayer(doc, outlineLayer);
             int hatIdx = LayerHelper.EnsureLayer(doc, hatchLayer);
             // Hatches use the document's pattern named "Solid" at scale 1 and rotation 0.
-            var sm = doc.HatchPatterns.FindName("Solid");
-            int solidIdx = sm.Index;
+            var solidPattern = doc.HatchPatterns.FindName("Solid");
+            int solidIdx = solidPattern.Index;
 
             foreach (var crv in closed)
             {

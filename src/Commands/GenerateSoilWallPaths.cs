@@ -57,12 +57,12 @@ namespace MIVENIX.Commands
                 // Outer height is read per block, defaulting to 1000 above the inner height;
                 // blocks whose outer height is not above the inner height get no upper layers.
                 double outerZ = ParseHelper.SafeParse(ro.Attributes.GetUserString(KeyOuter), innerZ + 1000);
-                double stepCount = outerZ - innerZ;
-                if (stepCount <= 0) continue;
+                double upperSpan = outerZ - innerZ;
+                if (upperSpan <= 0) continue;
 
                 // Example with defaults: span 1000 / step 20 gives 50 layers, starting at 20 ×
                 // (floor(2540/20)+1) = 2560, the first step level above the inner height.
-                int steps = Math.Max(1, (int)Math.Floor(stepCount / offsetZ));
+                int steps = Math.Max(1, (int)Math.Floor(upperSpan / offsetZ));
                 double startZ = offsetZ * (Math.Floor(innerZ / offsetZ) + 1);
 
                 var tmpUp = new List<Curve>();
@@ -102,11 +102,11 @@ namespace MIVENIX.Commands
             // ────────────────────────────────────────────────
             // 外形線を蓄積
             // ────────────────────────────────────────────────
-            int stepCountOuter = Math.Max(1, (int)Math.Floor(innerZ / offsetZ));
+            int lowerSteps = Math.Max(1, (int)Math.Floor(innerZ / offsetZ));
             int outIdx = LayerHelper.EnsureLayer(doc, OutLayer);
             foreach (var c in curvesLower)
             {
-                for (int i = 0; i < stepCountOuter; i++)
+                for (int i = 0; i < lowerSteps; i++)
                 {
                     Curve moved = c.DuplicateCurve();
                     moved.Transform(Transform.Translation(0, 0, offsetZ * (i + 1)));

@@ -47,27 +47,27 @@ namespace MIVENIX.Commands
                 // yields no solid, unlike the paths command.
                 if (innerZ <= 0 || outerZ <= 0) return;
 
-                var lowerCurveBreps = new List<Brep>();
-                BlockHelper.CollectExtrudedBreps(doc, biRef, Transform.Identity, LwrSurf, innerZ, Transform.Identity, lowerCurveBreps);
+                var blockBreps = new List<Brep>();
+                BlockHelper.CollectExtrudedBreps(doc, biRef, Transform.Identity, LwrSurf, innerZ, Transform.Identity, blockBreps);
 
                 if (outerZ - innerZ > 0)
                 {
                     double upperHeight = outerZ - innerZ;
                     Transform moveUp = Transform.Translation(0, 0, Math.Abs(innerZ));
-                    BlockHelper.CollectExtrudedBreps(doc, biRef, Transform.Identity, UprSurf, upperHeight, moveUp, lowerCurveBreps);
+                    BlockHelper.CollectExtrudedBreps(doc, biRef, Transform.Identity, UprSurf, upperHeight, moveUp, blockBreps);
 
                     // When an upper part exists and no brep came from either layer, the block
                     // contributes nothing.
-                    if (lowerCurveBreps.Count == 0) return;
+                    if (blockBreps.Count == 0) return;
 
-                    foreach (var brep in lowerCurveBreps)
+                    foreach (var brep in blockBreps)
                     {
                         solids.Add(brep);
                     }
                 }
                 else
                 {
-                    foreach (var brep in lowerCurveBreps)
+                    foreach (var brep in blockBreps)
                     {
                         solids.Add(brep);
                     }

@@ -111,16 +111,14 @@ namespace MIVENIX.Commands
                         ptAngle.DynamicDraw += (ss, ee) =>
                         {
                             Vector3d v = ee.CurrentPoint - center;
-                            // Despite the name, this value is in radians, which is what
-                            // Transform.Rotation expects.
-                            double deg = Math.Atan2(v.Y, v.X); // Radians
+                            double previewAngle = Math.Atan2(v.Y, v.X); // Radians
                             // プレビュー矩形
                             double hw = w * 0.5, hh = h * 0.5;
                             Point3d p0 = new Point3d(center.X - hw, center.Y - hh, center.Z);
                             Point3d p1 = new Point3d(center.X + hw, center.Y - hh, center.Z);
                             Point3d p2 = new Point3d(center.X + hw, center.Y + hh, center.Z);
                             Point3d p3 = new Point3d(center.X - hw, center.Y + hh, center.Z);
-                            var xform = Transform.Rotation(deg, Vector3d.ZAxis, center);
+                            var xform = Transform.Rotation(previewAngle, Vector3d.ZAxis, center);
                             p0.Transform(xform); p1.Transform(xform); p2.Transform(xform); p3.Transform(xform);
                             ee.Display.DrawPolyline(new[] { p0, p1, p2, p3, p0 }, Color.White, 2);
                             ee.Display.DrawLine(p0, p2, Color.White, 1);
@@ -252,7 +250,7 @@ namespace MIVENIX.Commands
             if (idx >= 0) return idx;
 
             // Empty segments, for example from ":::", are trimmed and skipped below.
-            string[] pathParts = fullPath.Split(new[] { "::", "::" }, StringSplitOptions.None);
+            string[] pathParts = fullPath.Split(new[] { "::" }, StringSplitOptions.None);
             Guid parentId = Guid.Empty;
             string currentPath = "";
 

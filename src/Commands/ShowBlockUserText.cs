@@ -38,15 +38,14 @@ namespace MIVENIX.Commands
                 if (!(obj.Object() is InstanceObject inst)) continue;
 
                 var dict = UserTextHelper.GetUserTexts(inst);
-                var centroid = Point3d.Origin;
-                // The origin moved by the instance transform is the block's insertion point, not
-                // its geometric centroid.
-                centroid.Transform(inst.InstanceXform);
+                var basePoint = Point3d.Origin;
+                // The origin moved by the instance transform is the block's insertion point.
+                basePoint.Transform(inst.InstanceXform);
 
                 allData.Add(new BlockUserTextData
                 {
                     ID = index++,
-                    BasePoint = centroid,
+                    BasePoint = basePoint,
                     UserTexts = dict,
                     ObjRef = obj
                 });
@@ -66,10 +65,10 @@ namespace MIVENIX.Commands
                 Topmost = true
             };
 
-            // ★ここが肝：Owner を Rhino のメインウィンドウに
+            // Owner を Rhino のメインウィンドウに
             dlg.Owner = RhinoEtoApp.MainWindow;
 
-            // ★Rhino UI スレッドで表示（RunCommand から安全に開く）
+            // Rhino UI スレッドで表示（RunCommand から安全に開く）
             Rhino.RhinoApp.InvokeOnUiThread(() =>
             {
                 // Show is non-modal, so the command returns Success while the window stays open.

@@ -73,10 +73,10 @@ namespace MIVENIX.Utilities
                     {
                         // The face's outer boundary is extruded along world Z by height, and the
                         // open ends are capped using the model tolerance.
-                        var srf = face.OuterLoop?.To3dCurve();
-                        if (srf != null)
+                        var outline = face.OuterLoop?.To3dCurve();
+                        if (outline != null)
                         {
-                            var solid = Surface.CreateExtrusion(srf, Vector3d.ZAxis * height)?.ToBrep()
+                            var solid = Surface.CreateExtrusion(outline, Vector3d.ZAxis * height)?.ToBrep()
                                         ?.CapPlanarHoles(doc.ModelAbsoluteTolerance);
                             // An extrusion or capping that fails is skipped silently, so the
                             // output can hold fewer solids than there are input breps.

@@ -43,7 +43,7 @@ namespace MIVENIX.Utilities
             return doc.Layers[newLayerIndex].Id;
         }
 
-        //  Private local functions
+        //  Private helpers
         /// <summary> 親レイヤー配下にある「元の名前 → _Copy → _Copy2 ...」を探す </summary>
         private static string GetUniqueChildLayerName(RhinoDoc doc, Guid parentLayerId, string sourceName)
         {
