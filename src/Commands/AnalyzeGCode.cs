@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Eto.Drawing;
 using Eto.Forms;
 using MIVENIX.Forms;
@@ -45,14 +46,14 @@ namespace MIVENIX.Commands
                 return Result.Cancel;
             }
 
-            var dictionary = GetGCodeFiles(rootFolder);
-            if (dictionary.Values.All(files => files.Count == 0))
+            var filesByLayer = GetGCodeFiles(rootFolder);
+            if (filesByLayer.Values.All(files => files.Count == 0))
             {
                 RhinoApp.WriteLine("No G-code files found.");
                 return Result.Cancel;
             }
 
-            var pointData = ParseGCodeFiles(dictionary);
+            var pointData = ParseGCodeFiles(filesByLayer);
 
             WriteSummaryToExcel(profilePath, pointData, rootFolder);
             return Result.Success;
@@ -103,36 +104,36 @@ namespace MIVENIX.Commands
             return dict;
         }
 
-        private Dictionary<(int layer, int section, string fname), List<(Point3d line, double e, double f)>> ParseGCodeFiles(Dictionary<int, List<string>> fileDictionary)
+        private Dictionary<(int layer, int section, string filePath), List<(Point3d point, double e, double f)>> ParseGCodeFiles(Dictionary<int, List<string>> fileDictionary)
         {
             // The key includes the file's path, so each file keeps its own entry even when layer,
             // section and name repeat.
-            var extrusionPointData = new Dictionary<(int layer, int section, string fname), List<(Point3d, double, double)>>();
+            var extrusionPointData = new Dictionary<(int layer, int section, string filePath), List<(Point3d, double, double)>>();
 
             foreach (var kvp in fileDictionary)
             {
                 int layer = kvp.Key;
-                List<string> fileNames = kvp.Value;
+                List<string> filePaths = kvp.Value;
 
-                foreach (var fileName in fileNames)
+                foreach (var filePath in filePaths)
                 {
-                    string fname = Path.GetFileNameWithoutExtension(fileName);
+                    string fname = Path.GetFileNameWithoutExtension(filePath);
 
                     int section = ExtractSection(fname);
 
-                    if (!extrusionPointData.ContainsKey((layer, section, fileName)))
+                    if (!extrusionPointData.ContainsKey((layer, section, filePath)))
                     {
-                        extrusionPointData[(layer, section, fileName)] = new List<(Point3d, double, double)>();
+                        extrusionPointData[(layer, section, filePath)] = new List<(Point3d, double, double)>();
                     }
 
                     // This state is reset for every file: the mode flag, the running E value, the
                     // last seen feed rate and the last position.
-                    bool m83 = true;
+                    bool absoluteE = true;
                     double currentE = 0;
-                    double? defaultF = null;
+                    double? lastF = null;
                     Point3d lastPt = Point3d.Origin;
 
-                    foreach (var line in File.ReadLines(fileName))
+                    foreach (var line in File.ReadLines(filePath))
                     {
                         if (string.IsNullOrWhiteSpace(line))
                             continue;
@@ -142,33 +143,33 @@ namespace MIVENIX.Commands
                         if (string.IsNullOrWhiteSpace(code))
                             continue;
 
-                        if (System.Text.RegularExpressions.Regex.IsMatch(code, @"\bM82\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                        if (Regex.IsMatch(code, @"\bM82\b", RegexOptions.IgnoreCase))
                         {
-                            m83 = true;
+                            absoluteE = true;
                         }
-                        if (System.Text.RegularExpressions.Regex.IsMatch(code, @"\bM83\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                        if (Regex.IsMatch(code, @"\bM83\b", RegexOptions.IgnoreCase))
                         {
-                            m83 = false;
+                            absoluteE = false;
                         }
 
-                        if (System.Text.RegularExpressions.Regex.IsMatch(code, @"\bG92\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                        if (Regex.IsMatch(code, @"\bG92\b", RegexOptions.IgnoreCase))
                         {
-                            var eMatch = System.Text.RegularExpressions.Regex.Match(code,
+                            var eMatch = Regex.Match(code,
                                 @"\bE\s*([-+]?\d*\.?\d+(?:[eE][-+]?\d+)?)",
-                                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                                RegexOptions.IgnoreCase);
                             if (eMatch.Success)
                                 currentE = double.Parse(eMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                         }
 
                         // The pattern matches G0, G00, G1 and G01 but not G10.
-                        if (System.Text.RegularExpressions.Regex.IsMatch(code, @"\bG0?[01]\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                        if (Regex.IsMatch(code, @"\bG0?[01]\b", RegexOptions.IgnoreCase))
                         {
-                            var coordMatches = System.Text.RegularExpressions.Regex.Matches(code,
+                            var coordMatches = Regex.Matches(code,
                                 @"([FGXYZE])\s*([-+]?\d*\.?\d+(?:[eE][-+]?\d+)?)",
-                                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                                RegexOptions.IgnoreCase);
                             double? x = null, y = null, z = null, f = null, e = null;
 
-                            foreach (System.Text.RegularExpressions.Match match in coordMatches)
+                            foreach (Match match in coordMatches)
                             {
                                 var axis = match.Groups[1].Value.ToUpperInvariant();
                                 var valueStr = match.Groups[2].Value;
@@ -186,7 +187,7 @@ namespace MIVENIX.Commands
 
                             if (f.HasValue)
                             {
-                                defaultF = f.Value;
+                                lastF = f.Value;
                             }
                             // Only moves with at least one coordinate are recorded. Missing axes
                             // keep the previous position, so 'G1 X10 E0.5' after (0, 5, 2)
@@ -196,18 +197,18 @@ namespace MIVENIX.Commands
                                 // F is carried forward, also from a line that sets only F: a move
                                 // without F uses the last F seen in this file, or 0 if none has
                                 // appeared yet.
-                                double thisF = f ?? defaultF ?? 0;
+                                double thisF = f ?? lastF ?? 0;
 
                                 var eVal = e.HasValue ? e.Value : 0.0;
 
                                 var pt = new Point3d(x ?? lastPt.X, y ?? lastPt.Y, z ?? lastPt.Z);
                                 lastPt = pt;
 
-                                extrusionPointData[(layer, section, fileName)].Add((pt, eVal, thisF));
+                                extrusionPointData[(layer, section, filePath)].Add((pt, eVal, thisF));
 
                                 if (e.HasValue)
                                 {
-                                    if (m83)
+                                    if (absoluteE)
                                         currentE = e.Value;
                                     else
                                         currentE += e.Value;
@@ -225,7 +226,7 @@ namespace MIVENIX.Commands
         {
             // Takes the first number wrapped in underscores, so 'part_12_a' gives 12. Names
             // without such a number give 0, and a digit run too long for int throws.
-            var match = System.Text.RegularExpressions.Regex.Match(folderName, @"_(\d+)_");
+            var match = Regex.Match(folderName, @"_(\d+)_");
             if (!match.Success)
                 return 0;
             return int.Parse(match.Groups[1].Value);
@@ -235,36 +236,36 @@ namespace MIVENIX.Commands
         {
             // Takes the digits after the last underscore at the end of the name, so 'wall_3' gives
             // 3 and 'wall_3b' gives 0.
-            var match = System.Text.RegularExpressions.Regex.Match(fileName, @".*_(\d+)$");
+            var match = Regex.Match(fileName, @".*_(\d+)$");
             if (!match.Success)
                 return 0;
             return int.Parse(match.Groups[1].Value);
         }
 
         private void WriteSummaryToExcel(
-            string excelFilePath,
-            Dictionary<(int layer, int section, string fname), List<(Point3d, double, double)>> pointData,
-            string folderName
+            string templatePath,
+            Dictionary<(int layer, int section, string filePath), List<(Point3d, double, double)>> pointData,
+            string gcodeFolderPath
             )
         {
-            var dir = Path.GetDirectoryName(excelFilePath);
-            var baseName = Path.GetFileNameWithoutExtension(excelFilePath);
-            var ext = Path.GetExtension(excelFilePath);
+            var dir = Path.GetDirectoryName(templatePath);
+            var baseName = Path.GetFileNameWithoutExtension(templatePath);
+            var ext = Path.GetExtension(templatePath);
             var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
 
             // The copy is named name_GCodeSummary_yyyyMMdd_HHmmss.ext beside the template, so the
             // template file itself is never written to.
-            var excelFile = Path.Combine(dir, baseName + "_GCodeSummary_" + timestamp + ext);
+            var summaryPath = Path.Combine(dir, baseName + "_GCodeSummary_" + timestamp + ext);
 
             // With overwrite set to false, this throws if a copy with the same second-resolution
             // timestamp already exists.
-            File.Copy(excelFilePath, excelFile, overwrite: false);
+            File.Copy(templatePath, summaryPath, overwrite: false);
 
             var excelApp = new Microsoft.Office.Interop.Excel.Application();
             excelApp.Visible = false;
             excelApp.DisplayAlerts = false;
             var workbooks = excelApp.Workbooks;
-            var workbook = workbooks.Open(excelFile, ReadOnly: false);
+            var workbook = workbooks.Open(summaryPath, ReadOnly: false);
             var sheets = workbook.Sheets;
             Microsoft.Office.Interop.Excel.Worksheet worksheet;
             try
@@ -283,8 +284,6 @@ namespace MIVENIX.Commands
             {
                 try
                 {
-                    excelApp.Visible = false;
-
                     // Clearing UsedRange removes everything left from an earlier run on this
                     // sheet.
                     worksheet.UsedRange.Clear();
@@ -299,12 +298,12 @@ namespace MIVENIX.Commands
                     // the first data rows.
                     int row = 2;
                     int totalRows = pointData.Count;
-                    int currentRow = 0;
+                    int writtenCount = 0;
 
                     worksheet.Cells[row, 1] = DateTime.Now;
                     ((Microsoft.Office.Interop.Excel.Range)worksheet.Cells[row, 1]).NumberFormat = "yyyy/MM/dd HH:mm";
 
-                    worksheet.Cells[row + 1, 1] = folderName;
+                    worksheet.Cells[row + 1, 1] = gcodeFolderPath;
 
                     var progress = new ProgressDialog { Title = "Excel Export Progress" };
                     progress.Show();
@@ -323,7 +322,7 @@ namespace MIVENIX.Commands
                         int layer = kvp.Key.layer;
                         int section = kvp.Key.section;
 
-                        double totalEx = 0.0;
+                        double extrudedLength = 0.0;
                         double totalTime = 0.0;
                         Point3d? prevPoint = null;
 
@@ -338,7 +337,7 @@ namespace MIVENIX.Commands
                                 // nonzero E, but every segment adds to time.
                                 if (e != 0)
                                 {
-                                    totalEx += dist;
+                                    extrudedLength += dist;
                                 }
                                 // dist / f gives minutes when F is in mm per minute, as the header
                                 // assumes. For example, 30 mm at F1500 is 0.02 min. A zero F adds
@@ -351,13 +350,13 @@ namespace MIVENIX.Commands
 
                         worksheet.Cells[row, 2] = layer;
                         worksheet.Cells[row, 3] = section;
-                        worksheet.Cells[row, 4] = totalEx;
+                        worksheet.Cells[row, 4] = extrudedLength;
                         worksheet.Cells[row, 5] = totalTime;
                         row++;
 
-                        currentRow++;
-                        progress.UpdateProgress(currentRow, totalRows);
-                        Application.Instance.AsyncInvoke(() => progress.UpdateProgress(currentRow, totalRows));
+                        writtenCount++;
+                        progress.UpdateProgress(writtenCount, totalRows);
+                        Application.Instance.AsyncInvoke(() => progress.UpdateProgress(writtenCount, totalRows));
                         RhinoApp.Wait();
                     }
 

@@ -1,34 +1,23 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Design;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.IO;
 using System.Linq;
-using System.Linq.Expressions;
-using System.Net.Mail;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Eto.Forms;
 using MIVENIX.Forms;
 using Rhino;
-using Rhino.Collections;
 using Rhino.Commands;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Geometry.Collections;
 using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.Runtime;
 using Rhino.UI;
-using static System.Net.Mime.MediaTypeNames;
-using Object = System.Object;
 
 namespace MIVENIX.Commands
 {
@@ -57,7 +46,7 @@ namespace MIVENIX.Commands
                 return Rhino.Commands.Result.Failure;
             }
 
-            var (parentLayer, sectionLayers, printerLayers) = GetLayerVisibility(doc, layers);
+            var (parentLayer, sectionLayers, printerLayers) = SetVisibilityAndCollectLayers(doc, layers);
 
             var (limitZoneBoundary, yDist, xDist, circles) = GetPrinterLayerCurves(doc, printerLayers);
 
@@ -65,7 +54,7 @@ namespace MIVENIX.Commands
             // the start of yDist, the X axis points to the end of xDist and the Y axis points to
             // the end of yDist. Every later coordinate, including the quadrant tests and the layer
             // centre at (0,0,z), is measured in this frame.
-            var orient = Transform.ChangeBasis(Plane.WorldXY, new Plane(yDist.PointAtStart, new Vector3d(xDist.PointAtEnd - yDist.PointAtStart), new Vector3d(yDist.PointAtEnd - yDist.PointAtStart)));
+            var orient = Transform.ChangeBasis(Plane.WorldXY, new Plane(yDist.PointAtStart, xDist.PointAtEnd - yDist.PointAtStart, yDist.PointAtEnd - yDist.PointAtStart));
 
             // Moves the restricted zone and the first two circles into the printer frame so they
             // line up with the transformed section curves. The printer layer must hold at least
@@ -77,9 +66,9 @@ namespace MIVENIX.Commands
             // Extrudes the restricted-zone boundary upward, 100 units past the highest section Z,
             // so that travel lines on every layer can hit it. Keys.Max throws if no section curves
             // were found.
-            var sectionSrf = Surface.CreateExtrusion(limitZoneBoundary, new Vector3d(0, 0, sectionCurves.Keys.Max() + 100));
+            var limitZoneSrf = Surface.CreateExtrusion(limitZoneBoundary, new Vector3d(0, 0, sectionCurves.Keys.Max() + 100));
 
-            if (sectionSrf == null)
+            if (limitZoneSrf == null)
             {
                 return Rhino.Commands.Result.Failure;
             }
@@ -90,7 +79,7 @@ namespace MIVENIX.Commands
                 return Rhino.Commands.Result.Cancel;
             }
 
-            var settings = LoadSettingsFromCsv(profileFilePath);
+            var settings = LoadSettingsFromXlsx(profileFilePath);
             if (settings == null)
             {
                 return Rhino.Commands.Result.Failure;
@@ -138,7 +127,7 @@ namespace MIVENIX.Commands
                         return Rhino.Commands.Result.Failure;
                     }
 
-                    Rhino.Geometry.Intersect.CurveIntersections selfIntersections = Rhino.Geometry.Intersect.Intersection.CurveSelf(curve, 0.01);
+                    CurveIntersections selfIntersections = Intersection.CurveSelf(curve, 0.01);
                     var (points, EValues, feedrates) = CurveToPointEF(curve, selfIntersections, settings);
 
                     allPointsL.Add(points);
@@ -157,7 +146,7 @@ namespace MIVENIX.Commands
                 {
                     // Progress is posted to the UI thread, then Wait pumps events so the update
                     // and Cancel clicks are handled.
-                    Eto.Forms.Application.Instance.AsyncInvoke(() => progressForm.UpdateProgress(processedCount, totalKeys));
+                    Application.Instance.AsyncInvoke(() => progressForm.UpdateProgress(processedCount, totalKeys));
                     RhinoApp.Wait();
                 }
             }
@@ -241,23 +230,23 @@ namespace MIVENIX.Commands
             foreach (var kvp in sectionCurves)
             {
                 double z = kvp.Key;
-                var listofLayer = kvp.Value;
+                var layerCurves = kvp.Value;
 
                 var pointsPerLayer = allPointsDic[z];
                 var eValuesPerLayer = allEValues[z];
                 var fedratesPerLayer = allFeedrate[z];
 
-                var travelPointLayer = new Point3d(0, 0, z);
+                var layerCenter = new Point3d(0, 0, z);
 
                 // One folder per Z level holds that level's curve files.
                 var (curPath, curLayerNumber) = CreateChildFolder(z, zValues, processPath);
                 var fgcodesList = new List<(string fileName, List<string> gcodesPerCurve)>();
 
-                for (int i = 0; i < listofLayer.Count; i++)
+                for (int i = 0; i < layerCurves.Count; i++)
                 {
-                    var curve = listofLayer[i];
+                    var curve = layerCurves[i];
 
-                    var startPoints = pointsPerLayer[i];
+                    var curvePoints = pointsPerLayer[i];
                     var eValues = eValuesPerLayer[i];
                     var feedrates = fedratesPerLayer[i];
 
@@ -267,34 +256,34 @@ namespace MIVENIX.Commands
                     // Curves that start above the obstacle height only lift by Z_Hop. Curves at or
                     // below it lift over the obstacle as well, to zHop + obstacle height + one
                     // layer height above the curve start.
-                    if (startPoints[0].Z > heightOfBarrier)
+                    if (curvePoints[0].Z > heightOfBarrier)
                     {
-                        startPointforGcode.Add(new Point3d(startPoints[0].X, startPoints[0].Y, startPoints[0].Z + zHop));
+                        startPointforGcode.Add(new Point3d(curvePoints[0].X, curvePoints[0].Y, curvePoints[0].Z + zHop));
                         // Dips a quarter layer below the print height before moving to the first
                         // point. With LayerHeight 4 this is 1 below the curve start.
-                        startPointforGcode.Add(new Point3d(startPoints[0].X, startPoints[0].Y, startPoints[0].Z - layerHeight / 4));
-                        startPointforGcode.Add(startPoints[0]);
+                        startPointforGcode.Add(new Point3d(curvePoints[0].X, curvePoints[0].Y, curvePoints[0].Z - layerHeight / 4));
+                        startPointforGcode.Add(curvePoints[0]);
 
-                        endPointforGcode.Add(new Point3d(startPoints[startPoints.Count - 1].X, startPoints[startPoints.Count - 1].Y, startPoints[startPoints.Count - 1].Z + zHop));
+                        endPointforGcode.Add(new Point3d(curvePoints[curvePoints.Count - 1].X, curvePoints[curvePoints.Count - 1].Y, curvePoints[curvePoints.Count - 1].Z + zHop));
                     }
                     else
                     {
-                        startPointforGcode.Add(new Point3d(startPoints[0].X, startPoints[0].Y, startPoints[0].Z + zHop + heightOfBarrier + layerHeight));
-                        startPointforGcode.Add(new Point3d(startPoints[0].X, startPoints[0].Y, startPoints[0].Z - layerHeight / 4));
-                        startPointforGcode.Add(startPoints[0]);
+                        startPointforGcode.Add(new Point3d(curvePoints[0].X, curvePoints[0].Y, curvePoints[0].Z + zHop + heightOfBarrier + layerHeight));
+                        startPointforGcode.Add(new Point3d(curvePoints[0].X, curvePoints[0].Y, curvePoints[0].Z - layerHeight / 4));
+                        startPointforGcode.Add(curvePoints[0]);
 
-                        endPointforGcode.Add(new Point3d(startPoints[startPoints.Count - 1].X, startPoints[startPoints.Count - 1].Y, startPoints[startPoints.Count - 1].Z + zHop + heightOfBarrier + layerHeight));
+                        endPointforGcode.Add(new Point3d(curvePoints[curvePoints.Count - 1].X, curvePoints[curvePoints.Count - 1].Y, curvePoints[curvePoints.Count - 1].Z + zHop + heightOfBarrier + layerHeight));
                     }
 
                     // Travel moves use a single feed rate and E 0. GenerateGcode reuses the last
                     // list entry for every point.
-                    var sPoint = GenerateGcode(startPointforGcode, new List<double> { travelSpeed }, new List<double> { 0 });
-                    var ePoint = GenerateGcode(endPointforGcode, new List<double> { travelSpeed }, new List<double> { 0 });
-                    var generatedGcodes = GenerateGcode(startPoints, feedrates, eValues);
+                    var startTravelGcode = GenerateGcode(startPointforGcode, new List<double> { travelSpeed }, new List<double> { 0 });
+                    var endTravelGcode = GenerateGcode(endPointforGcode, new List<double> { travelSpeed }, new List<double> { 0 });
+                    var generatedGcodes = GenerateGcode(curvePoints, feedrates, eValues);
 
                     var allGcodes = new List<string>();
                     allGcodes.AddRange(StartGcode);
-                    allGcodes.AddRange(sPoint);
+                    allGcodes.AddRange(startTravelGcode);
                     allGcodes.AddRange(beforeGcode);
                     allGcodes.AddRange(generatedGcodes);
                     allGcodes.AddRange(afterGcode);
@@ -304,9 +293,9 @@ namespace MIVENIX.Commands
 
                     var lastPoint = curve.PointAtEnd;
 
-                    if (i < listofLayer.Count - 1)
+                    if (i < layerCurves.Count - 1)
                     {
-                        nextCurve = listofLayer[i + 1];
+                        nextCurve = layerCurves[i + 1];
                         nextTravelLine = new Line(lastPoint, nextCurve.PointAtStart).ToNurbsCurve();
                     }
                     else
@@ -337,10 +326,9 @@ namespace MIVENIX.Commands
                     {
                         // A travel line that crosses the extruded restricted zone is replaced by
                         // an arc around the layer centre instead of the straight lift.
-                        if (CheckIntersection(sectionSrf, nextTravelLine, 0.01))
+                        if (CheckIntersection(limitZoneSrf, nextTravelLine, 0.01))
                         {
-                            var (startDir, endDir) = GetDirectionFromPlaneCenter(nextTravelLine, travelPointLayer);
-                            var (cwAngle, ccwAngle) = GetDirectedAngles(startDir, endDir);
+                            var (startDir, endDir) = GetDirectionFromPlaneCenter(nextTravelLine, layerCenter);
 
                             var currentQuadrant = GetCurveQuadrant(curve);
                             var nextQuadrant = GetCurveQuadrant(nextCurve);
@@ -354,8 +342,8 @@ namespace MIVENIX.Commands
                             // Rotates a copy of startDir by 90 degrees about the layer centre.
                             // Together with startDir it spans the arc plane, so the arc starts at
                             // the current curve's end direction.
-                            perpDir1.Transform(Transform.Rotation(Math.PI / 2, travelPointLayer));
-                            Arc arc = new Arc(new Plane(travelPointLayer, startDir, perpDir1), startDir.Length, travelangle);
+                            perpDir1.Transform(Transform.Rotation(Math.PI / 2, layerCenter));
+                            Arc arc = new Arc(new Plane(layerCenter, startDir, perpDir1), startDir.Length, travelangle);
 
                             Point3d[] points;
                             // Dividing into 4 spans with ends included gives 5 points along the
@@ -364,19 +352,19 @@ namespace MIVENIX.Commands
 
                             // Every detour point is held at the end-lift height, so the whole arc
                             // is travelled at the lifted Z.
-                            var noNegativePts = points.Select(p => new Point3d(p.X, p.Y, endPointforGcode[0].Z)).ToList();
-                            var curvedTravelGcode = GenerateGcode(noNegativePts, new List<double> { travelSpeed }, new List<double> { 0 });
+                            var liftedArcPoints = points.Select(p => new Point3d(p.X, p.Y, endPointforGcode[0].Z)).ToList();
+                            var curvedTravelGcode = GenerateGcode(liftedArcPoints, new List<double> { travelSpeed }, new List<double> { 0 });
 
                             allGcodes.AddRange(curvedTravelGcode);
                         }
                         else
                         {
-                            allGcodes.AddRange(ePoint);
+                            allGcodes.AddRange(endTravelGcode);
                         }
                     }
                     else
                     {
-                        allGcodes.AddRange(ePoint);
+                        allGcodes.AddRange(endTravelGcode);
                     }
 
                     // File names carry the 1-based layer number and 1-based curve number, e.g.
@@ -388,8 +376,8 @@ namespace MIVENIX.Commands
                 {
                     var fileName = entry.fileName;
                     var fGcodes = entry.gcodesPerCurve;
-                    var filePath = System.IO.Path.Combine(curPath, fileName);
-                    System.IO.File.WriteAllLines(filePath, fGcodes);
+                    var filePath = Path.Combine(curPath, fileName);
+                    File.WriteAllLines(filePath, fGcodes);
 
                     RhinoApp.WriteLine("saved to ... " + filePath);
                 }
@@ -421,9 +409,6 @@ namespace MIVENIX.Commands
 
         private (string profileFilePath, string gcodeFolderPath, string newFolderName) GetFolderPaths(Layer parentLayer)
         {
-            string initialPath = GetInitialFolderPath();
-            string defaultFolderName = parentLayer?.Name ?? "GCode_Output";
-
             var dialog = new ExportSettingsDialog(includeNewFolderName: true);
 
             var owner = RhinoEtoApp.MainWindow;
@@ -431,10 +416,7 @@ namespace MIVENIX.Commands
 
             if (dialog.Result)
             {
-                string profileFilePath = dialog.ProfileFilePath;
-                string gcodeFolderPath = dialog.GcodeFolderPath;
-                string newFolderName = dialog.NewFolderName;
-                return (profileFilePath, gcodeFolderPath, newFolderName);
+                return (dialog.ProfileFilePath, dialog.GcodeFolderPath, dialog.NewFolderName);
             }
             else
             {
@@ -443,21 +425,9 @@ namespace MIVENIX.Commands
             }
         }
 
-        private string GetInitialFolderPath()
-        {
-            string modelPath = RhinoDoc.ActiveDoc.Path;
-
-            if (string.IsNullOrEmpty(modelPath))
-            {
-                return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            }
-
-            return System.IO.Path.GetDirectoryName(modelPath);
-        }
-
         private string CreateFolder(string selectedFolderPath, string folderName)
         {
-            string folderPath = System.IO.Path.Combine(selectedFolderPath, folderName);
+            string folderPath = Path.Combine(selectedFolderPath, folderName);
 
             if (!Directory.Exists(folderPath))
             {
@@ -467,7 +437,7 @@ namespace MIVENIX.Commands
             return folderPath;
         }
 
-        public static Dictionary<string, double> LoadSettingsFromCsv(string filePath)
+        public static Dictionary<string, double> LoadSettingsFromXlsx(string filePath)
         {
             var settings = new Dictionary<string, double>();
 
@@ -506,7 +476,7 @@ namespace MIVENIX.Commands
                         {
                             string key = keyCell.Value.ToString();
                             double value = 0.0;
-                            // string.TryParseで数値のみでないとパースできなかった場合の条件分岐、%表記が含まれると数値のみではなくなる。
+                            // double.TryParseで数値のみでないとパースできなかった場合の条件分岐、%表記が含まれると数値のみではなくなる。
                             if (double.TryParse(valueCell.Value.ToString(), out value))
                             {
                                 settings[key] = value;
@@ -552,23 +522,23 @@ namespace MIVENIX.Commands
             return (childFolderPath, index);
         }
 
-        public static (List<Point3d> points, List<double> EValues, List<double> feedrates) CurveToPointEF(Curve curve, Rhino.Geometry.Intersect.CurveIntersections selfIntersections, Dictionary<string, double> settings)
+        public static (List<Point3d> points, List<double> EValues, List<double> feedrates) CurveToPointEF(Curve curve, CurveIntersections selfIntersections, Dictionary<string, double> settings)
         {
             // Load settings from settings parameter
             double nozzle = settings["Nozzle"];
             double layerHeight = settings["LayerHeight"];
-            double ePlus = settings["E Multiplier"];
+            double eMultiplier = settings["E Multiplier"];
             double feedRate = settings["F_speed"];
             var intersectionRadius = settings["Intersection radius"];
             var flowReduction = settings["Flow Reduction"];
             var segmentLength = settings["Segment Length"];
 
             // E calculation
-            var extrusionFactor = nozzle * layerHeight / (Math.PI * Math.Pow(1.75 / 2, 2)) * (0.0044 * ePlus / 100);
+            var extrusionFactor = nozzle * layerHeight / (Math.PI * Math.Pow(1.75 / 2, 2)) * (0.0044 * eMultiplier / 100);
 
             // feedrates calculation
             double fInitialFeedrate = feedRate * 0.75;
-            double accumulatedDistance = 0;
+            double accumulatedSeconds = 0;
 
             // Calculate the number of segments; a shorter last segment reaches the curve end.
             double curveLength = curve.GetLength();
@@ -647,13 +617,13 @@ namespace MIVENIX.Commands
                 double distance = points[i].DistanceTo(points[i - 1]);
                 double currentFeedrate = feedRate;
 
-                // accumulatedDistance actually sums time: units divided by units per minute, times
+                // accumulatedSeconds sums time: units divided by units per minute, times
                 // 60, gives seconds. Segments keep the slow feed until more than 5 s has
                 // accumulated. At 4500 with 10-unit segments each adds about 0.133 s, so about 38
                 // segments print slowly.
-                if (accumulatedDistance <= 5)
+                if (accumulatedSeconds <= 5)
                 {
-                    accumulatedDistance += (distance / fInitialFeedrate) * 60;
+                    accumulatedSeconds += (distance / fInitialFeedrate) * 60;
                     currentFeedrate = fInitialFeedrate;
                 }
 
@@ -703,7 +673,7 @@ namespace MIVENIX.Commands
             {
                 for (int j = i + 1; j < inputCurves.Count; j++)
                 {
-                    Rhino.Geometry.Intersect.CurveIntersections x = Rhino.Geometry.Intersect.Intersection.CurveCurve(inputCurves[i], inputCurves[j], 0.01, 0.01);
+                    CurveIntersections x = Intersection.CurveCurve(inputCurves[i], inputCurves[j], 0.01, 0.01);
 
                     if (x != null)
                     {
@@ -743,7 +713,7 @@ namespace MIVENIX.Commands
             return x != null && x.Count > 0;
         }
 
-        public static (double clockwiseAngle, double counterclockwiseAngle) GetDirectedAngles(Vector3d v1, Vector3d v2)
+        public static (double counterclockwiseAngle, double clockwiseAngle) GetDirectedAngles(Vector3d v1, Vector3d v2)
         {
             var v1PlaneXY = new Vector3d(v1.X, v1.Y, 0);
             var v2PlaneXY = new Vector3d(v2.X, v2.Y, 0);
@@ -752,29 +722,29 @@ namespace MIVENIX.Commands
 
             // The Z of the XY cross product tells which side v2 lies on. When it is positive, the
             // smaller angle goes in the first slot, and when it is negative, in the second.
-            var crossProduck = Vector3d.Multiply(Vector3d.CrossProduct(v1PlaneXY, v2PlaneXY), Plane.WorldXY.Normal);
+            var crossZ = Vector3d.Multiply(Vector3d.CrossProduct(v1PlaneXY, v2PlaneXY), Plane.WorldXY.Normal);
 
-            double clockwiseAngle;
             double counterclockwiseAngle;
+            double clockwiseAngle;
 
-            if (crossProduck > 0)
-            {
-                clockwiseAngle = angle;
-                counterclockwiseAngle = 2 * Math.PI - angle;
-            }
-            else if (crossProduck < 0)
+            if (crossZ > 0)
             {
                 counterclockwiseAngle = angle;
                 clockwiseAngle = 2 * Math.PI - angle;
             }
+            else if (crossZ < 0)
+            {
+                clockwiseAngle = angle;
+                counterclockwiseAngle = 2 * Math.PI - angle;
+            }
             else
             {
                 // Parallel or opposite vectors get the same angle for both directions.
-                clockwiseAngle = angle;
                 counterclockwiseAngle = angle;
+                clockwiseAngle = angle;
             }
 
-            return (clockwiseAngle, counterclockwiseAngle);
+            return (counterclockwiseAngle, clockwiseAngle);
         }
 
         public static (Vector3d startDir, Vector3d endDir) GetDirectionFromPlaneCenter(Curve travelLine, Point3d center)
@@ -782,8 +752,9 @@ namespace MIVENIX.Commands
             Point3d startpt = travelLine.PointAtStart;
             Point3d endpt = travelLine.PointAtEnd;
 
-            // Travel ends closer than 1650 to the layer centre are pushed out to radius 1800, so
-            // the detour arc runs at that distance. Farther starts keep their own radius.
+            // When the travel start is closer than 1650 to the layer centre, both directions are
+            // scaled to length 1800, so the detour arc runs at that radius; otherwise both keep
+            // their own length.
             var dis = 1650;
 
             Vector3d startDir = startpt - center;
@@ -819,9 +790,9 @@ namespace MIVENIX.Commands
 
         private double GetBypassAngle(Vector3d startDir, Vector3d endDir, int currentQuadrant, int nextQuadrant)
         {
-            // The first element is the angle GetDirectedAngles puts first, and the second is
-            // negated below for a sweep in the other direction.
-            var (angle, cwAngle) = GetDirectedAngles(startDir, endDir);
+            // ccwAngle sweeps counterclockwise (a positive arc angle); cwAngle is negated below for
+            // a clockwise sweep.
+            var (ccwAngle, cwAngle) = GetDirectedAngles(startDir, endDir);
 
             double travelangle = 0;
 
@@ -831,7 +802,7 @@ namespace MIVENIX.Commands
                 // Otherwise the direction follows whether the quadrant number goes down or up.
                 if (currentQuadrant == 4)
                 {
-                    travelangle = angle;
+                    travelangle = ccwAngle;
 
                 }
                 else if (nextQuadrant == 4)
@@ -849,20 +820,20 @@ namespace MIVENIX.Commands
                     }
                     else
                     {
-                        travelangle = angle;
+                        travelangle = ccwAngle;
                     }
                 }
             }
             else
             {
                 // Within one quadrant the shorter way round is taken.
-                travelangle = angle <= cwAngle ? angle : -cwAngle;
+                travelangle = ccwAngle <= cwAngle ? ccwAngle : -cwAngle;
             }
 
             return travelangle;
         }
 
-        private (Layer parentLayer, List<Layer> orderedFilteredLayers, List<Layer> printerLayer) GetLayerVisibility(RhinoDoc doc, List<Layer> layers)
+        private (Layer parentLayer, List<Layer> orderedFilteredLayers, List<Layer> printerLayer) SetVisibilityAndCollectLayers(RhinoDoc doc, List<Layer> layers)
         {
             Layer projectLayer = layers[0];
             Layer parentLayer = layers[1];
@@ -874,7 +845,7 @@ namespace MIVENIX.Commands
             {
                 // The children of the parent layer decide which grandchildren become visible and
                 // are collected.
-                var parentLayerList = doc.Layers.Where(layer0 => layer0.ParentLayerId == parentLayer.Id).ToList();
+                var parentChildren = doc.Layers.Where(layer0 => layer0.ParentLayerId == parentLayer.Id).ToList();
 
                 foreach (Layer layer in doc.Layers)
                 {
@@ -891,9 +862,9 @@ namespace MIVENIX.Commands
                             layer.IsVisible = true;
                         }
 
-                        foreach (Layer parentLayerL in parentLayerList)
+                        foreach (Layer parentChild in parentChildren)
                         {
-                            if (layer.ParentLayerId == parentLayerL.Id)
+                            if (layer.ParentLayerId == parentChild.Id)
                             {
                                 layer.IsVisible = true;
                                 // The last "::" segment of the full path is the layer's own name.
@@ -991,7 +962,7 @@ namespace MIVENIX.Commands
             Curve limitZoneCrv = null;
             Curve yDistCrv = null;
             Curve xDistCrv = null;
-            var limitZoneCrvs = new List<Curve>();
+            var circleCrvs = new List<Curve>();
 
             foreach (RhinoObject obj in doc.Objects.GetObjectList(ObjectType.Curve))
             {
@@ -1017,14 +988,14 @@ namespace MIVENIX.Commands
                             }
                             else
                             {
-                                limitZoneCrvs.Add(curve);
+                                circleCrvs.Add(curve);
                             }
                         }
                     }
                 }
             }
 
-            return (limitZoneCrv, yDistCrv, xDistCrv, limitZoneCrvs);
+            return (limitZoneCrv, yDistCrv, xDistCrv, circleCrvs);
         }
 
         private List<Layer> GetLayersFromSelection(RhinoDoc doc, string selectedLayer)

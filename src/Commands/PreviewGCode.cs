@@ -110,7 +110,7 @@ namespace MIVENIX.Commands
         /// G-code を解析して、ファイル単位で座標リストを返す
         /// 戻り値: { (layerIndex, sectionIndex, fileName) => [(Point3d pos, double ext, double feed), ...] }
         /// </summary>
-        private Dictionary<(int layerIndex, int sectionIndex, string fileName), List<(Point3d, double, double)>>
+        private Dictionary<(int layerIndex, int sectionIndex, string fileName), List<(Point3d pos, double ext, double feed)>>
             ParseGCodeFiles(Dictionary<int, List<string>> fileDictionary)
         {
             var result = new Dictionary<(int, int, string), List<(Point3d, double, double)>>();
@@ -123,44 +123,43 @@ namespace MIVENIX.Commands
                 foreach (var filePath in fileList)
                 {
                     var filename = Path.GetFileNameWithoutExtension(filePath);
-                    var layer = layerIndex;
                     // Files whose names share layer, section and base name merge into a single
                     // point list.
                     var section = ExtractSection(filename);
 
-                    if (!result.ContainsKey((layer, section, filename)))
-                        result[(layer, section, filename)] = new List<(Point3d, double, double)>();
+                    if (!result.ContainsKey((layerIndex, section, filename)))
+                        result[(layerIndex, section, filename)] = new List<(Point3d, double, double)>();
 
                     var lines = File.ReadLines(filePath);
 
                     // G0/G1 の点には X,Y が必須。F/Z/E は任意、順序は不問。
-                    var m = new System.Text.RegularExpressions.Regex(
+                    var moveRegex = new Regex(
                         @"(?:^|\s)(?:G0|G1)\s+(?:(?=.*\bX(?<X>[-+]?\d*\.?\d+)))?(?:(?=.*\bY(?<Y>[-+]?\d*\.?\d+)))?(?:(?=.*\bF(?<F>[-+]?\d*\.?\d+)))?(?:(?=.*\bZ(?<Z>[-+]?\d*\.?\d+)))?(?:(?=.*\bE(?<E>[-+]?\d*\.?\d+)))?",
-                        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        RegexOptions.IgnoreCase);
                     // F と Z はモーダル：省略された行は直前の値を引き継ぐ（Z だけの行も高さを更新する）。
                     double f = 0.0, z = 0.0;
 
                     foreach (var raw in lines)
                     {
-                        var mt = m.Match(raw);
-                        if (!mt.Success) continue;
+                        var match = moveRegex.Match(raw);
+                        if (!match.Success) continue;
 
-                        if (mt.Groups["F"].Success)
-                            f = double.Parse(mt.Groups["F"].Value, System.Globalization.CultureInfo.InvariantCulture);
-                        if (mt.Groups["Z"].Success)
-                            z = double.Parse(mt.Groups["Z"].Value, System.Globalization.CultureInfo.InvariantCulture);
-                        if (!mt.Groups["X"].Success || !mt.Groups["Y"].Success) continue;
+                        if (match.Groups["F"].Success)
+                            f = double.Parse(match.Groups["F"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                        if (match.Groups["Z"].Success)
+                            z = double.Parse(match.Groups["Z"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                        if (!match.Groups["X"].Success || !match.Groups["Y"].Success) continue;
 
-                        var x = double.Parse(mt.Groups["X"].Value, System.Globalization.CultureInfo.InvariantCulture);
-                        var y = double.Parse(mt.Groups["Y"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                        var x = double.Parse(match.Groups["X"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                        var y = double.Parse(match.Groups["Y"].Value, System.Globalization.CultureInfo.InvariantCulture);
 
                         // A missing E is read as 0, so the line is drawn as travel (white) in
                         // DrawPointClouds.
-                        var e = mt.Groups["E"].Success
-                            ? double.Parse(mt.Groups["E"].Value, System.Globalization.CultureInfo.InvariantCulture)
+                        var e = match.Groups["E"].Success
+                            ? double.Parse(match.Groups["E"].Value, System.Globalization.CultureInfo.InvariantCulture)
                             : 0.0;
 
-                        result[(layer, section, filename)].Add((new Point3d(x, y, z), e, f));
+                        result[(layerIndex, section, filename)].Add((new Point3d(x, y, z), e, f));
                     }
 
                 }
@@ -178,7 +177,7 @@ namespace MIVENIX.Commands
             // Only the first _digits_ occurrence counts. For example, "Layer_12_a" gives 12, while
             // "Layer12" gives 0 and "Layer_12" also gives 0, since a trailing underscore is
             // required.
-            var match = System.Text.RegularExpressions.Regex.Match(folderName, @"_(\d+)_");
+            var match = Regex.Match(folderName, @"_(\d+)_");
             if (!match.Success)
                 return 0;
 
@@ -189,7 +188,7 @@ namespace MIVENIX.Commands
         private int ExtractSection(string fileName)
         {
             // 例: "Layer_3_Section_12" → index=12
-            var match = System.Text.RegularExpressions.Regex.Match(fileName, @".*_(\d+)$");
+            var match = Regex.Match(fileName, @".*_(\d+)$");
             if (!match.Success)
                 return 0;
 
@@ -202,11 +201,11 @@ namespace MIVENIX.Commands
         private void DrawPointClouds(
             RhinoDoc doc,
             Layer parentLayer,
-            Dictionary<(int layerIndex, int sectionIndex, string fileName), List<(Point3d, double, double)>> pointData)
+            Dictionary<(int layerIndex, int sectionIndex, string fileName), List<(Point3d pos, double ext, double feed)>> pointData)
         {
             // 押し出し量の範囲（0 以外）を事前計算
             var extrusions = pointData.Values
-                .SelectMany(v => v.Select(t => t.Item2))
+                .SelectMany(v => v.Select(t => t.ext))
                 .Where(e => e != 0.0)
                 .ToList();
             double minExtrusion = extrusions.Count > 0 ? extrusions.Min() : 0.0;
@@ -225,7 +224,7 @@ namespace MIVENIX.Commands
 
                 // レイヤー名: "Layer_{layerIdx}"
                 var layerName = $"Layer_{layerIdx}";
-                var layerIndex = EnsureChildLayer(doc, parentLayer, layerName);
+                var rhinoLayerIndex = EnsureChildLayer(doc, parentLayer, layerName);
 
                 // 押し出し量に応じて色分けされた POINTCLOUD を作成（一括追加用）
                 var pointCloud = new PointCloud();
@@ -253,7 +252,7 @@ namespace MIVENIX.Commands
                             // ここまでの移動区間を線として確定
                             if (currentSegment.Count > 1)
                             {
-                                DrawPolyline(doc, currentSegment, Color.White, layerIndex, objectName);
+                                DrawPolyline(doc, currentSegment, Color.White, rhinoLayerIndex, objectName);
                                 // 次の区間用にクリア
                                 currentSegment.Clear();
                             }
@@ -270,8 +269,8 @@ namespace MIVENIX.Commands
                 // 最後に残っている移動区間を線として出す
                 if (currentSegment.Count > 1)
                 {
-                    var cn = $"L_{layerIdx}, S_{sectionIdx}";
-                    DrawPolyline(doc, currentSegment, Color.White, layerIndex, cn);
+                    var groupName = $"L_{layerIdx}, S_{sectionIdx}";
+                    DrawPolyline(doc, currentSegment, Color.White, rhinoLayerIndex, groupName);
                 }
 
                 // 集めたポイントをまとめて追加
@@ -279,7 +278,7 @@ namespace MIVENIX.Commands
                 if (guid != Guid.Empty)
                 {
                     var rhObj = doc.Objects.Find(guid);
-                    rhObj.Attributes.LayerIndex = layerIndex;
+                    rhObj.Attributes.LayerIndex = rhinoLayerIndex;
                     rhObj.Attributes.Name = $"L_{layerIdx}, S_{sectionIdx}";
                     rhObj.CommitChanges();
                 }
@@ -292,7 +291,7 @@ namespace MIVENIX.Commands
         private void DrawPolyline(
             RhinoDoc doc,
             List<Point3d> points,
-            System.Drawing.Color color,
+            Color color,
             int layerIndex,
             string objectName)
         {
@@ -327,7 +326,7 @@ namespace MIVENIX.Commands
             var root = doc.Layers.FindName(rootName);
             if (root == null)
             {
-                int idx = doc.Layers.Add(rootName, System.Drawing.Color.White);
+                int idx = doc.Layers.Add(rootName, Color.White);
                 root = doc.Layers[idx];
             }
             return root;
@@ -375,7 +374,7 @@ namespace MIVENIX.Commands
             {
                 Name = childName,
                 ParentLayerId = parent.Id,
-                Color = System.Drawing.Color.White
+                Color = Color.White
             };
             return doc.Layers.Add(newChild);
         }
@@ -384,13 +383,13 @@ namespace MIVENIX.Commands
         /// 押し出し量に応じて赤～青を補間して返すだけ。単位系には一切依存しない。
         /// min と max が等しい場合は赤になる。
         /// </summary>
-        private System.Drawing.Color GetColorByExtrusion(double extrusion, double minExtrusion, double maxExtrusion)
+        private Color GetColorByExtrusion(double extrusion, double minExtrusion, double maxExtrusion)
         {
             // あらかじめ計算した extrusion の最小・最大 (G-codeの単位による)
 
             // 0 割り防止
             if (Math.Abs(maxExtrusion - minExtrusion) < 1e-9)
-                return System.Drawing.Color.FromArgb(255, 255, 0, 0); // 全部 赤
+                return Color.Red; // 全部 赤
 
             // 0.0～1.0 に正規化
             double ratio = (extrusion - minExtrusion) / (maxExtrusion - minExtrusion);
@@ -399,7 +398,7 @@ namespace MIVENIX.Commands
             int rVal = (int)(ratio * 255);
             int bVal = (int)((1.0 - ratio) * 255);
 
-            return System.Drawing.Color.FromArgb(255, rVal, 0, bVal);
+            return Color.FromArgb(255, rVal, 0, bVal);
         }
     }
 }
