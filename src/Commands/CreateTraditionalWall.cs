@@ -15,7 +15,7 @@ namespace MIVENIX.Commands
     {
         public override string EnglishName => "mivenixCreateTraditionalWall";
 
-        private const string LayerWall = "図面::平面図::壁";   // ★目的レイヤー
+        private const string LayerWall = "図面::平面図::壁";   // 目的レイヤー
 
         private const double Tol = 1e-6;
 
@@ -44,7 +44,7 @@ namespace MIVENIX.Commands
             // output.
             while (true)
             {
-                // ===== 1本目の点（Esc/右クリックで終了） =====
+                // ===== 1本目の点（Enter/右クリックで出力して終了、Esc は出力せずに中止） =====
                 Point3d? firstPt = null;
 
                 while (firstPt == null)
@@ -210,8 +210,8 @@ namespace MIVENIX.Commands
 
                         // Ends are paired the same way as in the final build, so the gray lines
                         // show the same closures.
-                        Curve L10m, L11m; MakeEndMatchingCopies(L10, L11, out L10m, out L11m);
-                        Curve L20m, L21m; MakeEndMatchingCopies(L20, L21, out L20m, out L21m);
+                        MakeEndMatchingCopies(L10, L11, out Curve L10m, out Curve L11m);
+                        MakeEndMatchingCopies(L20, L21, out Curve L20m, out Curve L21m);
 
                         if (cl.IsClosed || (capStart && capEnd))
                         {
@@ -361,18 +361,18 @@ namespace MIVENIX.Commands
 
                     if (cl.IsClosed)
                     {
-                        Curve a = ClosePairBand_Closed(L10m, L11m);
-                        Curve b = ClosePairBand_Closed(L20m, L21m);
-                        AddIfNotNull(wallsCurves, a);
-                        AddIfNotNull(wallsCurves, b);
+                        Curve columnBand = ClosePairBand_Closed(L10m, L11m);
+                        Curve outerBand = ClosePairBand_Closed(L20m, L21m);
+                        AddIfNotNull(wallsCurves, columnBand);
+                        AddIfNotNull(wallsCurves, outerBand);
 
-                        if (a != null && b != null)
+                        if (columnBand != null && outerBand != null)
                         {
                             // The outer band minus the column band leaves only the wall strips on
                             // both sides.
-                            Curve[] k = Curve.CreateBooleanDifference(b, a, tol);
-                            if (k != null && k.Length > 0)
-                                allWalls.AddRange(k);
+                            Curve[] wallPieces = Curve.CreateBooleanDifference(outerBand, columnBand, tol);
+                            if (wallPieces != null && wallPieces.Length > 0)
+                                allWalls.AddRange(wallPieces);
                         }
                     }
                     else
@@ -385,27 +385,27 @@ namespace MIVENIX.Commands
 
                         if (capStart && capEnd)
                         {
-                            Curve a = ClosePairBand_Aligned(L10m, L11m);
-                            Curve b = ClosePairBand_Aligned(L20m, L21m);
-                            AddIfNotNull(wallsCurves, a);
-                            AddIfNotNull(wallsCurves, b);
+                            Curve columnBand = ClosePairBand_Aligned(L10m, L11m);
+                            Curve outerBand = ClosePairBand_Aligned(L20m, L21m);
+                            AddIfNotNull(wallsCurves, columnBand);
+                            AddIfNotNull(wallsCurves, outerBand);
 
-                            if (a != null && b != null)
+                            if (columnBand != null && outerBand != null)
                             {
-                                Curve[] k = Curve.CreateBooleanDifference(b, a, tol);
-                                if (k != null && k.Length > 0)
-                                    allWalls.AddRange(k);
+                                Curve[] wallPieces = Curve.CreateBooleanDifference(outerBand, columnBand, tol);
+                                if (wallPieces != null && wallPieces.Length > 0)
+                                    allWalls.AddRange(wallPieces);
                             }
                         }
                         else if (!capStart && !capEnd)
                         {
-                            Curve c1 = CloseTwoCurvesAsBand(L10m, L20m);
-                            Curve c2 = CloseTwoCurvesAsBand(L11m, L21m);
-                            AddIfNotNull(wallsCurves, c1);
-                            AddIfNotNull(wallsCurves, c2);
+                            Curve wallStrip0 = CloseTwoCurvesAsBand(L10m, L20m);
+                            Curve wallStrip1 = CloseTwoCurvesAsBand(L11m, L21m);
+                            AddIfNotNull(wallsCurves, wallStrip0);
+                            AddIfNotNull(wallsCurves, wallStrip1);
 
-                            AddIfNotNull(allWalls, c1);
-                            AddIfNotNull(allWalls, c2);
+                            AddIfNotNull(allWalls, wallStrip0);
+                            AddIfNotNull(allWalls, wallStrip1);
                         }
                         else
                         {
@@ -420,33 +420,31 @@ namespace MIVENIX.Commands
 
                     break;
                 }
-
-                continue;
             }
 
             // ここから：出力（目的レイヤーに出すのは Wall のみ）
             int layerIndex = EnsureLayerByFullPath(doc, LayerWall);
             int added = 0;
 
-            double tol2 = doc.ModelAbsoluteTolerance;
+            double outputTol = doc.ModelAbsoluteTolerance;
 
             // 壁を結合し、柱の帯を差し引く
             Curve[] wallsUnion = null;
             // If the union throws or gives nothing, the separate wall outlines are used unmerged.
-            try { wallsUnion = Curve.CreateBooleanUnion(allWalls, tol2); } catch { }
+            try { wallsUnion = Curve.CreateBooleanUnion(allWalls, outputTol); } catch { }
 
             if (wallsUnion == null || wallsUnion.Length == 0)
                 wallsUnion = allWalls.ToArray();
 
             Curve[] bandsUnion = null;
-            try { bandsUnion = Curve.CreateBooleanUnion(allBands, tol2); } catch { }
+            try { bandsUnion = Curve.CreateBooleanUnion(allBands, outputTol); } catch { }
             if (bandsUnion == null) bandsUnion = Array.Empty<Curve>();
 
             Curve[] finalLines = wallsUnion;
             // Each merged column band is subtracted from every wall piece. If that yields nothing,
             // the individual walls are written instead.
             if (bandsUnion.Length > 0)
-                finalLines = BooleanDifferenceMany(finalLines.ToList(), bandsUnion.ToList(), tol2);
+                finalLines = BooleanDifferenceMany(finalLines.ToList(), bandsUnion.ToList(), outputTol);
 
             if (finalLines == null || finalLines.Length == 0)
             {
@@ -516,17 +514,17 @@ namespace MIVENIX.Commands
             if (!L.LengthParameter(lenL * 0.5, out double tLm)) return null;
 
             if (!R.LengthParameter(0.0, out double tR0)) return null;
-            if (!R.LengthParameter(lenR * 0.5, out double tRm2)) return null;
+            if (!R.LengthParameter(lenR * 0.5, out double tRm)) return null;
 
             var Lseg = L.Trim(tL0, tLm);
-            var Rseg = R.Trim(tR0, tRm2);
+            var Rseg = R.Trim(tR0, tRm);
             // The fallback uses the original inputs, not the reordered copies.
             if (Lseg == null || Rseg == null)
                 return ClosePairBand_Aligned(left, right);
 
             var segs = new List<Curve>();
             segs.Add(Lseg);
-            segs.Add(new Line(L.PointAt(tLm), R.PointAt(tRm2)).ToNurbsCurve());
+            segs.Add(new Line(L.PointAt(tLm), R.PointAt(tRm)).ToNurbsCurve());
             segs.Add(Reverse(Rseg));
             segs.Add(new Line(R.PointAt(tR0), L.PointAt(tL0)).ToNurbsCurve());
 
@@ -758,10 +756,10 @@ namespace MIVENIX.Commands
 
                 accum = (i == 0) ? name : (accum + "::" + name);
 
-                int idx2 = doc.Layers.FindByFullPath(accum, -1);
-                if (idx2 >= 0)
+                int partIdx = doc.Layers.FindByFullPath(accum, -1);
+                if (partIdx >= 0)
                 {
-                    parent = doc.Layers[idx2].Id;
+                    parent = doc.Layers[partIdx].Id;
                     continue;
                 }
 
@@ -769,10 +767,10 @@ namespace MIVENIX.Commands
                 if (parent != Guid.Empty)
                     layer.ParentLayerId = parent;
 
-                int added = doc.Layers.Add(layer);
-                if (added < 0) return -1;
+                int newIdx = doc.Layers.Add(layer);
+                if (newIdx < 0) return -1;
 
-                parent = doc.Layers[added].Id;
+                parent = doc.Layers[newIdx].Id;
             }
 
             return doc.Layers.FindByFullPath(fullPath, -1);
