@@ -154,7 +154,7 @@ namespace MIVENIX.UI
             // The bead section is a rectangle of nozzle by layer plus a circle whose diameter is
             // the layer height. For example, 30 mm by 10 mm gives 300 + π·25 ≈ 378.54 mm², which
             // is 0.00037854 m².
-            var crossSectionArea_mm2 = (nozzle_mm * layer_mm + System.Math.PI * System.Math.Pow(layer_mm / 2.0, 2.0));
+            var crossSectionArea_mm2 = (nozzle_mm * layer_mm + Math.PI * Math.Pow(layer_mm / 2.0, 2.0));
             var crossSectionArea_m2 = crossSectionArea_mm2 / 1000000.0;
 
             double totalInnerLenM = 0.0;
@@ -166,11 +166,11 @@ namespace MIVENIX.UI
                 // The layer height is floored at 1e-9 to avoid dividing by zero, and partial
                 // layers are dropped. For example, 1000 mm / 15 mm = 66.67, which counts as 66
                 // layers.
-                var innerLayers = SafeFloorToInt(b.InnerH_mm / System.Math.Max(layer_mm, 1e-9));
+                var innerLayers = SafeFloorToInt(b.InnerH_mm / Math.Max(layer_mm, 1e-9));
                 // The outer wall counts only the height above the inner wall, and a lower outer
                 // height counts as none.
-                var outerHeight = System.Math.Max(b.OuterH_mm - b.InnerH_mm, 0.0);
-                var outerLayers = SafeFloorToInt(outerHeight / System.Math.Max(layer_mm, 1e-9));
+                var outerHeight = Math.Max(b.OuterH_mm - b.InnerH_mm, 0.0);
+                var outerLayers = SafeFloorToInt(outerHeight / Math.Max(layer_mm, 1e-9));
 
                 // Base lengths at or below this tiny threshold add nothing, even when layers
                 // exist.
@@ -203,7 +203,7 @@ namespace MIVENIX.UI
             totalLenLabel.Text = $"{totalLenM:F3}";
             volLabel.Text = $"{volumeM3:F6}";
             // The cost is rounded to whole yen only for display.
-            costLabel.Text = $"{System.Math.Round(cost):N0}";
+            costLabel.Text = $"{Math.Round(cost):N0}";
             insulVolLabel.Text = $"{totalInsulVol:F6}";
         }
 
@@ -213,7 +213,7 @@ namespace MIVENIX.UI
             if (double.IsNaN(v) || double.IsInfinity(v)) return 0;
             // The 1e-9 nudge lets a ratio like 2.9999999999 from float division count as 3 rather
             // than 2.
-            return (int)System.Math.Floor(v + 1e-9);
+            return (int)Math.Floor(v + 1e-9);
         }
     }
 }
