@@ -49,8 +49,8 @@ namespace MIVENIX.Commands
             // ==== 既定値（DocUserStrings 優先、無ければ 0/0）====
             // A missing or unparsable value yields 0.
             // オプション（デフォルトはドキュメント値）
-            double curInner = GetDocUserNumber(doc, KeyInner, out _);
-            double curOuter = GetDocUserNumber(doc, KeyOuter, out _);
+            double curInner = GetDocUserNumber(doc, KeyInner);
+            double curOuter = GetDocUserNumber(doc, KeyOuter);
 
             // ==== オプション状態（点取得前に既定値を設定）====
             // 既定は両端窓
@@ -320,13 +320,12 @@ namespace MIVENIX.Commands
             public InstanceDefinition JctLeftOut;
         }
 
-        private static double GetDocUserNumber(RhinoDoc doc, string key, out bool ok)
+        private static double GetDocUserNumber(RhinoDoc doc, string key)
         {
-            ok = false;
             var v = doc.Strings.GetValue(key);
             if (string.IsNullOrWhiteSpace(v)) return 0.0;
             // Invariant culture, so a stored value such as "2540" parses the same in any locale.
-            if (double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) { ok = true; return d; }
+            if (double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) return d;
             return 0.0;
         }
 

@@ -171,11 +171,6 @@ namespace MIVENIX.Commands
                     RhinoApp.WriteLine("キャンセルされました。");
                     return Result.Cancel;
                 }
-                var linkGuid = Guid.Empty;
-                if (oldGuids.Count > 0)
-                {
-                    linkGuid = oldGuids[0];
-                }
                 var plane = te.Plane;
                 int layerIndex = LayerHelper.EnsureLayer(doc, TextLayerPath);
 
@@ -190,7 +185,7 @@ namespace MIVENIX.Commands
                     lines.Add(dlg.RoomName);
                 }
                 // 主単位
-                lines.Add(BuildUnitFormula(linkGuid, dlg.MainUnit));
+                lines.Add(BuildUnitFormula(oldCurveGuid, dlg.MainUnit));
 
                 // 副単位（括弧で包む）
                 if (dlg.SubUnits != null && dlg.SubUnits.Count > 0)
@@ -202,7 +197,7 @@ namespace MIVENIX.Commands
                         if (string.IsNullOrEmpty(unit) || unit == dlg.MainUnit) continue;
                         // The parentheses are what ReadCurrentLabelMeta relies on to tell
                         // secondary lines from the main one on the next edit.
-                        lines.Add("(" +BuildUnitFormula(linkGuid, unit) + ")");
+                        lines.Add("(" +BuildUnitFormula(oldCurveGuid, unit) + ")");
                     }
                 }
 
